@@ -1,0 +1,7 @@
+namespace Valravan.Welvoria.UI.ViewModels;
+
+/// <summary>Sparad kontext för «bakåt-kedjan».</summary>
+public sealed record PaneBackRestoreSnapshot(
+    string RowId,
+    PaneBackRestoreKind Kind,
+    int? DataYear);
