@@ -1,4 +1,3 @@
-using Valravan.Welvoria.Views;
 using System.Windows;
 
 namespace Valravan.Welvoria.Services
@@ -61,4 +60,29 @@ namespace Valravan.Welvoria.Services
     /// use.
     /// </summary>
     public sealed record PlanYearCountDialogConfirmed(int Count) : PlanYearCountDialogResult;
+    /// <summary>
+    /// Result returned by the goal-seek cancel confirmation.
+    /// </summary>
+    public abstract record GoalSeekCancelConfirmDialogResult;
+    public sealed record GoalSeekCancelConfirmDialogCancelled : GoalSeekCancelConfirmDialogResult;
+    /// <summary>
+    /// The suppress flag travels only with a confirmed cancel.
+    /// </summary>
+    public sealed record GoalSeekCancelConfirmDialogConfirmed(bool SuppressFuturePrompts) : GoalSeekCancelConfirmDialogResult;
+
+    /// <summary>
+    /// Values chosen in the new-plan dialog.
+    /// </summary>
+    public sealed record NewPlanParameters(int FirstYear, int NrOfYears, string PlanName);
+
+    /// <summary>
+    /// Proposed investment stage for an unlinked occupancy stage; the dialog returns the edited copy.
+    /// </summary>
+    public sealed class InvestmentStageProposal
+    {
+        public string LinkedOccupancyDisplayName { get; init; } = "";
+        public string Name { get; init; } = "";
+        public int LengthMonths { get; init; }
+        public double CostPerSquareMeter { get; init; }
+    }
 }

@@ -1,8 +1,4 @@
-using Valravan.Welvoria.Contracts.PlanFile;
-using Valravan.Welvoria.Domain.Portfolio;
 using Valravan.Welvoria.Domain.Planning.FormulaModel;
-using Valravan.Welvoria.EngineBridge;
-using Valravan.Welvoria.EngineBridge.LegacyModels;
 
 namespace Valravan.Welvoria.Services;
 

@@ -8,8 +8,8 @@ public interface ISyncRootDetector
 {
     /// <summary>
     /// Slår upp sökvägen och returnerar sync-info. Returnerar
-    /// <see cref="SyncProviderInfo.NotSynced"/> för sökvägar utan synksistem, tomt
+    /// <c>null</c> för sökvägar utan synksistem, tomt
     /// inmatningsvärde, eller om sökningen inte är möjlig.
     /// </summary>
-    SyncProviderInfo Detect(string absolutePath);
+    SyncProviderInfo? Detect(string absolutePath);
 }

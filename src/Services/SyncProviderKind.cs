@@ -18,3 +18,6 @@ public enum SyncProviderKind
     /// <summary>SharePoint-meddatorabonnerad bibliotek (Microsoft SharePoint Sync).</summary>
     SharePoint,
 }
+
+/// <summary>Synkrot som en sökväg ligger under: leverantör, visningsnamn, rotmapp och hur den hittades.</summary>
+public sealed record SyncProviderInfo(SyncProviderKind Kind, string DisplayLabel, string RootPath, string Source);

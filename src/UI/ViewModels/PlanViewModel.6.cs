@@ -12,13 +12,8 @@ using System.Windows.Threading;
 
 using Microsoft.Win32;
 
-using Valravan.Welvoria.Domain.Planning.Engine;
 using Valravan.Welvoria.Domain.Planning.FormulaModel;
-using Valravan.Welvoria.Infrastructure.Persistence;
-using Valravan.Welvoria.Infrastructure.Reporting;
-using Valravan.Welvoria.Infrastructure.Validation;
 using Valravan.Welvoria.Services;
-using Valravan.Welvoria.UI.Models;
 
 namespace Valravan.Welvoria.UI.ViewModels
 {

@@ -1,6 +1,5 @@
 using Valravan.Welvoria.Domain.Planning.FormulaModel;
 using Valravan.Welvoria.Services;
-using Valravan.Welvoria.UI.Properties;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

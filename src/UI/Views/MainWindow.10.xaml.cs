@@ -1,7 +1,5 @@
 using Microsoft.Win32;
-using Valravan.Welvoria.UI.Models;
 using Valravan.Welvoria.UI.ViewModels;
-using Valravan.Welvoria.UI.Services;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;

@@ -11,8 +11,6 @@ using MahApps.Metro.Controls;
 using Valravan.Welvoria.Domain.Planning;
 using Valravan.Welvoria.Printing;
 using Valravan.Welvoria.Services.Help;
-using Valravan.Welvoria.UI.Models;
-using Valravan.Welvoria.UI.Plan;
 using Valravan.Welvoria.UI.ViewModels;
 
 namespace Valravan.Welvoria.UI.Views;

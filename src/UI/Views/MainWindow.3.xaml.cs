@@ -13,8 +13,6 @@ using MahApps.Metro.Controls;
 using Microsoft.Web.WebView2.Core;
 using Valravan.Welvoria.Domain.Planning;
 using Valravan.Welvoria.Domain.Planning.FormulaModel;
-using Valravan.Welvoria.Services.Setup;
-using Valravan.Welvoria.UI.Services.Diagnostics;
 using Valravan.Welvoria.UI.ViewModels;
 
 namespace Valravan.Welvoria.UI.Views;

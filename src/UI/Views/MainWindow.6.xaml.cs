@@ -1,13 +1,10 @@
 using Microsoft.Win32;
-using Valravan.Welvoria.Application;
-using Valravan.Welvoria.Domain.Findings;
 using Valravan.Welvoria.Domain.Planning;
 using IoPath = System.IO.Path;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Valravan.Welvoria.UI.ViewModels;
 using Valravan.Welvoria.Domain.Planning.FormulaModel;
-using Valravan.Welvoria.Infrastructure.Persistence;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using Valravan.Welvoria.UI.Commands;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using MahApps.Metro.Controls;
@@ -9,9 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using Microsoft.Win32;
-using Valravan.Welvoria.Application;
 using Valravan.Welvoria.UI.Diagnostics;
-using Valravan.Welvoria.UI.Behaviors;
 using Valravan.Welvoria.UI.ViewModels;
 
 namespace Valravan.Welvoria.UI.Views

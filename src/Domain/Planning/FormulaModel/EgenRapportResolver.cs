@@ -1,5 +1,4 @@
 using System.Globalization;
-using Valravan.Welvoria.Domain.Planning.UserDefined;
 
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 
@@ -449,7 +448,7 @@ public static class EgenRapportResolver
 
         var parsed = CellValue.FromInput(expression);
         // Input that does not parse shows as empty rather than raising an error in the report.
-        if (parsed.Error != CellErrorCode.None)
+        if (parsed.Error != CellError.None)
         {
             return null;
         }

@@ -605,7 +605,7 @@ public static class LegacyDualFaceImport
                     {
                         plan.Cells.Set(sheetId, rowId, y, raw!.Trim());
                         var ev = FormulaEvaluator.EvalFormula(expr, new EvalContext());
-                        if (ev.Error != CellError.Ok)
+                        if (ev.Error != CellError.None)
                             warnings?.Add($"AO rad {rowId} år {y}: kanonisk basår-formel kunde inte evalueras vid import.");
                         else
                             tkrPrev = ev.Value;

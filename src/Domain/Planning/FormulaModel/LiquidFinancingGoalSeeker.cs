@@ -1,5 +1,4 @@
 using System.Globalization;
-using Valravan.Welvoria.Domain.Robustness;
 
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 

@@ -228,7 +228,7 @@ public class NameRegistry
     private string ResolveEgenRapportRadLabelForRegistry(EgenRapportRadSpec rad)
     {
         if (!string.IsNullOrWhiteSpace(rad.Label)) return rad.Label!;
-        if (rad.Kind == EgenRapportRadKind.Tabellkalla && !string.IsNullOrEmpty(rad.SourceRowId))
+        if (rad.Kind == EgenRapportRadKind.Referens && !string.IsNullOrEmpty(rad.SourceRowId))
             return GetRowLabel(rad.SourceRowId!);
         return EgenRapportResolver.ResolvePlaceholderLabel(rad);
     }

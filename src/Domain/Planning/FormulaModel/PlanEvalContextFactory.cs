@@ -1,4 +1,3 @@
-using Valravan.Welvoria.Domain.Planning.Engine;
 
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 

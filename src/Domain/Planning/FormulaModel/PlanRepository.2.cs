@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.Sqlite;
-using Valravan.Welvoria.Adapters.Persistence;
 
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel
 {
@@ -314,7 +313,6 @@ namespace Valravan.Welvoria.Domain.Planning.FormulaModel
                         Name = r.GetString(2),
                         CostPerSquareMeter = r.GetDouble(3),
                         LengthMonths = r.GetInt32(4),
-                        BeforeFirstOccupancy = r.GetInt32(5) != 0,
                         Order = r.GetInt32(6)
                     };
                     ip.InvestmentStages.Add(st);

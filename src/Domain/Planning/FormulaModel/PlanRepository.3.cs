@@ -5,7 +5,7 @@ namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 /// <summary>
 /// SQLite-baserat planlagringsformat med normaliserat schema.
 /// </summary>
-public static partial class PlanRepository
+public partial class PlanRepository
 {
     /// <summary>
     /// Läser projektrapport-konfiguration från normaliserade tabeller (rapport-, sektion-, etikett-

@@ -362,7 +362,7 @@ public partial class PlanRepository {
             if (ub == null)
                 continue;
 
-            foreach (var region in new[] { ub.Header, ub.Detail, ub.Footer })
+            foreach (var region in new[] { ub.Right, ub.Bottom })
                 WriteRegion(sheet.Id, region);
         }
 

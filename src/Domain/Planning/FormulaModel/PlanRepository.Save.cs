@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using Valravan.Welvoria.Planning.FormulaModel;
 
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 

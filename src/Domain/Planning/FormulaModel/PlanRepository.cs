@@ -1,9 +1,6 @@
 using System;
 using Microsoft.Data.Sqlite;
-using Valravan.Welvoria.Domain.FileLayer.Model;
-using Valravan.Welvoria.Domain.FileLayer.Writers;
 using Valravan.Welvoria.Domain.Planning;
-using Valravan.Welvoria.ViewModels.Maps.TableMap;
 
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 

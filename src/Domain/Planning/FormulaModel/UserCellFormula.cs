@@ -29,7 +29,7 @@ public static class UserCellFormula
         if (!body.Contains('[') && !body.Contains(']'))
         {
             var cv = CellValue.FromInput(body);
-            if (cv.Error == CellErrorKind.None)
+            if (cv.Error == CellError.None)
                 return false;
         }
 
@@ -71,7 +71,7 @@ public static class UserCellFormula
         if (!body.Contains('[') && !body.Contains(']'))
         {
             var cv = CellValue.FromInput(body);
-            if (cv.Error == CellErrorKind.None)
+            if (cv.Error == CellError.None)
                 return null;
         }
 

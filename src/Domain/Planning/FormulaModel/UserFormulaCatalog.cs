@@ -73,8 +73,8 @@ public static class UserFormulaCatalog
                     sheetId,
                     UserFormulaTargetKind.StructuredCell,
                     RowId: rowId,
-                    Col: col,
-                    BlockRegion: null,
+                    Year: col,
+                    BlockKind: null,
                     BlockRow: null,
                     BlockCol: null)));
         }
@@ -113,8 +113,8 @@ public static class UserFormulaCatalog
                             sheet.Id,
                             UserFormulaTargetKind.UserBlockCell,
                             RowId: null,
-                            Col: null,
-                            BlockRegion: region.Kind,
+                            Year: null,
+                            BlockKind: region.Kind,
                             BlockRow: cell.Row,
                             BlockCol: cell.Col)));
                 }

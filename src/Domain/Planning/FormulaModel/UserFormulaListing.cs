@@ -1,12 +1,5 @@
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 
-public enum UserFormulaTargetKind
-{
-    BlockCell,
-
-    ModelCell,
-}
-
 /// <summary>
 /// One shape serves both target kinds, so the kind-specific fields are nullable.
 /// </summary>
