@@ -117,14 +117,12 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _showVagnOrdnaPanel;
     public bool ShowVagnOrdnaPanel
     {
         get => _showVagnOrdnaPanel;
         set => SetProperty(ref _showVagnOrdnaPanel, value);
     }
 
-    private bool _showVagnSummeringPanel;
     public bool ShowVagnSummeringPanel
     {
         get => _showVagnSummeringPanel;
@@ -137,7 +135,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _showVakanskurvaBulkPanel;
     public bool ShowVakanskurvaBulkPanel
     {
         get => _showVakanskurvaBulkPanel;
@@ -148,7 +145,6 @@ public partial class PlanViewModel : ViewModelBase
 
     public ObservableCollection<VagnSummeringEtikettRowViewModel> VakanskurvaBulkEtikettRows { get; } = new();
 
-    private string? _vakanskurvaBulkSelectedCurveId;
     public string? VakanskurvaBulkSelectedCurveId
     {
         get => _vakanskurvaBulkSelectedCurveId;
@@ -161,7 +157,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _vakanskurvaBulkMultiEtikettMode;
     public bool VakanskurvaBulkMultiEtikettMode
     {
         get => _vakanskurvaBulkMultiEtikettMode;
@@ -173,7 +168,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _vakanskurvaBulkCombineAnd;
     public bool VakanskurvaBulkCombineAnd
     {
         get => _vakanskurvaBulkCombineAnd;
@@ -185,14 +179,12 @@ public partial class PlanViewModel : ViewModelBase
     /// </summary>
     public bool VakanskurvaBulkCombineModeVisible => _vakanskurvaBulkMultiEtikettMode;
 
-    private bool _showVakanskurvaAoPanel;
     public bool ShowVakanskurvaAoPanel
     {
         get => _showVakanskurvaAoPanel;
         set => SetProperty(ref _showVakanskurvaAoPanel, value);
     }
 
-    private bool _showInvestmentParametersWindow;
     public bool ShowInvestmentParametersWindow
     {
         get => _showInvestmentParametersWindow;
@@ -209,7 +201,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _showInvesteringskalkylWindow;
     public bool ShowInvesteringskalkylWindow
     {
         get => _showInvesteringskalkylWindow;
@@ -224,7 +215,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _showAnvandarformlerWindow;
     public bool ShowAnvandarformlerWindow
     {
         get => _showAnvandarformlerWindow;
@@ -238,7 +228,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _anvandarformlerIncludeUserBlocks;
     public bool AnvandarformlerIncludeUserBlocks
     {
         get => _anvandarformlerIncludeUserBlocks;
@@ -446,7 +435,6 @@ public partial class PlanViewModel : ViewModelBase
 
     #region Vagn-summering
 
-    private bool _vagnSummeringMultiEtikettMode;
 
     public bool VagnSummeringMultiEtikettMode
     {
@@ -461,7 +449,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private bool _vagnSummeringMultiEtikettCombineAnd;
 
     /// <summary>OCH i Multi-läget; avbockat ger ELLER.</summary>
     public bool VagnSummeringMultiEtikettCombineAnd
@@ -490,7 +477,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private string? _vagnSummeringSingleSelectedEtikettId;
 
     public string? VagnSummeringSingleSelectedEtikettId
     {
@@ -641,7 +627,6 @@ public partial class PlanViewModel : ViewModelBase
 
     #region Vagnmall i verktygscellen
 
-    private VagnTemplateListItem? _selectedVagnTemplateEntry;
 
     public VagnTemplateListItem? SelectedVagnTemplateEntry
     {
@@ -755,7 +740,6 @@ public partial class PlanViewModel : ViewModelBase
     /// </summary>
     public string StatusBarRightText => _statusBarProgressRight ?? _documentPath ?? "";
 
-    private int _uiZoomPercent = 100;
 
     public int UiZoomPercent
     {
@@ -792,7 +776,6 @@ public partial class PlanViewModel : ViewModelBase
 
     private void ZoomResetUi() => UiZoomPercent = 100;
 
-    private bool _isCalculationProgressOverlay;
 
     public bool IsCalculationProgressOverlay
     {
@@ -804,7 +787,6 @@ public partial class PlanViewModel : ViewModelBase
         }
     }
 
-    private string? _calculationProgressText;
 
     public string? CalculationProgressText
     {
@@ -812,7 +794,6 @@ public partial class PlanViewModel : ViewModelBase
         private set => SetProperty(ref _calculationProgressText, value);
     }
 
-    private bool _showGoalSeekCancelButton;
 
     public bool ShowGoalSeekCancelButton
     {

@@ -72,7 +72,7 @@ public partial class PlanViewModel : ViewModelBase
     /// Recalculation on every change is on by default.
     /// </summary>
     private bool _beraknaVidVarjeForandring = true;
-    private string _calculationProgressText = "";
+    private string? _calculationProgressText = "";
     /// <summary>Re-entrancy guard for loading a plan (file load).</summary>
     private bool _isDocumentLoading;
     private (string sheetId, string rowId, int year)? _pendingManualUserFormulaCell;

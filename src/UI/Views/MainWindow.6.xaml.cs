@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using Valravan.Welvoria.Domain.Planning;
 using IoPath = System.IO.Path;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using Valravan.Welvoria.UI.ViewModels;
 using Valravan.Welvoria.Domain.Planning.FormulaModel;
 using System.Windows;

@@ -1,0 +1,9 @@
+namespace Valravan.Welvoria.UI.ViewModels;
+
+public sealed class InvestmentStageViewModel : ViewModelBase
+{
+}
+
+public sealed class OccupancyAreaKindOption
+{
+}

@@ -1,0 +1,5 @@
+namespace Valravan.Welvoria.UI.ViewModels;
+
+public sealed class OccupancyStageViewModel : ViewModelBase
+{
+}

@@ -1,0 +1,5 @@
+namespace Valravan.Welvoria.UI.Views;
+
+public partial class AnvandarformlerWindow : System.Windows.Window
+{
+}

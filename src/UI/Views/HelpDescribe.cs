@@ -1,0 +1,9 @@
+namespace Valravan.Welvoria.UI.Views;
+
+public static class HelpDescribe
+{
+}
+
+public static class HelpDescribeMode
+{
+}
