@@ -95,7 +95,7 @@ public partial class HelpWindow : Window
         _suppressTreeSelectionHandler = true;
         try
         {
-            _vm.SelectOutlineByAnchor(outlineAnchor, notify: false);
+            _vm.SelectOutlineByAnchor(outlineAnchor, raiseNavigation: false);
             Title = _vm.BreadcrumbText;
             if (_webViewReady)
                 _ = NavigateDescribeTargetAsync(entry.Anchor);
@@ -875,7 +875,7 @@ public partial class HelpWindow : Window
         _lastNavigatedDocumentPath = htmlPath;
         // Only the file name reaches the URI, so any folder part of htmlPath below the mapped
         // assets root is lost.
-        var uri = HelpNavigationPolicy.BuildHelpHostDocumentUri(Path.GetFileName(htmlPath));
+        var uri = HelpNavigationPolicy.BuildHelpHostDocumentUri(Path.GetFileName(htmlPath), anchor: null);
         HelpWebView.CoreWebView2.Navigate(uri.AbsoluteUri);
     }
 
