@@ -98,12 +98,12 @@ public sealed class EgenRapportPanelViewModel : ViewModelBase
         set
         {
             // Null becomes empty and whitespace is trimmed before comparing, so padding alone
-            // never counts as a change. The sheet label is synced without a recalculation.
+            // never counts as a change. The sheet label is synced without rebuilding the tree.
             var v = (value ?? "").Trim();
             if (!SetProperty(ref _reportName, v))
                 return;
             _config.Name = v;
-            _planVm.SyncEgenRapportSheetLabel(_sheet.Sheet.Id, v, recalc: false);
+            _planVm.SyncEgenRapportSheetLabel(_sheet.Sheet.Id, v, rebuildTree: false);
         }
     }
 
@@ -288,8 +288,8 @@ public sealed class EgenRapportPanelViewModel : ViewModelBase
         var result = _planVm.DialogService.ShowEgenRapportRadValjare(
             _planVm.Model,
             _planVm.Plan,
-            requiredSheetId: null,
-            requiredRowId: null);
+            currentSheetId: null,
+            currentRowId: null);
 
         if (result == null)
             return;

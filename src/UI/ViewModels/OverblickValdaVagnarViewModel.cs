@@ -19,8 +19,8 @@ public sealed class OverblickValdaVagnarRowViewModel : RowViewModel
     private readonly string _vagnSheetId;
 
     /// <summary>
-    /// Every row is built as an unmodified aggregate projection for the "overblick_valda_vagnar"
-    /// pane, without a layout.
+    /// Every row is built as an aggregate projection for the "overblick_valda_vagnar" pane, without
+    /// the pre-year column or a layout.
     /// </summary>
     public OverblickValdaVagnarRowViewModel(
         OverblickValdaVagnarViewModel owner,
@@ -32,8 +32,8 @@ public sealed class OverblickValdaVagnarRowViewModel : RowViewModel
         int[] years,
         string vagnDisplayName,
         string vagnSheetId)
-        : base(sheetId, definition, plan, names, years, markAsModified: false, layout: null, isAggregateProjection: true,
-            aggregatePaneKind: "overblick_valda_vagnar")
+        : base(sheetId, definition, plan, names, years, isPreYearVisible: false, headingStyle: null, aggregatePresentation: true,
+            presentationSheetTypeId: "overblick_valda_vagnar")
     {
         _owner = owner;
         _kind = kind;

@@ -4,4 +4,4 @@ namespace Valravan.Welvoria.UI.ViewModels;
 public sealed record PaneBackRestoreSnapshot(
     string RowId,
     PaneBackRestoreKind Kind,
-    int? DataYear);
+    int? DataYear = null);

@@ -53,6 +53,13 @@ public partial class PlanViewModel : ViewModelBase
         return rvm;
     }
 
+    /// <summary>Adds a spacer row after the row just added when the layout asks for a blank row after it.</summary>
+    private void ApplyBlankRowsAfter(GridPaneViewModel pane, bool blankAfter)
+    {
+        if (!blankAfter || pane.SelectedSheet is not { } current) return;
+        pane.Rows.Add(CreateSpacerRow(current.Sheet.Id, _plan!.Settings.Years.ToArray(), current.SheetTypeId, NameRegistry.Build(_model, _plan)));
+    }
+
     /// <summary>
     /// Returns null when there are no rate curve types. Blank labels fall back to the Id, and
     /// duplicate Ids make ToDictionary throw.
@@ -572,7 +579,7 @@ public partial class PlanViewModel : ViewModelBase
         TryAutoSave();
     }
 
-    public bool DeleteUserBlock(SheetInstance sheet, UserBlockRegionKind kind)
+    public bool DeleteEntireUserBlock(SheetInstance sheet, UserBlockRegionKind kind)
     {
         if (sheet == null || _plan == null) return false;
         if (!EnsureCanEditPlan()) return false;

@@ -556,7 +556,7 @@ public partial class PlanViewModel : ViewModelBase
         {
             // The snapshot is taken before the seek so that a cancellation can put the plan back
             // exactly as it was.
-            var preGoal = ScenarioManager.CaptureSnapshot(_plan, "__goal_seek_pre__", setActive: true);
+            var preGoal = ScenarioManager.CaptureSnapshot(_plan, "__goal_seek_pre__", isCurrentState: true);
             _goalSeekCts = new CancellationTokenSource();
             try
             {

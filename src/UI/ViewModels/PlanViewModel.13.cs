@@ -348,7 +348,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             }
 
             NotifyVagnSummeraCheckboxesInTree();
-            OnSheetSummeraInclusionChanged(presentStatus: true);
+            OnSheetSummeraInclusionChanged(refreshOverblickValdaVagnar: true);
         }
 
         private void VagnSummeringValjAllaVagnar()
@@ -364,7 +364,7 @@ namespace Valravan.Welvoria.UI.ViewModels
                 sheet.Summera = true;
             }
             NotifyVagnSummeraCheckboxesInTree();
-            OnSheetSummeraInclusionChanged(presentStatus: true);
+            OnSheetSummeraInclusionChanged(refreshOverblickValdaVagnar: true);
         }
 
         private void VagnSummeringValjIngaVagnar()
@@ -380,7 +380,7 @@ namespace Valravan.Welvoria.UI.ViewModels
                 sheet.Summera = false;
             }
             NotifyVagnSummeraCheckboxesInTree();
-            OnSheetSummeraInclusionChanged(presentStatus: true);
+            OnSheetSummeraInclusionChanged(refreshOverblickValdaVagnar: true);
         }
 
         private static void NotifyVagnSummeraRecursive(SheetTreeNode node)

@@ -133,7 +133,7 @@ public partial class PlanViewModel : ViewModelBase
             if (!string.Equals(s, canonical, StringComparison.Ordinal))
             {
                 VmTrace($"  -> CommitCellEdit (cellNow==canonical, bar!=canonical)");
-                CommitCellEdit(_formulaContextRow, y, s, applyTyped: false);
+                CommitCellEdit(_formulaContextRow, y, s);
             }
             else
             {
@@ -152,7 +152,7 @@ public partial class PlanViewModel : ViewModelBase
         }
 
         VmTrace($"  -> CommitCellEdit (fallthrough)");
-        CommitCellEdit(_formulaContextRow, y, s, applyTyped: false);
+        CommitCellEdit(_formulaContextRow, y, s);
     }
 
     private void CommitUserBlockFormulaBarIfNeeded(string? textFromUi)

@@ -224,7 +224,7 @@ namespace Valravan.Welvoria.UI.ViewModels
                 case Services.OnClosingCheckoutCheckIn _:
                     // Check-in saves and releases. If that save does not succeed, closing is
                     // cancelled, and so is any unrecognised choice.
-                    if (TrySaveWithCheckoutHandlingConflicts(releaseCheckoutAfterSave: true))
+                    if (TrySaveWithCheckoutHandlingConflicts(releaseLockOnSave: true))
                         return new Services.OnClosingCheckoutCheckIn();
                     return new Services.OnClosingCheckoutCancel();
                 case Services.OnClosingCheckoutKeepCheckedOut:
@@ -588,7 +588,7 @@ namespace Valravan.Welvoria.UI.ViewModels
                 && !string.IsNullOrEmpty(_documentPath)
                 && string.Equals(Path.GetFullPath(path), _documentPath, StringComparison.OrdinalIgnoreCase))
             {
-                TrySaveWithCheckoutHandlingConflicts(releaseCheckoutAfterSave: false);
+                TrySaveWithCheckoutHandlingConflicts(releaseLockOnSave: false);
                 return;
             }
             try { SaveToFile(path); }
@@ -664,7 +664,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             var path = _dialogService.ShowSaveDialog(
                 "YAML-filer (*.yaml;*.yml)|*.yaml;*.yml|Alla filer (*.*)|*.*",
                 "Spara kombinationsdiagram",
-                suggestedFileName: null);
+                fileName: null);
             if (path == null) return;
             try
             {
@@ -685,7 +685,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             var path = _dialogService.ShowSaveDialog(
                 "YAML-filer (*.yaml;*.yml)|*.yaml;*.yml|Alla filer (*.*)|*.*",
                 "Spara standardmallar",
-                suggestedFileName: null);
+                fileName: null);
             if (path == null) return;
             try
             {

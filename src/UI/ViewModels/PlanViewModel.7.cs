@@ -376,7 +376,7 @@ public partial class PlanViewModel : ViewModelBase
             // each group. Both comparisons ignore case and use the current culture.
             vagnRun.Sort((a, b) =>
             {
-                var pr = string.Compare(PrimarEtikettSortKey(a), PrimarEtikettSortKey(b), StringComparison.CurrentCultureIgnoreCase);
+                var pr = string.Compare(GetPrimarEtikettDisplayName(a), GetPrimarEtikettDisplayName(b), StringComparison.CurrentCultureIgnoreCase);
                 if (pr != 0)
                     return pr;
                 return string.Compare(a.Label, b.Label, StringComparison.CurrentCultureIgnoreCase);

@@ -332,7 +332,7 @@ public partial class PlanViewModel : ViewModelBase
     private void UpdateActiveSnabbdiagramPanel()
     {
         var chart = SelectedChart;
-        if (chart != null && chart.Kind == ChartKind.Snabbdiagram && _plan != null)
+        if (chart != null && chart.Kind == ChartKind.SingleValue && _plan != null)
         {
             if (ActiveSnabbdiagramPanel != null
                 && string.Equals(_activeSnabbdiagramChartId, chart.Id, StringComparison.Ordinal))
@@ -671,7 +671,7 @@ public partial class PlanViewModel : ViewModelBase
             ResolveNavRowBackgroundBrush(vm),
             false,
             null,
-            orgDepth: 1);
+            navIndentLevel: 1);
         // The tax node goes directly after the result statement.
         reportGroup.Children.Insert(idxRr + 1, skatNode);
     }

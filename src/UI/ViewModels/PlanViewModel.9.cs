@@ -148,15 +148,15 @@ public partial class PlanViewModel : ViewModelBase
                     pane.Rows.Add(new RowViewModel(ctx, headingRow, _plan, names, years, pane.ShowPreYearColumn, layout,
                         false, layoutSheetTypeId, headingFirstYear, rateCurveTypeLabels,
                         unifiedCurveTypeId, unifiedRateCurveRowIds,
-                        sectionScopeContextId: sectionScopeContextId,
-                        useDualFaceHeadingLayout: layoutSheetTypeId == "vagn" && RowViewModel.VagnHeadingSupportsDualFaceChrome(section.Heading),
-                        showYearColumnHints: layoutSheetTypeId == "vagn" && RowViewModel.VagnSectionHeadingSupportsYearColumnHints(section.Heading),
+                        dualFaceSectionId: sectionScopeContextId,
+                        vagnDualFaceHeadingChrome: layoutSheetTypeId == "vagn" && RowViewModel.VagnHeadingSupportsDualFaceChrome(section.Heading),
+                        vagnSectionYearColumnHints: layoutSheetTypeId == "vagn" && RowViewModel.VagnSectionHeadingSupportsYearColumnHints(section.Heading),
                         getBeraknaVidVarjeForandring: () => _beraknaVidVarjeForandring,
-                        isCalculationStale: () => _isModelDirty,
-                        getPendingManualUserFormulaErrorCell: () => _pendingManualUserFormulaCell,
-                        goldenMismatchCheck: GoldenMismatchCell,
-                        goldenMismatchValuesGetter: GoldenMismatchValues,
-                        dualFaceHeadingHorizontalPen: sectionPenId));
+                        getIsModelDirty: () => _isModelDirty,
+                        getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
+                        goldenMismatchLookup: GoldenMismatchCell,
+                        goldenMismatchValuesLookup: GoldenMismatchValues,
+                        kvmTemplateSectionHeading: sectionPenId));
                     ApplyBlankRowsAfter(pane, layout.BlankAfter);
                 }
             }
@@ -177,13 +177,13 @@ public partial class PlanViewModel : ViewModelBase
                 // Data rows take no heading layout and carry the aggregate flag. Section headings
                 // always pass false.
                 pane.Rows.Add(new RowViewModel(rowCtx, row, _plan, names, years, pane.ShowPreYearColumn, null, isAggregatePresentation, layoutSheetTypeId, baseYear, rateCurveTypeLabels,
-                    sectionScopeContextId: sectionScopeContextId,
+                    dualFaceSectionId: sectionScopeContextId,
                     getBeraknaVidVarjeForandring: () => _beraknaVidVarjeForandring,
-                    isCalculationStale: () => _isModelDirty,
-                    getPendingManualUserFormulaErrorCell: () => _pendingManualUserFormulaCell,
-                    goldenMismatchCheck: GoldenMismatchCell,
-                    goldenMismatchValuesGetter: GoldenMismatchValues,
-                    dualFaceHeadingHorizontalPen: sectionPenId));
+                    getIsModelDirty: () => _isModelDirty,
+                    getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
+                    goldenMismatchLookup: GoldenMismatchCell,
+                    goldenMismatchValuesLookup: GoldenMismatchValues,
+                    kvmTemplateSectionHeading: sectionPenId));
                 // Without a layout catalog, no blank row is added.
                 ApplyBlankRowsAfter(pane, layoutCatalog?.GetBlankAfterForRow(layoutSheetTypeId, row.Id) ?? false);
                 if (string.Equals(layoutSheetTypeId, "resultatrakning", StringComparison.OrdinalIgnoreCase) && string.Equals(row.Id, "nettoresultat", StringComparison.Ordinal))
@@ -251,13 +251,13 @@ public partial class PlanViewModel : ViewModelBase
                 Type = "heading",
                 Label = TypeLabel(group.Key)
             };
-            pane.Rows.Add(new RowViewModel("__procentkurvor__", heading, _plan, names, years, useDualFaceHeadingLayout: false, layoutSheetTypeId: "procentkurvor_editor",
-                baseYear: _plan.Settings.FirstYear, rateCurveTypeLabels: rateCurveTypeLabels,
+            pane.Rows.Add(new RowViewModel("__procentkurvor__", heading, _plan, names, years, vagnDualFaceHeadingChrome: false, presentationSheetTypeId: "procentkurvor_editor",
+                inputBaseYear: _plan.Settings.FirstYear, rateCurveTypeLabels: rateCurveTypeLabels,
                 getBeraknaVidVarjeForandring: () => _beraknaVidVarjeForandring,
-                isCalculationStale: () => _isModelDirty,
-                getPendingManualUserFormulaErrorCell: () => _pendingManualUserFormulaCell,
-                goldenMismatchCheck: GoldenMismatchCell,
-                goldenMismatchValuesGetter: GoldenMismatchValues));
+                getIsModelDirty: () => _isModelDirty,
+                getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
+                goldenMismatchLookup: GoldenMismatchCell,
+                goldenMismatchValuesLookup: GoldenMismatchValues));
             foreach (var row in group.OrderBy(r => r.SortOrder).ThenBy(r => r.Id, StringComparer.Ordinal))
             {
                 var inputRow = new RowDefinition
@@ -270,14 +270,14 @@ public partial class PlanViewModel : ViewModelBase
                     BaseYearOnly = false
                 };
                 pane.Rows.Add(new RowViewModel("__procentkurvor__", inputRow, _plan, names, years,
-                    layoutSheetTypeId: "procentkurvor_editor",
-                    baseYear: _plan.Settings.FirstYear,
+                    presentationSheetTypeId: "procentkurvor_editor",
+                    inputBaseYear: _plan.Settings.FirstYear,
                     rateCurveTypeLabels: rateCurveTypeLabels,
                     getBeraknaVidVarjeForandring: () => _beraknaVidVarjeForandring,
-                    isCalculationStale: () => _isModelDirty,
-                    getPendingManualUserFormulaErrorCell: () => _pendingManualUserFormulaCell,
-                    goldenMismatchCheck: GoldenMismatchCell,
-                    goldenMismatchValuesGetter: GoldenMismatchValues));
+                    getIsModelDirty: () => _isModelDirty,
+                    getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
+                    goldenMismatchLookup: GoldenMismatchCell,
+                    goldenMismatchValuesLookup: GoldenMismatchValues));
             }
         }
     }
@@ -303,13 +303,13 @@ public partial class PlanViewModel : ViewModelBase
                 Type = "heading",
                 Label = section.Heading
             };
-            pane.Rows.Add(new RowViewModel(KvmTemplateNavigationSheetId, heading, _plan, names, years, useDualFaceHeadingLayout: false, layoutSheetTypeId: "kvm_template_editor",
-                baseYear: _plan.Settings.FirstYear,
+            pane.Rows.Add(new RowViewModel(KvmTemplateNavigationSheetId, heading, _plan, names, years, vagnDualFaceHeadingChrome: false, presentationSheetTypeId: "kvm_template_editor",
+                inputBaseYear: _plan.Settings.FirstYear,
                 getBeraknaVidVarjeForandring: () => _beraknaVidVarjeForandring,
-                isCalculationStale: () => _isModelDirty,
-                getPendingManualUserFormulaErrorCell: () => _pendingManualUserFormulaCell,
-                goldenMismatchCheck: GoldenMismatchCell,
-                goldenMismatchValuesGetter: GoldenMismatchValues));
+                getIsModelDirty: () => _isModelDirty,
+                getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
+                goldenMismatchLookup: GoldenMismatchCell,
+                goldenMismatchValuesLookup: GoldenMismatchValues));
             foreach (var row in section.Rows.Where(r => r.Type == "input_formula" && r.SubsequentInput))
             {
                 var inputRow = new RowDefinition
@@ -319,14 +319,14 @@ public partial class PlanViewModel : ViewModelBase
                     Label = row.Label
                 };
                 pane.Rows.Add(new RowViewModel(KvmTemplateNavigationSheetId, inputRow, _plan, names, years,
-                    layoutSheetTypeId: "kvm_template_editor",
-                    baseYear: _plan.Settings.FirstYear,
+                    presentationSheetTypeId: "kvm_template_editor",
+                    inputBaseYear: _plan.Settings.FirstYear,
                     rateCurveTypeLabels: null,
                     getBeraknaVidVarjeForandring: () => _beraknaVidVarjeForandring,
-                    isCalculationStale: () => _isModelDirty,
-                    getPendingManualUserFormulaErrorCell: () => _pendingManualUserFormulaCell,
-                    goldenMismatchCheck: GoldenMismatchCell,
-                    goldenMismatchValuesGetter: GoldenMismatchValues));
+                    getIsModelDirty: () => _isModelDirty,
+                    getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
+                    goldenMismatchLookup: GoldenMismatchCell,
+                    goldenMismatchValuesLookup: GoldenMismatchValues));
             }
         }
     }

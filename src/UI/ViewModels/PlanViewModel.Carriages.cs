@@ -506,7 +506,7 @@ public partial class PlanViewModel
         };
 
         // seed one "bottom" region so there's something in the block-editor to start from.
-        UserBlockEditor.EnsureRegion(sheet, UserBlockRegionKind.Bottom, startRow: 5, endRow: 10);
+        UserBlockEditor.EnsureRegion(sheet, UserBlockRegionKind.Bottom, 5, 10);
 
         _plan.Sheets.Add(sheet);
 

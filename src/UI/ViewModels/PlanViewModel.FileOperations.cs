@@ -51,7 +51,7 @@ public partial class PlanViewModel
             return false;
         // Yes passes on the save result, so a cancelled or failed save also cancels the
         // replacement. No discards the changes and proceeds.
-        if (save == SavePromptResult.Yes)
+        if (save == SavePromptResult.Save)
             return TrySavePlanInteractive();
 
         return true;
@@ -301,7 +301,7 @@ public partial class PlanViewModel
                 var save = _dialogService.ShowSaveDiscardCancel(msg, "Ny plan");
                 if (save == SavePromptResult.Cancel)
                     return;
-                if (save == SavePromptResult.Yes && !TrySavePlanInteractive())
+                if (save == SavePromptResult.Save && !TrySavePlanInteractive())
                     return;
             }
         }
@@ -457,7 +457,7 @@ public partial class PlanViewModel
         var save = _dialogService.ShowSaveDiscardCancel(message, "Avsluta Valravan");
         if (save == SavePromptResult.Cancel)
             return false;
-        if (save == SavePromptResult.Yes)
+        if (save == SavePromptResult.Save)
             return TrySavePlanInteractive();
 
         return true;

@@ -262,10 +262,10 @@ public partial class PlanViewModel
                     _plan,
                     registry,
                     years,
-                    showAOClosedIndicatorInColumn: false,
-                    validHeadingLayout: null,
-                    isExcelPreview: true,
-                    previewMode: "projektrapport")
+                    isPreYearVisible: false,
+                    headingStyle: null,
+                    aggregatePresentation: true,
+                    presentationSheetTypeId: "projektrapport")
                 {
                     IsProjektrapportRowHeader = true,
                     LabelIndentLevel = 1,
@@ -305,10 +305,10 @@ public partial class PlanViewModel
                 _plan,
                 registry,
                 years,
-                showAOClosedIndicatorInColumn: false,
-                validHeadingLayout: null,
-                isExcelPreview: true,
-                previewMode: "projektrapport")
+                isPreYearVisible: false,
+                headingStyle: null,
+                aggregatePresentation: true,
+                presentationSheetTypeId: "projektrapport")
             {
                 LabelIndentLevel = 0,
             };
@@ -355,10 +355,10 @@ public partial class PlanViewModel
                     _plan,
                     registry,
                     years,
-                    showAOClosedIndicatorInColumn: false,
-                    validHeadingLayout: null,
-                    isExcelPreview: true,
-                    previewMode: "projektrapport"));
+                    isPreYearVisible: false,
+                    headingStyle: null,
+                    aggregatePresentation: true,
+                    presentationSheetTypeId: "projektrapport"));
 
                 // This row uses the AO sheet's id, not the report's, so it shows that sheet's
                 // values; the heading above belongs to the report sheet.
@@ -368,10 +368,10 @@ public partial class PlanViewModel
                     _plan,
                     registry,
                     years,
-                    showAOClosedIndicatorInColumn: false,
-                    validHeadingLayout: null,
-                    isExcelPreview: true,
-                    previewMode: "projektrapport"));
+                    isPreYearVisible: false,
+                    headingStyle: null,
+                    aggregatePresentation: true,
+                    presentationSheetTypeId: "projektrapport"));
             }
         }
     }
@@ -398,7 +398,7 @@ public partial class PlanViewModel
         EgenRapportFormulaResolver.RecalculateIndataFormulas(_plan, presSheetId, cfg);
 
         // These report types are built only from expanded rows; cfg.Rader is not walked for them.
-        if (cfg.Rapporttyp is EgenRapportRapporttyp.Stcolag or EgenRapportRapporttyp.Scenariojamforelse)
+        if (cfg.Rapporttyp is EgenRapportRapporttyp.RadPerScenario or EgenRapportRapporttyp.ScenarioPerRad)
         {
             LoadEgenRapportScenarioExpandedRows(pane, cfg, registry, years, presSheetId);
             return;
@@ -423,10 +423,10 @@ public partial class PlanViewModel
                         _plan,
                         registry,
                         years,
-                        showAOClosedIndicatorInColumn: false,
-                        validHeadingLayout: null,
-                        isExcelPreview: true,
-                        previewMode: "egen_rapport");
+                        isPreYearVisible: false,
+                        headingStyle: null,
+                        aggregatePresentation: true,
+                        presentationSheetTypeId: "egen_rapport");
                     ApplyEgenRapportRowFormatting(vm, rad, isHeading: true, isInput: false);
                     pane.Rows.Add(vm);
                     break;
@@ -445,10 +445,10 @@ public partial class PlanViewModel
                         _plan,
                         registry,
                         years,
-                        showAOClosedIndicatorInColumn: false,
-                        validHeadingLayout: null,
-                        isExcelPreview: true,
-                        previewMode: "egen_rapport"));
+                        isPreYearVisible: false,
+                        headingStyle: null,
+                        aggregatePresentation: true,
+                        presentationSheetTypeId: "egen_rapport"));
                     break;
                 }
                 case EgenRapportRadKind.Referens:
@@ -489,10 +489,10 @@ public partial class PlanViewModel
                         _plan,
                         registry,
                         years,
-                        showAOClosedIndicatorInColumn: false,
-                        validHeadingLayout: null,
-                        isExcelPreview: false,
-                        previewMode: "egen_rapport");
+                        isPreYearVisible: false,
+                        headingStyle: null,
+                        aggregatePresentation: false,
+                        presentationSheetTypeId: "egen_rapport");
                     ApplyEgenRapportRowFormatting(vm, rad, isHeading: false, isInput: true);
                     pane.Rows.Add(vm);
                     break;
@@ -534,10 +534,10 @@ public partial class PlanViewModel
                     _plan,
                     names,
                     years,
-                    showAOClosedIndicatorInColumn: false,
-                    validHeadingLayout: null,
-                    isExcelPreview: true,
-                    previewMode: "egen_rapport")
+                    isPreYearVisible: false,
+                    headingStyle: null,
+                    aggregatePresentation: true,
+                    presentationSheetTypeId: "egen_rapport")
                 {
                     LabelIndentLevel = expandedRow.LabelIndentLevel,
                     IsEgenRapportHeadingRow = true,

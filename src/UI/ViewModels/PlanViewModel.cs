@@ -75,7 +75,7 @@ public partial class PlanViewModel : ViewModelBase
     private string? _calculationProgressText = "";
     /// <summary>Re-entrancy guard for loading a plan (file load).</summary>
     private bool _isDocumentLoading;
-    private (string sheetId, string rowId, int year)? _pendingManualUserFormulaCell;
+    private (string SheetId, string RowId, int Year)? _pendingManualUserFormulaCell;
     /// <summary>
     /// Holds a single entry, so only the most recent cell edit can be undone. The old text is kept
     /// next to the cell key.

@@ -177,7 +177,7 @@ public class RowViewModel : ViewModelBase
         PlanState plan,
         NameRegistry names,
         int[] years,
-        bool isPreYearVisible,
+        bool isPreYearVisible = false,
         HeadingLayout? headingStyle = null,
         bool aggregatePresentation = false,
         string presentationSheetTypeId = null,

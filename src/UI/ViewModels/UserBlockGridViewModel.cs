@@ -34,7 +34,7 @@ namespace Valravan.Welvoria.UI.ViewModels
         public UserBlockRegionKind Kind { get; }
         public int RowCount { get; }
         public int ColCount { get; }
-        public bool IsCollapsed { get; }
+        public bool IsCollapsed { get; set; }
 
         public string Title => "Egna hjälpfält";
 

@@ -15,10 +15,10 @@ public partial class EgenRapportTypDialog : Window
     private void OkButton_Click(object sender, RoutedEventArgs e)
     {
         // Anything but a checked SparadeScenarier radio, including an unset state, yields
-        // Aktuellt.
+        // AktuelltScenario.
         SelectedTyp = SparadeScenarierRadio.IsChecked == true
-            ? EgenRapportRapporttyp.SparadeScenarier
-            : EgenRapportRapporttyp.Aktuellt;
+            ? EgenRapportRapporttyp.RadPerScenario
+            : EgenRapportRapporttyp.AktuelltScenario;
         DialogResult = true;
     }
 }

@@ -646,7 +646,7 @@ namespace Valravan.Welvoria.UI.Views
             {
                 // MarkTreeCollapsed/Expand sätter _treeNavWidthBeforeCollapse — får inte räknas när vyn kollapsat med 0 px.
                 if (ReferenceEquals(splitterRef, TreeNavSplitter) && !_treePaneCollapsed)
-                    _vm.RecordSidePanelWidths(treeNavPanelWidthPx: TreeNavColumn.ActualWidth);
+                    _vm.RecordSidePanelWidths(treeNavColumn: TreeNavColumn.ActualWidth);
                 else if (ReferenceEquals(splitterRef, VagnToolsSplitter))
                 {
                     // Same visibility condition as in ApplyPersistedSidePanelWidthsFromPlan, so a
@@ -655,7 +655,7 @@ namespace Valravan.Welvoria.UI.Views
                          _vm.IsEgenRapportPanelVisible || _vm.IsDupontPanelVisible || _vm.IsSnabbdiagramPanelVisible ||
                          _vm.IsKombodiagramPanelVisible) &&
                         !_vagnToolsPaneCollapsed)
-                        _vm.RecordSidePanelWidths(vagnToolsPanelWidthPx: VagnToolsColumn.ActualWidth);
+                        _vm.RecordSidePanelWidths(vagnToolsColumn: VagnToolsColumn.ActualWidth);
                 }
             }), System.Windows.Threading.DispatcherPriority.Loaded);
         }
@@ -691,7 +691,7 @@ namespace Valravan.Welvoria.UI.Views
             // The fitted width is also stored as the pre-collapse width and recorded in the view
             // model, so it survives a collapse and is persisted.
             _treeNavWidthBeforeCollapse = TreeNavColumn.Width;
-            _vm.RecordSidePanelWidths(treeNavPanelWidthPx: targetWidth);
+            _vm.RecordSidePanelWidths(treeNavColumn: targetWidth);
         }
     }
 }

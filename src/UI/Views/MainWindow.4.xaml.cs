@@ -442,9 +442,9 @@ public partial class MainWindow : MetroWindow
         {
             var newState = !gridVm.IsCollapsed;
             gridVm.IsCollapsed = newState;
-            // Besides IsCollapsed, the state is written as the text "true" or "false" through
-            // SetRaw(0, …).
-            gridVm.SetRaw(0, newState ? "true" : "false");
+            // Besides IsCollapsed, the state is stored in the plan's region.
+            if (_vm.Panes.ElementAtOrDefault(paneIndex)?.SelectedSheet?.Sheet is { } sheet)
+                _vm.SetUserBlockCollapsed(sheet, gridVm.Kind, newState);
             ApplyCollapsed(newState);
         };
 

@@ -226,7 +226,7 @@ public partial class MainWindow : MetroWindow
 
         if (colIdx == 0)
         {
-            _vm.SyncFormulaBarFromSelection(row, null, readOnlyLabelCell: true, false);
+            _vm.SyncFormulaBarFromSelection(row, null, isLabelColumn: true, false);
             SyncFormulaBarTextBox();
             UpdateFillRightButton(row, 0, false);
             return;
@@ -234,7 +234,7 @@ public partial class MainWindow : MetroWindow
 
         if (_vm.ShowAoRateCurveActionsColumn && colIdx == AoRateCurveActionsColumnIndex())
         {
-            _vm.SyncFormulaBarFromSelection(row, null, false, readOnlyAoRateCurveActionsCell: true);
+            _vm.SyncFormulaBarFromSelection(row, null, false, isAoRateCurveColumn: true);
             SyncFormulaBarTextBox();
             UpdateFillRightButton(row, 0, false);
             return;
@@ -255,7 +255,7 @@ public partial class MainWindow : MetroWindow
 
         // The IB column is shown in the formula bar but is always read-only.
         if (_vm.ShowPreYearColumn && colIdx == IbColumnIndex())
-            _vm.SyncFormulaBarFromSelection(row, year, false, false, forceReadOnly: true);
+            _vm.SyncFormulaBarFromSelection(row, year, false, false, isPreYearColumn: true);
         else
             _vm.SyncFormulaBarFromSelection(row, year, false, false);
         SyncFormulaBarTextBox();

@@ -413,7 +413,7 @@ namespace Valravan.Welvoria.UI.Views
                 }
                 else
                 {
-                    _vm.TryLoadRecentFile(skipAutoGenerationDialog: false);
+                    _vm.TryLoadRecentFile();
                 }
 
                 // Panel visibility and widths are applied after the load so they reflect the plan
