@@ -380,7 +380,7 @@ namespace Valravan.Welvoria.UI.Views
             {
                 try
                 {
-                    _vm.LoadFromFile(path, skipAutoGenerationDialog: false);
+                    _vm.LoadFromFile(path);
                     Activate();
                     if (WindowState == WindowState.Minimized)
                     {
@@ -400,7 +400,7 @@ namespace Valravan.Welvoria.UI.Views
                 {
                     try
                     {
-                        _vm.LoadFromFile(pending, skipAutoGenerationDialog: false);
+                        _vm.LoadFromFile(pending);
                     }
                     catch (Exception ex)
                     {
