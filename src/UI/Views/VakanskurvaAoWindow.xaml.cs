@@ -1,5 +1,12 @@
+using System.Windows;
+
 namespace Valravan.Welvoria.UI.Views;
 
-public partial class VakanskurvaAoWindow : System.Windows.Window
+/// <summary>Kopierar en vakanskurva till alla AO.</summary>
+public partial class VakanskurvaAoWindow : Window
 {
+    public VakanskurvaAoWindow()
+    {
+        InitializeComponent();
+    }
 }
