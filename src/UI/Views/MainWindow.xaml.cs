@@ -619,7 +619,7 @@ namespace Valravan.Welvoria.UI.Views
                 var arrivedChart = _vm.ActivePane.SelectedChart;
                 if (arrivedChart != null)
                 {
-                    ShowChartInPane(arrivedPaneIndex, arrivedChart, updatePlanRequest: false);
+                    ShowChartInPane(arrivedPaneIndex, arrivedChart);
                 }
             }
 
