@@ -117,25 +117,94 @@ public partial class MainWindow : MahApps.Metro.Controls.MetroWindow
     // ---- kr/m² template editor columns ----
 
     /// <summary>
-    /// One editable column per template, in template order. The ids are kept in the same order, so
-    /// column 1 + n is template n.
+    /// One editable column per template, in template order, then a column whose header adds a
+    /// template. The ids are kept in the same order, so column 1 + n is template n. A template
+    /// header's context menu renames or removes it.
     /// </summary>
     private void BuildKvmTemplateColumns(DataGrid grid)
     {
+        var canEdit = !_vm.IsReadOnly;
+        var dialogs = _vm.DialogService;
+
+        // Every pane showing the editor gets the new template set.
+        void RebuildEditorColumns()
+        {
+            for (int i = 0; i < _paneGrids.Count && i < _vm.Panes.Count; i++)
+            {
+                if (_vm.Panes[i].ShowKvmTemplateColumns)
+                    RebuildColumnsForGrid(_paneGrids[i], _vm.Panes[i]);
+            }
+        }
+
+        MenuItem TemplateMenuItem(string header, Action action)
+        {
+            var item = new MenuItem { Header = header, IsEnabled = canEdit };
+            item.Click += (_, _) => action();
+            return item;
+        }
+
         _kvmTemplateColumnIds.Clear();
         foreach (var template in _vm.KvmTemplateSorted)
         {
-            _kvmTemplateColumnIds.Add(template.Id);
+            var templateId = template.Id;
+            var label = template.Label;
+            _kvmTemplateColumnIds.Add(templateId);
+
+            var menu = new ContextMenu();
+            menu.Items.Add(TemplateMenuItem("Byt namn…", () =>
+            {
+                var name = dialogs.PromptForText("Byt namn på mall", "Namn:", label);
+                if (string.IsNullOrWhiteSpace(name))
+                    return;
+                _vm.RenameKvmTemplate(templateId, name);
+                RebuildEditorColumns();
+            }));
+            menu.Items.Add(TemplateMenuItem("Ta bort mall", () =>
+            {
+                if (_vm.Plan?.KvmTemplates.IsTemplateLinked(templateId) == true)
+                {
+                    dialogs.ShowError($"Mallen «{label}» är länkad till en sektion och kan inte tas bort.", "Ta bort mall");
+                    return;
+                }
+                if (dialogs.ShowYesNo($"Ta bort mallen «{label}»?", "Ta bort mall") && _vm.TryRemoveKvmTemplate(templateId))
+                    RebuildEditorColumns();
+            }));
+
             grid.Columns.Add(new DataGridTemplateColumn
             {
-                Header = template.Label,
+                Header = new TextBlock { Text = label, ContextMenu = menu },
                 HeaderStyle = CenteredColumnHeaderStyle,
                 Width = new DataGridLength(110),
                 IsReadOnly = false,
-                CellTemplate = CreateKvmTemplateDisplayTemplate(template.Id),
-                CellEditingTemplate = CreateKvmTemplateEditTemplate(template.Id),
+                CellTemplate = CreateKvmTemplateDisplayTemplate(templateId),
+                CellEditingTemplate = CreateKvmTemplateEditTemplate(templateId),
             });
         }
+
+        var addButton = new Button
+        {
+            Content = "+ Ny mall",
+            ToolTip = "Lägg till kr/m²-mall",
+            IsEnabled = canEdit,
+            Focusable = false,
+            Cursor = Cursors.Hand,
+            Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            Padding = new Thickness(6, 0, 6, 0),
+        };
+        addButton.Click += (_, _) =>
+        {
+            var name = dialogs.PromptForText("Ny mall", "Namn:", "Ny mall");
+            if (!string.IsNullOrWhiteSpace(name) && _vm.AddKvmTemplate(name) != null)
+                RebuildEditorColumns();
+        };
+        grid.Columns.Add(new DataGridTemplateColumn
+        {
+            Header = addButton,
+            HeaderStyle = CenteredColumnHeaderStyle,
+            Width = DataGridLength.Auto,
+            IsReadOnly = true,
+        });
     }
 
     private static DataTemplate CreateKvmTemplateDisplayTemplate(string templateId)
