@@ -109,29 +109,26 @@ public sealed class ProjektrapportPanelViewModel : ViewModelBase, IDisposable
         }
     }
 
-    private ProjektrapportRadItemViewModel? SelectedRad
+    private void SelectRad(ProjektrapportRadItemViewModel? rad)
     {
-        set
-        {
-            if (_selectedRad != null)
-                _selectedRad.IsSelected = false;
-            _selectedRad = value;
-            if (_selectedRad != null)
-                _selectedRad.IsSelected = true;
-        }
+        if (_selectedRad != null)
+            _selectedRad.IsSelected = false;
+        _selectedRad = rad;
+        if (_selectedRad != null)
+            _selectedRad.IsSelected = true;
     }
 
     internal void SelectSektionFromBrickaClick(ProjektrapportSektionViewModel sektion)
     {
         SelectedSektion = sektion;
-        SelectedRad = null;
+        SelectRad(null);
         _planVm.RequestProjektrapportRowFocus("__pr_sektion_" + sektion.Id + "__");
     }
 
     internal void SelectRadFromBrickaClick(ProjektrapportRadItemViewModel rad)
     {
         SelectedSektion = rad.Owner;
-        SelectedRad = rad;
+        SelectRad(rad);
         _planVm.RequestProjektrapportRowFocus($"__pr_rad_{rad.Owner.Id}_{rad.VagnRowId}__");
     }
 
