@@ -313,7 +313,7 @@ public partial class PlanRepository
 		// passed in.
 		static void InsertRegion(
 			string sheetId,
-			UserBlockRegion region,
+			UserBlockRegion? region,
 			SqliteCommand rc,
 			SqliteParameter rSheet,
 			SqliteParameter rRegion,
@@ -333,6 +333,9 @@ public partial class PlanRepository
 			SqliteParameter cDp,
 			SqliteParameter cPct)
 		{
+			// A sheet may have only one of its two regions.
+			if (region is null)
+				return;
 			rSheet.Value = sheetId;
 			rRegion.Value = RegionToken(region.Kind);
 			rSr.Value = region.ExcelStartRow;
