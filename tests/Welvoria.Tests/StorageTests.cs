@@ -69,4 +69,70 @@ public class StorageTests
             TestPlan.Delete(path);
         }
     }
+
+    [Fact]
+    public void Checkout_RefusesASecondHolder_TakeOverMovesTheLock_StaleSavesAreRefused_ReleaseFreesTheFile()
+    {
+        var plan = TestPlan.New();
+        var path = TestPlan.TempFile();
+        var repo = new PlanRepository();
+        try
+        {
+            repo.Save(plan, path);
+            var anna = repo.TryAcquireCheckout(path, "Anna");
+            var refused = Assert.Throws<CheckoutFailedAlreadyLockedException>(() => repo.TryAcquireCheckout(path, "Bo"));
+            Assert.Equal("Anna", refused.Existing.HolderDisplay);
+
+            var bo = repo.ForceTakeOverCheckout(path, "Bo", "semester");
+            Assert.Throws<SaveFailedLockMissingException>(() => repo.SaveWithCheckout(plan, path, anna.LockToken, anna.BaseRevision, "Anna"));
+            var rev = repo.SaveWithCheckout(plan, path, bo.LockToken, bo.BaseRevision, "Bo");
+            Assert.Equal(bo.BaseRevision + 1, rev);
+            var conflict = Assert.Throws<SaveFailedRevisionConflictException>(() => repo.SaveWithCheckout(plan, path, bo.LockToken, bo.BaseRevision, "Bo"));
+            Assert.Equal(rev, conflict.Actual.Revision);
+            var meta = repo.ReadFileMeta(path);
+            Assert.Equal(("Bo", rev, "Bo"), (meta.Lock.HolderDisplay, meta.Revision.Revision, meta.Revision.LastSavedByDisplay));
+
+            repo.ReleaseCheckout(path, bo.LockToken);
+            Assert.Null(repo.ReadFileMeta(path).Lock);
+            Assert.Equal(rev, repo.TryAcquireCheckout(path, "Anna").BaseRevision);
+        }
+        finally
+        {
+            TestPlan.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void KoncernCsv_HasTheSevenColumnsAndOneLinePerReportRowAndYear()
+    {
+        var plan = TestPlan.New();
+        plan.Cells.Set("balansrakning_1", "likvida_medel", 2025, "500");
+        new FormulaEngine(TestPlan.Model).Recalculate(plan);
+
+        var lines = KoncernAnalyticsCsvExporter.BuildCsv(TestPlan.Model, plan, new KoncernAnalyticsExportParameters("Bo;lag", 2026, 4))
+            .Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+
+        Assert.Equal("Bolag;Planens datum;Rad (label);Rad (id);År;Värde;Enhet", lines[0]);
+        Assert.Contains("\"Bo;lag\";202604;Nettoomsättning;nettoomsattning;2026;2200;Tkr", lines);
+        Assert.Contains(lines, l => l.Contains(";likvida_medel;2025;500;Tkr"));
+        Assert.DoesNotContain(lines, l => l.Contains(";skatteberakning") || l.Contains(";2029;"));
+    }
+
+    [Fact]
+    public void ComboChartsAndVagnTemplatesYaml_ReadBackAsWritten()
+    {
+        var plan = TestPlan.New();
+        plan.Charts.Add(new ChartDefinition { Name = "Snabb", Kind = ChartKind.SingleValue, RowReferences = { new ChartRowReference { SheetId = "AO_1", RowId = "bostadsintakter" } } });
+
+        var charts = ComboChartsYamlSerializer.DeserializeCharts(ComboChartsYamlSerializer.SerializeComboCharts(plan.Charts));
+        var combos = plan.Charts.Where(c => c.Kind == ChartKind.Combo).ToList();
+        Assert.Equal(combos.Select(c => c.Name), charts.Select(c => c.Name));
+        Assert.Equal(combos.SelectMany(c => c.RowReferences).Select(r => (r.SheetId, r.RowId, r.Axis, r.SeriesChartType)),
+            charts.SelectMany(c => c.RowReferences).Select(r => (r.SheetId, r.RowId, r.Axis, r.SeriesChartType)));
+
+        var yaml = VagnDefaultTemplatesYamlSerializer.SerializeBuiltinTemplates(plan.VagnTemplates);
+        var templates = VagnDefaultTemplatesBuilder.Build(TestPlan.Model, yaml, "");
+        foreach (var t in plan.VagnTemplates)
+            Assert.Equal(t.VisibleRowIds.Order(), templates.Single(r => r.Id == t.Id).VisibleRowIds.Order());
+    }
 }
