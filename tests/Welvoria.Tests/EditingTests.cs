@@ -73,4 +73,26 @@ public class EditingTests
         Assert.Equal(["right_B1", "right_C1"], UserBlockCycleDetector.FindCyclicCellIds(region.Cells).Order());
         Assert.Equal(CellError.CircularRef, plan.Results.Get("vagn_1", "right_B1", 2026).Error);
     }
+
+    [Fact]
+    public void TaxCalculation_OnTakesDeferredTaxFromSkatteberakning_OffLeavesTheTypedValue()
+    {
+        var plan = TestPlan.New();
+        plan.Cells.Set("skatteberakning_1", "temporara_skillnader", 2026, "100");
+        plan.Cells.Set("resultatrakning_1", "uppskjuten_skatt", 2026, "-5");
+        Engine.Recalculate(plan);
+        var nettoOff = plan.Results.GetValue("resultatrakning_1", "nettoresultat", 2026);
+        Assert.Equal(-5, plan.Results.GetValue("resultatrakning_1", "uppskjuten_skatt", 2026), 6);
+
+        plan.Settings.SkatteberakningActive = true;
+        SkatteberakningProviderManager.Sync(plan);
+        Engine.Recalculate(plan);
+        Assert.Equal(-20.6, plan.Results.GetValue("resultatrakning_1", "uppskjuten_skatt", 2026), 6);
+        Assert.Equal(nettoOff + 5 - 20.6, plan.Results.GetValue("resultatrakning_1", "nettoresultat", 2026), 6);
+
+        plan.Settings.SkatteberakningActive = false;
+        SkatteberakningProviderManager.Sync(plan);
+        Engine.Recalculate(plan);
+        Assert.Equal(nettoOff, plan.Results.GetValue("resultatrakning_1", "nettoresultat", 2026), 6);
+    }
 }
