@@ -21,6 +21,28 @@ public class ReportsTests
     }
 
     [Fact]
+    public void StandardSheets_HaveTheirRowsComputedEveryYear_AndTheTableLayoutFromTableStructure()
+    {
+        var plan = TestPlan.Computed();
+
+        foreach (var sheet in plan.Sheets)
+        {
+            var sections = TableStructureLayoutCatalog.GetEffectiveSectionsForSheetType(TestPlan.Model, sheet.SheetTypeId);
+            if (sheet.SheetTypeId is "overblick_valda_vagnar" or "dupont_modellen")
+                continue;
+            var rows = sections!.SelectMany(s => s.Rows).Where(r => r.Type != "heading").ToList();
+            Assert.NotEmpty(rows);
+            Assert.All(rows, r => Assert.All(plan.Settings.Years, y => Assert.True(plan.Results.Has(sheet.Id, r.Id, y), $"{sheet.Id}.{r.Id} {y}")));
+        }
+        var layout = TestPlan.Model.LayoutCatalog!;
+        Assert.True(layout.TryGetHeadingLayout("resultatrakning", "FINANSIELLA POSTER", out var heading));
+        Assert.Equal(13, heading.FontSize);
+        Assert.True(layout.GetBlankAfterForRow("resultatrakning", "driftnetto"));
+        Assert.True(layout.GetBlankAfterForRow("vagn", "summa_intakter"));
+        Assert.False(layout.GetBlankAfterForRow("vagn", "bostadsintakter"));
+    }
+
+    [Fact]
     public void Projektrapport_CountsTheSectionsRowsAndVagnarThatHaveValues()
     {
         var plan = TestPlan.New();

@@ -87,8 +87,10 @@ public class StorageTests
             Assert.Throws<SaveFailedLockMissingException>(() => repo.SaveWithCheckout(plan, path, anna.LockToken, anna.BaseRevision, "Anna"));
             var rev = repo.SaveWithCheckout(plan, path, bo.LockToken, bo.BaseRevision, "Bo");
             Assert.Equal(bo.BaseRevision + 1, rev);
+            plan.Cells.Set("AO_1", "bostadsintakter", 2026, "9999");
             var conflict = Assert.Throws<SaveFailedRevisionConflictException>(() => repo.SaveWithCheckout(plan, path, bo.LockToken, bo.BaseRevision, "Bo"));
             Assert.Equal(rev, conflict.Actual.Revision);
+            Assert.Equal("1000", repo.Load(path).Cells.Get("AO_1", "bostadsintakter", 2026));
             var meta = repo.ReadFileMeta(path);
             Assert.Equal(("Bo", rev, "Bo"), (meta.Lock.HolderDisplay, meta.Revision.Revision, meta.Revision.LastSavedByDisplay));
 
