@@ -44,7 +44,10 @@ public class StorageTests
             new PlanRepository().Save(plan, path);
             var loaded = new PlanRepository().Load(path);
 
-            Assert.Equal(["Låg"], ScenarioManager.GetUserScenarios(loaded).Select(s => s.Name));
+            var lag = Assert.Single(ScenarioManager.GetUserScenarios(loaded));
+            Assert.Equal(("Låg", "1000", true), (lag.Name, lag.Cells.Get("AO_1", "bostadsintakter", 2026), lag.SheetSummera["vagn_1"]));
+            Assert.Equal(2200, lag.Results.GetValue("resultatrakning_1", "nettoomsattning", 2026), 6);
+            Assert.Equal((2026, 3), (lag.Settings.FirstYear, lag.Settings.NrOfYears));
             Assert.True(ScenarioManager.TryHydratePlanResultsFromCurrentStateSnapshot(loaded));
             Assert.Equal(2200, loaded.Results.GetValue("resultatrakning_1", "nettoomsattning", 2026), 6);
             var chart = loaded.Charts.Single(c => c.Name == "Omsättning");
@@ -63,6 +66,67 @@ public class StorageTests
             Assert.Equal(("etik_norr", "bostadsintakter"), (pr.EtikettIds.Single(), pr.Rader.Single().VagnRowId));
             var er = loaded.EgenRapportConfigBySheet["egen_rapport_1"];
             Assert.Equal(("resultatrakning_1", "nettoomsattning"), (er.Rader.Single().SourceSheetId, er.Rader.Single().SourceRowId));
+        }
+        finally
+        {
+            TestPlan.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void Save_ThenLoad_KeepsSettingsCurvesKvmTemplatesInputModesAndInvestmentParameters()
+    {
+        var plan = TestPlan.New();
+        plan.Settings.SkatteberakningActive = true;
+        plan.Settings.BLAuto = true;
+        plan.Settings.UbLikvidaMedelTkr = 750;
+        plan.Settings.FinansieringStartYear = 2027;
+        plan.Settings.BeraknaVidVarjeForandring = false;
+        plan.Settings.VagnNavigatorOrderMode = VagnNavigatorOrderMode.GroupByPrimarEtikett;
+        var vagn = plan.Sheets.Single(s => s.Id == "vagn_1");
+        vagn.StartYear = 2027;
+        vagn.Summera = false;
+        vagn.TabellFargArgb = 0x112233;
+        var curve = RateCurveRowOperations.AddCurveRow(plan, "intakter_kostnader", "Kurva 2");
+        plan.RateCurves.RowBindings[RateCurveStore.BindingKey("AO_1", "bostadsintakter")] = curve.Id;
+        plan.KvmTemplates.Templates.Add(new KvmTemplate { Id = "kvm_1", Label = "Ny", Values = { ["bostadsintakter"] = 1500 } });
+        plan.KvmTemplates.LinkSection("vagn_1", KvmTemplateStore.SectionIntakter, "kvm_1");
+        plan.SetVacancyCurveId("AO_1", "rc_vakanser_standard");
+        plan.SetVagnRowPlainInput("vagn_1", "lokalintakter", true);
+        plan.SetAoRowPlainInput("AO_1", "lokalintakter", true);
+        plan.VagnDualFaceSectionIsInputMode["vagn_1\u001FHYRESINTÄKTER"] = false;
+        var occupancy = new OccupancyStage { Name = "Hus", PlanYear = 2, Month = 3, BoaSquareMeters = 800 };
+        plan.InvestmentParametersBySheet["vagn_1"] = new InvestmentParameters
+        {
+            IsActive = true, AreaKind = OccupancyAreaKind.Boa, OccupancyStages = { occupancy },
+            InvestmentStages = { new InvestmentStage { Name = "Bygg", CostPerSquareMeter = 30000, LengthMonths = 10, Order = 1, LinkedOccupancyStageId = occupancy.Id } },
+            Depreciation = { BuildingDepreciationRate = 0.02, LandImprovementShare = 0.1 },
+        };
+        plan.Investeringskalkyl = new InvesteringskalkylParams { Direktavkastningskrav = 0.045, KalkylrantaRaw = "=D8+0.01", GrundinvesteringLage = GrundinvesteringLage.AllaAr, ArIndex = 2 };
+
+        var path = TestPlan.TempFile();
+        try
+        {
+            new PlanRepository().Save(plan, path);
+            var loaded = new PlanRepository().Load(path);
+
+            var st = loaded.Settings;
+            Assert.Equal((true, true, 750d, 2027, false, VagnNavigatorOrderMode.GroupByPrimarEtikett),
+                (st.SkatteberakningActive, st.BLAuto, st.UbLikvidaMedelTkr ?? 0, st.FinansieringStartYear, st.BeraknaVidVarjeForandring, st.VagnNavigatorOrderMode));
+            var lvagn = loaded.Sheets.Single(s => s.Id == "vagn_1");
+            Assert.Equal((2027, false, 0x112233), (lvagn.StartYear, lvagn.Summera, lvagn.TabellFargArgb));
+            Assert.Equal(("Kurva 2", curve.Id), (loaded.RateCurves.Rows.Single(r => r.Id == curve.Id).Label, loaded.RateCurves.RowBindings[RateCurveStore.BindingKey("AO_1", "bostadsintakter")]));
+            Assert.Equal(1500, loaded.KvmTemplates.FindTemplate("kvm_1")!.Values["bostadsintakter"]);
+            Assert.Equal("kvm_1", loaded.KvmTemplates.GetBoundTemplateId("vagn_1", KvmTemplateStore.SectionIntakter));
+            Assert.Equal("rc_vakanser_standard", loaded.GetVacancyCurveId("AO_1"));
+            Assert.True(loaded.IsVagnRowPlainInput("vagn_1", "lokalintakter") && loaded.IsAoRowPlainInput("AO_1", "lokalintakter"));
+            Assert.False(loaded.VagnDualFaceSectionIsInputMode["vagn_1\u001FHYRESINTÄKTER"]);
+            var ip = loaded.InvestmentParametersBySheet["vagn_1"];
+            Assert.Equal((true, 0.1, 1), (ip.IsActive, ip.Depreciation.LandImprovementShare, ip.InvestmentStages.Count));
+            Assert.Equal((occupancy.Id, 30000d, 10), (ip.InvestmentStages[0].LinkedOccupancyStageId, ip.InvestmentStages[0].CostPerSquareMeter, ip.InvestmentStages[0].LengthMonths));
+            Assert.Equal((2, 3, 800d), (ip.OccupancyStages[0].PlanYear, ip.OccupancyStages[0].Month, ip.OccupancyStages[0].BoaSquareMeters));
+            var kalkyl = loaded.Investeringskalkyl;
+            Assert.Equal((0.045, "=D8+0.01", GrundinvesteringLage.AllaAr, 2), (kalkyl.Direktavkastningskrav, kalkyl.KalkylrantaRaw, kalkyl.GrundinvesteringLage, kalkyl.ArIndex));
         }
         finally
         {
