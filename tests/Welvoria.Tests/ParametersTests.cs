@@ -55,6 +55,8 @@ public class ParametersTests
 
         var nuvarde = Enumerable.Range(1, 10).Sum(t => 1200 / Math.Pow(1.06, t));
         Assert.Equal(0.06, r.Kalkylranta, 9);
+        Assert.True(InvesteringskalkylParams.TryParseKalkylrantaUi("-0,5", out var offset));
+        Assert.Equal(0.045, new InvesteringskalkylParams { Direktavkastningskrav = 0.05, KalkylrantaRaw = offset }.ResolveKalkylranta(), 9);
         Assert.Equal(11, r.Years.Count);
         Assert.Equal(nuvarde, r.SummaNuvardeDriftnetto, 6);
         Assert.Equal(24000, r.Restvarde, 6);

@@ -66,6 +66,9 @@ public class ReportsTests
         var shown = ProjektrapportReportStructure.Evaluate(plan, TestPlan.Model, config);
         Assert.Equal((2, 2, 2), (shown.SektionCount, shown.RadnamnCount, shown.VagnRadCount));
 
+        var first = ProjektrapportFilter.FiltreraKolumner(new Dictionary<int, decimal> { [2026] = 0.3m, [2027] = 12m, [2028] = 7m }, ProjektrapportKolumnLage.ForstaAretMedVarde);
+        Assert.Equal([null, 12m, null], first.OrderBy(kv => kv.Key).Select(kv => kv.Value));
+
         config.DoljTommaRaderOchSektioner = false;
         var all = ProjektrapportReportStructure.Evaluate(plan, TestPlan.Model, config);
         Assert.Equal((3, 6, 2 * 2 + 2), (all.SektionCount, all.RadnamnCount, all.VagnRadCount));

@@ -153,6 +153,7 @@ public class StructureTests
 
         Assert.Equal([true, false], new[] { v1, v2 }.Select(s => VagnSummeringFilter.MatchesExactEtiketterOnVagn(s, both)));
         Assert.Equal([true, true], new[] { v1, v2 }.Select(s => VagnSummeringFilter.MatchesAnyEtiketterOnVagn(s, both)));
+        Assert.Equal([true, true], new[] { v1, v2 }.Select(s => VagnSummeringFilter.MatchesAllEtiketterOnVagn(s, ["etik_b"])));
         Assert.False(VagnSummeringFilter.MatchesSingleEtikett(plan.Sheets.Single(s => s.Id == "AO_1"), "etik_b"));
 
         v1.Summera = VagnSummeringFilter.MatchesSingleEtikett(v1, "etik_a");
