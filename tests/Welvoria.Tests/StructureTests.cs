@@ -43,15 +43,18 @@ public class StructureTests
     {
         var plan = TestPlan.New();
         plan.Cells.Set("AO_1", "summa_nettoinvesteringar", 2028, "50");
+        var bottom = UserBlockEditor.EnsureRegion(plan.Sheets.Single(s => s.Id == "AO_1"), UserBlockRegionKind.Bottom, 2, 3);
 
         var added = BudgetYearAdvancer.AddTrailingYears(plan, TestPlan.Model, 2);
         Assert.Equal((3, 5), (added.OldNrOfYears, added.NewNrOfYears));
         Assert.Equal("50", plan.Cells.Get("AO_1", "summa_nettoinvesteringar", 2030));
+        Assert.Equal(5, bottom.ColCount);
 
         var removed = BudgetYearAdvancer.RemoveTrailingYears(plan, 3);
         Assert.Equal(2, plan.Settings.NrOfYears);
         Assert.Equal(3, removed.DeletedCellCount);
         Assert.Null(plan.Cells.Get("AO_1", "summa_nettoinvesteringar", 2028));
+        Assert.Equal(2, bottom.ColCount);
 
         Assert.Throws<InvalidOperationException>(() => BudgetYearAdvancer.AddTrailingYears(plan, TestPlan.Model, BudgetYearAdvancer.MaxPlanYears - 1));
         Assert.Throws<InvalidOperationException>(() => BudgetYearAdvancer.RemoveTrailingYears(plan, 2));
