@@ -450,6 +450,7 @@ public partial class PlanViewModel : ViewModelBase
             StartYear = refAo?.StartYear
         };
         _plan.Sheets.Insert(insertAt, instance);
+        RateCurveBootstrap.EnsureExplicitRowBindingsForRateCurveRows(_plan, _model);
         BuildTree();
         ReselectSheetById(id);
         CommandManager.InvalidateRequerySuggested();
@@ -490,6 +491,8 @@ public partial class PlanViewModel : ViewModelBase
         // Cells and comments are keyed by sheet id and would otherwise outlive the sheet.
         _plan.Cells.RemoveAllForSheet(removedId);
         _plan.CellComments.RemoveAllForSheet(removedId);
+        _plan.RemoveAoPlainInputRowsForSheet(removedId);
+        _plan.RemoveVacancyCurveForSheet(removedId);
         BuildTree();
         ReselectSheetById(nextId);
         CommandManager.InvalidateRequerySuggested();
@@ -583,6 +586,7 @@ public partial class PlanViewModel : ViewModelBase
             VagnTemplateId = first?.VagnTemplateId,
         };
         _plan.Sheets.Insert(insertAt, instance);
+        RateCurveBootstrap.EnsureExplicitRowBindingsForRateCurveRows(_plan, _model);
         // The new wagon is inserted and then sorted into its ordered place before the tree is
         // built.
         ReorderVagnSheetsInPlan();

@@ -36,12 +36,14 @@ public partial class PlanViewModel
         // the removed id still in the list to find its position.
         var nextSelectId = NextVagnSelectionAfterRemove(_plan.Sheets.Where(x => x.SheetTypeId == "vagn").Select(x => x.Id).ToList(), removedId);
         _plan.Sheets.Remove(s.Sheet);
-        // Cells, comments and dual-face modes are keyed by sheet id, so they are dropped along
-        // with the sheet. Otherwise input would stay behind under an id that no longer has a
+        // Cells, comments, dual-face modes and investment parameters are keyed by sheet id, so
+        // they are dropped along with the sheet. Otherwise input would stay behind under an id that no longer has a
         // sheet.
         _plan.Cells.RemoveAllForSheet(removedId);
         _plan.CellComments.RemoveAllForSheet(removedId);
         _plan.RemoveVagnDualFaceModesForSheet(removedId);
+        _plan.InvestmentParametersBySheet.Remove(removedId);
+        InvestmentParametersProviderManager.SyncForSheet(_plan, removedId);
         BuildTree();
         ReselectSheetById(nextSelectId);
         CommandManager.InvalidateRequerySuggested();
