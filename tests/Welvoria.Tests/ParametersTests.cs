@@ -40,6 +40,21 @@ public class ParametersTests
         var invalid = InvestmentParametersCalculator.Calculate(parameters, 2026, 2026, 3);
         Assert.Equal(3, invalid.Validation.Errors.Count);
         Assert.Equal(0, invalid.GetAnnualValue("investering_nybyggnation", 2026));
+
+        // A stage that ends at a move-in in January of the first plan year falls in the year
+        // before: the vagn gets it in its first year.
+        var plan = TestPlan.New();
+        var moveIn = new OccupancyStage { Name = "Hus B", PlanYear = 1, Month = 1, BoaSquareMeters = 1000 };
+        plan.InvestmentParametersBySheet["vagn_1"] = new InvestmentParameters
+        {
+            IsActive = true,
+            OccupancyStages = { moveIn },
+            InvestmentStages = { new InvestmentStage { Name = "Bygg", CostPerSquareMeter = 10000, LengthMonths = 12, LinkedOccupancyStageId = moveIn.Id } },
+        };
+        InvestmentParametersProviderManager.SyncForSheet(plan, "vagn_1");
+        Engine.Recalculate(plan);
+        Assert.Equal(10000, plan.Results.GetValue("vagn_1", "investering_nybyggnation", 2026), 6);
+        Assert.Equal(0, plan.Results.GetValue("vagn_1", "investering_nybyggnation", 2027), 6);
     }
 
     [Fact]

@@ -642,7 +642,7 @@ public sealed class InvestmentParametersWindowViewModel : ViewModelBase
     // Helpers
 
     private static string FormatPercent(double value) =>
-        (value * 100).ToString("0.0", System.Globalization.CultureInfo.CurrentCulture);
+        (value * 100).ToString("0.0", System.Globalization.CultureInfo.GetCultureInfo("sv-SE"));
 
     private static bool TryParsePercent(string text, out double value)
     {

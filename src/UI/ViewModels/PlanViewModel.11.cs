@@ -367,9 +367,9 @@ public partial class PlanViewModel : ViewModelBase
             templ.Values.Remove(row.RowId);
         else
         {
-            // Values are parsed with the invariant culture. Unparseable text returns before
-            // anything is marked dirty or saved.
-            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
+            // Values are parsed as typed numbers in the main grid (sv-SE first). Unparseable text
+            // returns before anything is marked dirty or saved.
+            if (SwedishCellNumberFormat.TryParseDoubleLoose(value, out var d))
                 templ.Values[row.RowId] = d;
             else
                 return;

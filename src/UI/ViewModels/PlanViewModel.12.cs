@@ -562,8 +562,9 @@ public partial class PlanViewModel : ViewModelBase
         }
 
         // The display refreshes before the recalculation, so the new curve name shows even if the
-        // calculation fails.
-        _plan.SetVacancyCurveId(sheetId, sel.CurveRowId);
+        // calculation fails. The no-curve id removes the sheet's curve, as the bulk copy does.
+        _plan.SetVacancyCurveId(sheetId,
+            sel.CurveRowId == RateCurveStore.NoCurveBindingId ? null : sel.CurveRowId);
         RefreshVacancyCurveDisplay();
         try
         {

@@ -37,12 +37,19 @@ public static class InvestmentParametersProviderManager
             baseYear,
             plan.Settings.FirstYear,
             plan.Settings.NrOfYears);
+        // Months before the first plan year are folded into that year's new-construction
+        // investment, as the investment parameters window's preview shows them.
+        var annual = calculated.AnnualValues.ToDictionary(kv => kv.Key, kv => kv.Value);
+        var firstYearKey = (InvestmentParameterTargetRows.InvesteringNybyggnation, plan.Settings.FirstYear);
+        annual[firstYearKey] = annual.GetValueOrDefault(firstYearKey) + calculated.MonthlyValues
+            .Where(kv => kv.Key.Year < plan.Settings.FirstYear)
+            .Sum(kv => kv.Value.InvesteringNybyggnation);
         // Annual values are converted to grid form before the provider reads them. Monthly values
         // and validation pass through unchanged.
         var gridResult = new InvestmentParametersCalculationResult
         {
             Validation = calculated.Validation,
-            AnnualValues = InvestmentParameterGridValues.ToGridAnnualValues(calculated.AnnualValues),
+            AnnualValues = InvestmentParameterGridValues.ToGridAnnualValues(annual),
             MonthlyValues = calculated.MonthlyValues
         };
         var provider = new InvestmentParametersRowProvider(sheetId, gridResult);
