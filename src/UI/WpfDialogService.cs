@@ -67,7 +67,8 @@ public sealed class WpfDialogService : IDialogService
         var choice = ShowForm(
             "Ny plan",
             Stack(Text("Första år:"), firstYear, Text("Antal år:"), nrOfYears, Text("Namn:"), name),
-            _ => int.TryParse(firstYear.Text.Trim(), out first) && int.TryParse(nrOfYears.Text.Trim(), out count),
+            _ => int.TryParse(firstYear.Text.Trim(), out first) && int.TryParse(nrOfYears.Text.Trim(), out count)
+                 && count >= 1 && count <= BudgetYearAdvancer.MaxPlanYears,
             "Skapa",
             "Avbryt");
         return choice == 0 ? new NewPlanParameters(first, count, name.Text.Trim()) : null;

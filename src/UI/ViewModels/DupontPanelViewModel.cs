@@ -32,6 +32,7 @@ public sealed class DupontPanelViewModel : ViewModelBase, IDisposable
         // This handler keeps the panel alive through the plan view model, so Dispose must be
         // called when the panel is discarded.
         _planVm.PlanResultsRecalculated += OnPlanResultsRecalculated;
+        _planVm.PlanScenarioSwitched += OnPlanResultsRecalculated;
         Refresh();
     }
 
@@ -237,6 +238,7 @@ Välj om du vill analysera dessa nyckeltal med (välj *Totalt kapital marknadsv�
     public void Dispose()
     {
         _planVm.PlanResultsRecalculated -= OnPlanResultsRecalculated;
+        _planVm.PlanScenarioSwitched -= OnPlanResultsRecalculated;
     }
 }
 

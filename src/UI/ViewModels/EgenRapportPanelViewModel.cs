@@ -212,9 +212,13 @@ public sealed class EgenRapportPanelViewModel : ViewModelBase
         rad.Spec.SourceSheetId = result.SheetId;
         rad.Spec.SourceRowId = result.RowId;
         rad.Spec.SourceDisplay = ResolveSourceDisplay(result.SheetId, result.RowId);
-        // The row label is replaced by the picked row's label, overwriting any custom label.
+        // The row label is replaced by the picked row's label, overwriting any custom label. An
+        // unchanged label reports nothing, so the new source is reported here.
+        var labelUnchanged = rad.Label == result.Label;
         rad.Label = result.Label;
         rad.UpdateReferensHint(BuildReferensHint(rad.Spec));
+        if (labelUnchanged)
+            NotifyConfigChanged();
     }
 
     internal void ChangeRadKind(EgenRapportRadItemViewModel rad, EgenRapportRadKind newKind)

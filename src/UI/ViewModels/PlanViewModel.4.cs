@@ -709,8 +709,7 @@ public partial class PlanViewModel : ViewModelBase
                 // A reload counts as handled, and the caller treats the save as resolved.
                 return true;
             case RevisionConflictSaveAs:
-                SavePlanAs();
-                return !string.IsNullOrEmpty(_documentPath);
+                return SavePlanAs();
             default:
                 return false;
         }

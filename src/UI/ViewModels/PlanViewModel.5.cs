@@ -599,14 +599,15 @@ namespace Valravan.Welvoria.UI.ViewModels
             catch (Exception ex) { StatusText = "Sparfel: " + ex.Message; _dialogService.ShowError(ex.ToString(), "Fel vid sparning"); }
         }
 
-        private void SavePlanAs()
+        /// <summary>Returns whether the plan was saved to the chosen file.</summary>
+        private bool SavePlanAs()
         {
-            if (_plan == null) return;
+            if (_plan == null) return false;
             var path = _dialogService.ShowSaveDialog(
                 "Valravan2-filer (*.valravan2)|*.valravan2",
                 "Spara plan som",
                 SuggestedSaveDialogFileNameForValravan2());
-            if (path == null) return;
+            if (path == null) return false;
             // An open read-only document cannot be overwritten through Save As. Any other path is
             // allowed.
             if (IsReadOnly
@@ -618,14 +619,15 @@ namespace Valravan.Welvoria.UI.ViewModels
                     "Välj en annan filsökväg eller checka ut filen först.",
                     "Skrivskyddad fil");
                 StatusText = "Skrivskyddat — välj annan fil eller checka ut filen.";
-                return;
+                return false;
             }
-            try { SaveToFile(path); }
+            try { SaveToFile(path); return true; }
             catch (SaveBlockedReadOnlyException)
             {
                 StatusText = "Skrivskyddat — checka ut filen eller använd «Spara som» till annan fil.";
             }
             catch (Exception ex) { StatusText = "Sparfel: " + ex.Message; _dialogService.ShowError(ex.ToString(), "Fel vid sparning"); }
+            return false;
         }
 
         private void ExportKoncernAnalytics()

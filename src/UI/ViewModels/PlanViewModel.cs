@@ -203,7 +203,7 @@ public partial class PlanViewModel : ViewModelBase
 
         ImportLegacyCommand = new RelayCommand(ImportLegacy, null);
         SaveCommand = new RelayCommand(SavePlan, CanSaveOrCheckIn);
-        SaveAsCommand = new RelayCommand(SavePlanAs, () => _plan != null);
+        SaveAsCommand = new RelayCommand(() => SavePlanAs(), () => _plan != null);
         ExportKoncernAnalyticsCommand = new RelayCommand(ExportKoncernAnalytics, () => _plan != null);
         OpenCommand = new RelayCommand(OpenPlan, null);
         CheckOutCommand = new RelayCommand(CheckOut, CanCheckOut);

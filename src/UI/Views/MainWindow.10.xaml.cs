@@ -245,6 +245,10 @@ public partial class MainWindow : MahApps.Metro.Controls.MetroWindow
 
     private void _activeGrid_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
+        // The clicked pane becomes active first, as a left click makes it, so the menu acts on a
+        // cell of its own grid.
+        if (sender is DataGrid dg)
+            TryActivatePane(_paneGrids.IndexOf(dg));
         // Look up the visual tree from the originally clicked element to find the containing DataGridCell.
         System.Windows.DependencyObject? d = e.OriginalSource as System.Windows.DependencyObject;
         // Walk up the visual tree from the clicked element. This ends at null when the click was

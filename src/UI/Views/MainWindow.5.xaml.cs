@@ -293,16 +293,17 @@ public partial class MainWindow : MetroWindow
         var align = Valravan.Welvoria.UI.Formatting.UserBlockCellDisplayFormat.ResolveTextAlignment(cellMeta);
         var currentDecimals = cellMeta?.DecimalPlaces ?? 0;
         var numberFormat = Valravan.Welvoria.UI.Formatting.UserBlockCellDisplayFormat.IsNumberFormatSelected(cellMeta);
+        var textFormat = Valravan.Welvoria.UI.Formatting.UserBlockCellDisplayFormat.IsTextFormatSelected(cellMeta);
 
-        cm.Items.Add(CreateUserBlockFormatCheckMenuItem("Text", Valravan.Welvoria.UI.Formatting.UserBlockCellDisplayFormat.IsTextFormatSelected(cellMeta),
+        cm.Items.Add(CreateUserBlockFormatCheckMenuItem("Text", textFormat,
             () => ApplyUserBlockFormatting(sheet, kind, row.RowIndex, col, true, align, currentDecimals)));
         cm.Items.Add(CreateUserBlockFormatCheckMenuItem("Tal", numberFormat,
             () => ApplyUserBlockFormatting(sheet, kind, row.RowIndex, col, false, align, currentDecimals)));
         cm.Items.Add(new Separator());
         cm.Items.Add(CreateUserBlockFormatCheckMenuItem("Vänsterjustering", align == TextAlignment.Left,
-            () => ApplyUserBlockFormatting(sheet, kind, row.RowIndex, col, false, TextAlignment.Left, currentDecimals)));
+            () => ApplyUserBlockFormatting(sheet, kind, row.RowIndex, col, textFormat, TextAlignment.Left, currentDecimals)));
         cm.Items.Add(CreateUserBlockFormatCheckMenuItem("Högerjustering", align == TextAlignment.Right,
-            () => ApplyUserBlockFormatting(sheet, kind, row.RowIndex, col, false, TextAlignment.Right, currentDecimals)));
+            () => ApplyUserBlockFormatting(sheet, kind, row.RowIndex, col, textFormat, TextAlignment.Right, currentDecimals)));
 
         if (numberFormat)
         {
