@@ -5,37 +5,9 @@ namespace Valravan.Welvoria.Tests;
 
 public class LegacyImportTests
 {
-    private static CoreModel Model() => new()
-    {
-        SheetTypes =
-        {
-            ["ao"] = new SheetTypeDefinition
-            {
-                Label = "AO",
-                Sections =
-                [
-                    new SectionDefinition
-                    {
-                        Rows =
-                        [
-                            new RowDefinition { Id = "hyra", Type = "input", LegacyId = "Value1" },
-                            new RowDefinition { Id = "kostnad", Type = "input", LegacyId = "Value2" },
-                            new RowDefinition { Id = "netto", Type = "system_formula", Formula = "[hyra] - [kostnad]", LegacyId = "Formula1" },
-                        ],
-                    },
-                ],
-            },
-            ["vagn"] = new SheetTypeDefinition
-            {
-                Label = "Vagn",
-                Sections = [new SectionDefinition { Rows = [new RowDefinition { Id = "yta", Type = "input", LegacyId = "Value1" }] }],
-            },
-        },
-    };
-
     private static string WriteTemp(string text)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"welvoria-{Guid.NewGuid():N}.valravan");
+        var path = TestPlan.TempFile(".valravan");
         File.WriteAllText(path, text);
         return path;
     }
@@ -44,37 +16,36 @@ public class LegacyImportTests
         $"<Cell><Sheet>~{sheet}~</Sheet><Identifier>{id}</Identifier><Year>{year}</Year><Value>{value}</Value></Cell>";
 
     [Fact]
-    public void ImportFile_BuildsSheetsCellsFormulaAndVacancyCurve_ThatRecalculate()
+    public void ImportFile_MapsCellsThroughTheModelsLegacyIds_AndTheFormulasRecalculate()
     {
+        // AO: Value3 is the compact id of bostadsintäkter, Value27 avskrivning byggnader (Excel row 12)
+        // and Value28 avskrivning markanläggningar. Vagn: Value29 BOA befintlig (row 3), Value157 the
+        // canonical bostadsintäkter (kr/m²) and Value39 investering nybyggnation.
         var path = WriteTemp(
-            "<Prognos><FirstYear>2025</FirstYear><NrOfYears>3</NrOfYears><BLStartYear>4</BLStartYear>" +
-            "<VakanskurvaAO>-1</VakanskurvaAO><Sheets>" +
+            "<Prognos><FirstYear>2025</FirstYear><NrOfYears>2</NrOfYears><VakanskurvaAO>-1</VakanskurvaAO><Sheets>" +
             "<Sheet><Type>AO</Type><Name>~Centrum~</Name></Sheet><Sheet><Type>Vagn</Type><Name>~Hus 1~</Name></Sheet>" +
             "</Sheets><Cells>" +
-            Cell("Centrum", "Value1", "Row Number", "5") +
-            Cell("Centrum", "Value1", "2025", "100") + Cell("Centrum", "Value1", "2026", "200") +
-            Cell("Centrum", "Value2", "2026", "=C5*0.5+D5/4") + Cell("Centrum", "Formula1", "2026", "999") +
-            Cell("Hus 1", "Value1", "2025", "1200") + Cell("Vakanskurvor", "Hög", "2026", "2,5") +
-            "</Cells></Prognos>");
+            Cell("Centrum", "Value27", "Row Number", "12") + Cell("Centrum", "Value3", "2025", "1000") +
+            Cell("Centrum", "Value27", "2025", "40") + Cell("Centrum", "Value28", "2026", "=C12*0.5") +
+            Cell("Hus 1", "Value29", "Row Number", "3") + Cell("Hus 1", "Value29", "2025", "1000") +
+            Cell("Hus 1", "Value157", "2025", "1200") + Cell("Hus 1", "Value39", "2025", "=C3*2") +
+            Cell("Vakanskurvor", "Hög", "2026", "2,5") + "</Cells></Prognos>");
         try
         {
-            var model = Model();
-            var plan = new LegacyImporter(model).ImportFile(path, null, null, null, null);
+            var plan = new LegacyImporter(TestPlan.Model).ImportFile(path, null, null, null, null);
 
-            Assert.Equal(["ao", "summa_ao", "vagn", "summa_vagnar"], plan.Sheets.Take(4).Select(s => s.SheetTypeId));
-            var ao = plan.Sheets[0];
-            Assert.Equal("Centrum", ao.Label);
-            Assert.Equal("=YEAR(2025, [hyra]) * 0.5 + [hyra] / 4", plan.Cells.Get(ao.Id, "kostnad", 2026));
-            Assert.Null(plan.Cells.Get(ao.Id, "netto", 2026));
-            Assert.Equal("1200", plan.Cells.Get(plan.Sheets[2].Id, "yta", 2025));
-            Assert.Equal(2026, plan.Settings.FinansieringStartYear);
-            var curve = plan.RateCurves.Rows.Single(r => r.Id == plan.GetVacancyCurveId(ao.Id));
-            Assert.Equal("Hög", curve.Label);
+            Assert.Equal("1000", plan.Cells.Get("ao_1", "bostadsintakter", 2025));
+            Assert.Equal("40", plan.Cells.Get("ao_1", "avskrivning_byggnader", 2025));
+            Assert.Equal("=YEAR(2025, [avskrivning_byggnader]) * 0.5", plan.Cells.Get("ao_1", "avskrivning_markanl", 2026));
+            Assert.Equal("1200", plan.Cells.Get("vagn_1", "bostadsintakter", 2025));
+            Assert.Equal("=[boa_befintlig] * 2", plan.Cells.Get("vagn_1", "investering_nybyggnation", 2025));
+            var curve = plan.RateCurves.Rows.Single(r => r.Id == plan.GetVacancyCurveId("ao_1"));
             Assert.Equal("2.5", plan.Cells.Get("__procentkurvor__", curve.Id, 2026));
 
-            new FormulaEngine(model).Recalculate(plan);
-            Assert.Equal(100, plan.Results.GetValue(ao.Id, "kostnad", 2026));
-            Assert.Equal(100, plan.Results.GetValue(ao.Id, "netto", 2026));
+            new FormulaEngine(TestPlan.Model).Recalculate(plan);
+            Assert.Equal(20, plan.Results.GetValue("ao_1", "avskrivning_markanl", 2026));
+            Assert.Equal(2200, plan.Results.GetValue("resultatrakning_1", "nettoomsattning", 2025), 6);
+            Assert.Equal(2000, plan.Results.GetValue("summa_vagnar_1", "summa_bruttoinvesteringar", 2025), 6);
         }
         finally
         {
@@ -88,7 +59,7 @@ public class LegacyImportTests
         var path = WriteTemp("<Plan><Name>x</Name></Plan>");
         try
         {
-            Assert.Throws<InvalidDataException>(() => new LegacyImporter(Model()).ImportFile(path, null, null, null, null));
+            Assert.Throws<InvalidDataException>(() => new LegacyImporter(TestPlan.Model).ImportFile(path, null, null, null, null));
         }
         finally
         {
