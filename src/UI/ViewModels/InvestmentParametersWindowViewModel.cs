@@ -443,9 +443,7 @@ public sealed class InvestmentParametersWindowViewModel : ViewModelBase
         // Months before the first plan year are folded into that year, but only for the
         // new-construction row. For example, with FirstYear 2025, the 2024 monthly amounts are
         // added to the 2025 figure.
-        return annual + result.MonthlyValues
-            .Where(kv => kv.Key.Year < FirstYear)
-            .Sum(kv => kv.Value.InvesteringNybyggnation);
+        return annual + result.GetInvesteringNybyggnationBefore(FirstYear);
     }
 
     // -------------------------------------------------------

@@ -37,8 +37,8 @@ public partial class PlanViewModel
         var nextSelectId = NextVagnSelectionAfterRemove(_plan.Sheets.Where(x => x.SheetTypeId == "vagn").Select(x => x.Id).ToList(), removedId);
         _plan.Sheets.Remove(s.Sheet);
         // Cells, comments, dual-face modes and investment parameters are keyed by sheet id, so
-        // they are dropped along with the sheet. Otherwise input would stay behind under an id that no longer has a
-        // sheet.
+        // they are dropped along with the sheet. Otherwise input would stay behind under an id
+        // that no longer has a sheet.
         _plan.Cells.RemoveAllForSheet(removedId);
         _plan.CellComments.RemoveAllForSheet(removedId);
         _plan.RemoveVagnDualFaceModesForSheet(removedId);

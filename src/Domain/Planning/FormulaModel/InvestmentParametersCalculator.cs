@@ -36,6 +36,13 @@ public sealed class InvestmentParametersCalculationResult
 
     public double GetAnnualValue(string rowId, int calendarYear)
         => AnnualValues.TryGetValue((rowId, calendarYear), out double value) ? value : 0.0;
+
+    /// <summary>
+    /// New-construction investment in the months before <paramref name="firstYear"/>, which the
+    /// plan shows in its first year.
+    /// </summary>
+    public double GetInvesteringNybyggnationBefore(int firstYear)
+        => MonthlyValues.Where(kv => kv.Key.Year < firstYear).Sum(kv => kv.Value.InvesteringNybyggnation);
 }
 
 /// <summary>

@@ -41,9 +41,8 @@ public static class InvestmentParametersProviderManager
         // investment, as the investment parameters window's preview shows them.
         var annual = calculated.AnnualValues.ToDictionary(kv => kv.Key, kv => kv.Value);
         var firstYearKey = (InvestmentParameterTargetRows.InvesteringNybyggnation, plan.Settings.FirstYear);
-        annual[firstYearKey] = annual.GetValueOrDefault(firstYearKey) + calculated.MonthlyValues
-            .Where(kv => kv.Key.Year < plan.Settings.FirstYear)
-            .Sum(kv => kv.Value.InvesteringNybyggnation);
+        annual[firstYearKey] = annual.GetValueOrDefault(firstYearKey)
+            + calculated.GetInvesteringNybyggnationBefore(plan.Settings.FirstYear);
         // Annual values are converted to grid form before the provider reads them. Monthly values
         // and validation pass through unchanged.
         var gridResult = new InvestmentParametersCalculationResult
