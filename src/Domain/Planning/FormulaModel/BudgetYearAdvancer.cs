@@ -248,7 +248,8 @@ public static partial class BudgetYearAdvancer
                     : null;
                 if (counterpart is not null
                     && TryFormatResult(plan, sheet.Id, counterpart, oldFirst, out var seed)
-                    && ShouldSeedFromResult(plan, sheet.Id, counterpart, oldFirst, oldFirst - 1))
+                    && (ShouldSeedFromResult(plan, sheet.Id, counterpart, oldFirst, oldFirst - 1)
+                        || !string.IsNullOrWhiteSpace(plan.Cells.Get(sheet.Id, row.Id, oldFirst))))
                 {
                     seeds.Add((sheet.Id, row.Id, newFirst, seed));
                     continue;
