@@ -530,7 +530,13 @@ namespace Valravan.Welvoria.UI.ViewModels
 
             // Patches are applied after loading and before recalculation, so the scan sees patched
             // values. Any patch that lands in notes is only counted in the status.
-            var patches = CustomerPatchFile.Read(GoldenKundfilPaths.ResolvePatchFilePath(folder, baseName));
+            List<CustomerPatchEntry> patches;
+            try { patches = CustomerPatchFile.Read(GoldenKundfilPaths.ResolvePatchFilePath(folder, baseName)); }
+            catch (Exception ex)
+            {
+                _dialogService.ShowError(ex.Message, "Golden kundfil");
+                return;
+            }
             if (patches.Count > 0 && _plan != null)
             {
                 var notes = new List<string>();
@@ -555,7 +561,13 @@ namespace Valravan.Welvoria.UI.ViewModels
             if (!_goldenKundfilActive || string.IsNullOrEmpty(_goldenKundfilCustomerFolder) || string.IsNullOrEmpty(_goldenKundfilBaseName))
                 return;
             var patchPath = GoldenKundfilPaths.ResolvePatchFilePath(_goldenKundfilCustomerFolder, _goldenKundfilBaseName);
-            var entries = CustomerPatchFile.Read(patchPath);
+            List<CustomerPatchEntry> entries;
+            try { entries = CustomerPatchFile.Read(patchPath); }
+            catch (Exception ex)
+            {
+                _dialogService.ShowError(ex.Message, "Golden kundfil");
+                return;
+            }
             var entry = new CustomerPatchEntry { SheetLabel = sheetLabel, RowId = rowId, Year = year, Type = rowType, Value = value };
             CustomerPatchFile.Upsert(entries, entry);
             CustomerPatchFile.Write(patchPath, entries);

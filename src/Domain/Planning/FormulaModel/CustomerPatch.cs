@@ -47,14 +47,14 @@ public static class CustomerPatchFile
         if (!File.Exists(patchFilePath))
             return new List<CustomerPatchEntry>();
 
-        // A missing file and unreadable or invalid JSON both give an empty list. A later Write
-        // then replaces the file with whatever list the caller holds.
+        // A missing file gives an empty list. Unreadable or invalid JSON throws, so a later Write
+        // does not replace the existing file with whatever list the caller holds.
         try
         {
             var json = File.ReadAllText(patchFilePath);
             return JsonSerializer.Deserialize<List<CustomerPatchEntry>>(json, _jsonOptions) ?? new List<CustomerPatchEntry>();
         }
-        catch
+        catch (FileNotFoundException)
         {
             return new List<CustomerPatchEntry>();
         }
