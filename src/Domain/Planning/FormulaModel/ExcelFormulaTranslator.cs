@@ -138,7 +138,7 @@ public sealed class ExcelFormulaTranslator {
         // C is located as the first '!' after this name anywhere in the body; only bare letters
         // then digits are read there, so a '$' right after '!' ends the match.
         var nameA = body.IndexOf("Summa vagnar", System.StringComparison.OrdinalIgnoreCase);
-        if (nameA < 0) {
+        if (nameA < innerEnd + 2 || body[(innerEnd + 2)..nameA].Trim() is not ("" or "'")) {
             return false;
         }
 
@@ -163,6 +163,19 @@ public sealed class ExcelFormulaTranslator {
         }
 
         if (i == et) {
+            return false;
+        }
+
+        var tail = body[i..].TrimStart();
+        if (!tail.StartsWith(',') || !tail.EndsWith(')')) {
+            return false;
+        }
+
+        var fallbackText = tail[1..^1].Trim();
+        string fallback;
+        if (fallbackText == "\"\"") {
+            fallback = "0";
+        } else if (!TryParsePureNumericLiteral(fallbackText, out fallback)) {
             return false;
         }
 
@@ -193,9 +206,9 @@ public sealed class ExcelFormulaTranslator {
             return false;
         }
 
-        // Always re-emitted in this normalized form with a fallback of 0, whatever fallback the
-        // source used.
-        dsl = $"=IFERROR(-({refA} + {refB}) - {refB2}, 0)";
+        // Always re-emitted in this normalized form, keeping the source's numeric fallback ("" maps
+        // to 0).
+        dsl = $"=IFERROR(-({refA} + {refB}) - {refB2}, {fallback})";
         return true;
     }
 
