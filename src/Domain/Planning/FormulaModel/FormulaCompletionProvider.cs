@@ -96,10 +96,10 @@ public class FormulaCompletionProvider
             // This searches backwards from the '[' for a '.', then a ']' and its '['. Example:
             // "=[Typ36].[Ra" with caret 12 gives type token "Typ36" (1..7), typed "Ra", and a span
             // of 9..12.
-            if (dotBefore > 0)
+            if (dotBefore > 0 && dotBefore == triggerPos - 1)
             {
                 int closeBefore = left.LastIndexOf(']', dotBefore);
-                if (closeBefore > 0)
+                if (closeBefore > 0 && closeBefore == dotBefore - 1)
                 {
                     int openBefore = left.LastIndexOf('[', closeBefore);
                     if (openBefore >= 0)
