@@ -91,10 +91,10 @@ public class FormulaEngine
         {
             foreach (var (_, (row, _)) in info.Rows)
             {
-                // Only the first non-null of the simple, base-year and subsequent formulas is
-                // checked. A SUM_YEARS call that appears only in the subsequent formula is found
-                // only when the other two are null.
-                if (FormulaUsesSumYears(row.GetSimpleFormula() ?? row.FormulaBaseYear ?? row.FormulaSubsequent))
+                // The simple, base-year and subsequent formulas are each checked.
+                if (FormulaUsesSumYears(row.GetSimpleFormula())
+                    || FormulaUsesSumYears(row.FormulaBaseYear)
+                    || FormulaUsesSumYears(row.FormulaSubsequent))
                 {
                     sheetsWithSumYears.Add(sheetId);
                     // One matching row is enough to include the sheet.
@@ -474,6 +474,9 @@ public class FormulaEngine
 
         var factory = new PlanEvalContextFactory(plan, _model);
 
+        // The pre-year report values are recomputed before the forecast years, which read them.
+        CalculatePreYear(plan, factory);
+
         foreach (var year in plan.Settings.Years)
         {
             foreach (var node in ctx.Ordering.OrderForYear(year))
@@ -484,9 +487,6 @@ public class FormulaEngine
                     EvaluateOrderedNode(plan, factory, ctx.SheetInfo, ctx.EmbeddedRowIds, node);
             }
         }
-
-        // The pre-year report values are recomputed after every forecast year.
-        CalculatePreYear(plan, factory);
     }
 
     /// <summary>
@@ -1425,7 +1425,7 @@ public class FormulaEngine
             return "";
 
         var isReport = sheetDef.Category == "report";
-        var isBase = IsBaseYear(plan, sheet, section, year, isReport, IsNyckeltal(modelSheetTypeId));
+        var isBase = IsBaseYear(plan, sheet, section, year, isReport, UsesFirstYearAsInputBaseYear(modelSheetTypeId));
 
         if (row.Type is "input_formula" or "system_formula")
             return ResolveFormula(row, sectionsDef, isBase) ?? "";

@@ -44,8 +44,10 @@ public static class UserDefinedFormula
 
         var section = FindSectionForRow(sheetDef, rowId);
         var isReport = sheetDef.Category == "report";
-        // For nyckeltal, the base year is the first plan year even though it is a report.
-        var isBase = IsBaseYear(plan, sheet, section, year, isReport, IsNyckeltal(sheetTypeId));
+        // For nyckeltal and skatteberakning, the base year is the first plan year even though they
+        // are reports, as in recalculation.
+        var isBase = IsBaseYear(plan, sheet, section, year, isReport,
+            IsNyckeltal(sheetTypeId) || string.Equals(sheetTypeId, "skatteberakning", StringComparison.OrdinalIgnoreCase));
 
         // Hyresbortfall (bostäder) med aktiv vakanskurva behandlas inte som formelcell.
         if (rowDef.Id == "hyresbortfall_bostader")
