@@ -51,7 +51,16 @@ namespace Valravan.Welvoria.Domain.Planning.FormulaModel
         public static AstNode Parse(string formula)
         {
             FormulaParser parser = new FormulaParser(new FormulaLexer(formula).Tokenize());
-            return parser.ParseExpression(0);
+            AstNode result = parser.ParseExpression(0);
+            if (parser._pos < parser._tokens.Count)
+            {
+                Token rest = parser.Current;
+                if (rest.Type == TokenType.RParen || rest.Type == TokenType.Comma
+                    || rest.Type == TokenType.Number || rest.Type == TokenType.RowRef
+                    || rest.Type == TokenType.Func || rest.Type == TokenType.LParen)
+                    throw new FormulaParseException($"Unexpected token {rest.Type} ('{rest.Value}') at position {rest.Position}");
+            }
+            return result;
         }
 
         private Token Current
