@@ -235,9 +235,9 @@ public static class GoldenCsvMismatchScanner
                 CsvField(m.RowId),
                 CsvField(m.ResolveVia),
                 m.Year.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                FormatGoldenCsvNumber(m.Expected),
-                double.IsNaN(m.Actual) ? "" : FormatGoldenCsvNumber(m.Actual),
-                double.IsNaN(m.Actual) ? "" : FormatGoldenCsvNumber(m.Diff)));
+                CsvField(FormatGoldenCsvNumber(m.Expected)),
+                double.IsNaN(m.Actual) ? "" : CsvField(FormatGoldenCsvNumber(m.Actual)),
+                double.IsNaN(m.Actual) ? "" : CsvField(FormatGoldenCsvNumber(m.Diff))));
         }
         // Creates the target directory first, since File.WriteAllLines does not.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
