@@ -256,7 +256,7 @@ public static class InvestmentParametersCalculator
                 : InvestmentYearMonth.Min(earliestLinkedStart.Value, start);
 
             placed.Add(CreatePlaced(stage, start, end, linkedMoveIn, linkedArea));
-            nextStartByOccupancy[linked.Id] = start.AddMonths(-1);
+            nextStartByOccupancy[linked.Id] = start;
         }
 
         // Pre-occupancy stages end the month before the earliest linked start, or before the first
