@@ -289,8 +289,13 @@ public static class LegacyDualFaceImport
             {
                 // When both sides are present on an input row, compact wins unless the rule below
                 // picks the canonical series.
-                if (ShouldPreferCanonicalAoInputDualFace(compactSeries, canonicalSeries, planFirstYear, compactId))
-                    WriteAoCanonicalTkrPercentToTkr(plan, sheetId, rowId, canonicalSeries, planFirstYear, years, warnings);
+                if (ShouldPreferCanonicalAoInputDualFace(compactSeries, canonicalSeries, yearsForRow, compactId))
+                {
+                    if (sheetTypeId == "vagn" && IsDualFaceCanonical(detailLegacyId))
+                        WriteVagnCanonicalKrKvmPercentToTkr(plan, sheetId, rowId, canonicalSeries, yearsForRow, years, warnings);
+                    else
+                        WriteAoCanonicalTkrPercentToTkr(plan, sheetId, rowId, canonicalSeries, planFirstYear, years, warnings);
+                }
                 else
                     WriteSeries(plan, sheetId, rowId, compactSeries, years, ShouldSkipZerosForPlainCompact(compactId));
 
