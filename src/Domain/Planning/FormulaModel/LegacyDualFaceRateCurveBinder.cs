@@ -27,11 +27,12 @@ public static class LegacyDualFaceRateCurveBinder
         // Holds only the types that got a newly created curve. Types whose rows all matched
         // existing curves keep their standard curve.
         var typesWithNewlyCreatedCurve = new HashSet<string>(StringComparer.Ordinal);
-        BindAoSheets(plan, model, typesWithNewlyCreatedCurve);
-        BindVagnSheets(plan, model, typesWithNewlyCreatedCurve);
+        var importBoundCurveIds = new HashSet<string>(StringComparer.Ordinal);
+        BindAoSheets(plan, model, typesWithNewlyCreatedCurve, importBoundCurveIds);
+        BindVagnSheets(plan, model, typesWithNewlyCreatedCurve, importBoundCurveIds);
 
         // Om import skapade nya kurvor: ta bort standardkurvorna för de typerna.
-        RemoveBootstrapStandardCurvesAfterImport(plan, typesWithNewlyCreatedCurve);
+        RemoveBootstrapStandardCurvesAfterImport(plan, typesWithNewlyCreatedCurve, importBoundCurveIds);
         ConsolidateSubsetDuplicateCurves(plan);
 
         // Renumbers last, because removals leave gaps in the sort orders.
@@ -165,20 +166,19 @@ public static class LegacyDualFaceRateCurveBinder
     }
 
     /// <summary>Remove synthetic standard curves for types that got imported curve rows.</summary>
-    private static void RemoveBootstrapStandardCurvesAfterImport(PlanState plan, IReadOnlyCollection<string> typesWithNewlyCreatedCurve)
+    private static void RemoveBootstrapStandardCurvesAfterImport(PlanState plan, IReadOnlyCollection<string> typesWithNewlyCreatedCurve, HashSet<string> importBoundCurveIds)
     {
         foreach (var typeId in typesWithNewlyCreatedCurve)
         {
             // Standard curve ids follow the form "rc_{typeId}_standard".
             var standardId = "rc_" + typeId + "_standard";
             var keepImportedOnly = plan.RateCurves.Rows.All(r => r.Id != standardId);
-            if (keepImportedOnly)
+            if (keepImportedOnly || importBoundCurveIds.Contains(standardId))
             {
                 continue;
             }
 
-            // Every binding still pointing at the standard curve, including ones set by a match
-            // during this import, gets the no-curve marker.
+            // Every binding still pointing at the standard curve gets the no-curve marker.
             foreach (var key in plan.RateCurves.RowBindings.Keys.ToList())
             {
                 if (plan.RateCurves.RowBindings[key] == standardId)
@@ -191,7 +191,7 @@ public static class LegacyDualFaceRateCurveBinder
         }
     }
 
-    private static void BindAoSheets(PlanState plan, CoreModel model, HashSet<string> typesWithNewlyCreatedCurve)
+    private static void BindAoSheets(PlanState plan, CoreModel model, HashSet<string> typesWithNewlyCreatedCurve, HashSet<string> importBoundCurveIds)
     {
         if (!model.SheetTypes.TryGetValue("ao", out var aoType) || aoType.Sections is null)
         {
@@ -226,6 +226,7 @@ public static class LegacyDualFaceRateCurveBinder
                 var curveId = FindMatchingCurve(plan, typeId, series)
                               ?? CreateCurveWithSeries(plan, typeId, series, model, typesWithNewlyCreatedCurve);
                 plan.RateCurves.RowBindings[RateCurveStore.BindingKey(sheet.Id, row.Id)] = curveId;
+                importBoundCurveIds.Add(curveId);
 
                 // Ta bort de inlästa värdena från arkets celler; kurvan bär dem nu
                 foreach (var year in series.Keys)
@@ -237,7 +238,7 @@ public static class LegacyDualFaceRateCurveBinder
         }
     }
 
-    private static void BindVagnSheets(PlanState plan, CoreModel model, HashSet<string> typesWithNewlyCreatedCurve)
+    private static void BindVagnSheets(PlanState plan, CoreModel model, HashSet<string> typesWithNewlyCreatedCurve, HashSet<string> importBoundCurveIds)
     {
         if (!model.SheetTypes.TryGetValue("vagn", out var vagnType) || vagnType.Sections is null)
         {
@@ -273,6 +274,7 @@ public static class LegacyDualFaceRateCurveBinder
                     var curveId = FindMatchingCurve(plan, typeId, series)
                                   ?? CreateCurveWithSeries(plan, typeId, series, model, typesWithNewlyCreatedCurve);
                     plan.RateCurves.RowBindings[RateCurveStore.BindingKey(sheet.Id, row.Id)] = curveId;
+                    importBoundCurveIds.Add(curveId);
                 }
             }
         }
