@@ -21,11 +21,12 @@ public static class LegacyInvestmentParametersImport
         }
 
         // Labels are trimmed and matched ignoring case so they line up with the tilde-stripped
-        // legacy names. Two vagn sheets whose trimmed labels differ only in case make ToDictionary
-        // throw.
+        // legacy names. Two vagn sheets whose trimmed labels differ only in case both map to the
+        // first of them.
         var instancesByLabel = plan.Sheets
             .Where(s => string.Equals(s.SheetTypeId, "vagn", StringComparison.OrdinalIgnoreCase))
-            .ToDictionary(s => s.Label.Trim(), s => s, StringComparer.OrdinalIgnoreCase);
+            .GroupBy(s => s.Label.Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         foreach (var sheetEl in sheetsRoot.Elements("Sheet"))
         {
