@@ -399,11 +399,14 @@ public sealed class PlanDependencyOrdering
                 case "SUM_YEARS":
                     if (f.Args.Count >= 1 && f.Args[0] is RowRefNode syr)
                     {
-                        // Every plan year is listed, including the current one, but all as
-                        // cross-year edges, so none of them affects the order within the year.
+                        // Every plan year is listed, including the current one. The current year
+                        // is a same-year edge so it orders the cell; other years are cross-year.
                         foreach (var y in _plan.Settings.Years)
                         {
-                            cross.AddRange(CrossYearRefs(syr, ctx, y));
+                            if (y == ctx.Year)
+                                same.AddRange(CrossYearRefs(syr, ctx, y));
+                            else
+                                cross.AddRange(CrossYearRefs(syr, ctx, y));
                         }
                     }
                     break;
