@@ -147,9 +147,10 @@ namespace Valravan.Welvoria.Printing
             }
 
             // Vertical layout: pre-compute slices (rows per page)
-            double availHeight = _contentHeight - TitleBandHeight - ColumnHeaderRowHeight;
-            // Rows share only the height left after the title band and header row, because both
-            // repeat on every page. A 793 DIP page leaves 721 − 44 = 677.
+            double availHeight = _contentHeight - TitleBandHeight - ColumnHeaderRowHeight - 12;
+            // Rows share only the height left after the title band, header row and the 12 DIP
+            // page-number footer band, because all repeat on every page. A 793 DIP page leaves
+            // 721 − 44 − 12 = 665.
             _vertSlices = BuildVerticalSlices(data.Rows, availHeight);
         }
 
@@ -158,7 +159,7 @@ namespace Valravan.Welvoria.Printing
         private static List<int[]> BuildVerticalSlices(IReadOnlyList<PrintTableRow> rows, double availHeight)
         {
             // Greedy packing, top to bottom. Each slice holds consecutive row indices in input
-            // order until the next row would overflow availHeight. With 677 available, 39 data
+            // order until the next row would overflow availHeight. With 665 available, 39 data
             // rows of 17 fit (663) and the 40th (680) starts a new slice.
             var slices = new List<int[]>();
             var current = new List<int>();
