@@ -70,9 +70,14 @@ namespace Valravan.Welvoria.UI.ViewModels
             // percent tooltips behind.
             TooltipValuesAsPercent = false;
 
-            // With no row references, Series, XAxes and YAxes keep whatever the previous build
-            // set.
-            if (chart.RowReferences.Count == 0) return;
+            // With no row references, Series, XAxes and YAxes are cleared.
+            if (chart.RowReferences.Count == 0)
+            {
+                Series = [];
+                XAxes = [];
+                YAxes = [];
+                return;
+            }
 
             var allYears = plan.Settings.Years.ToArray();
             var labels = allYears.Select(y => y.ToString()).ToArray();
@@ -263,6 +268,8 @@ namespace Valravan.Welvoria.UI.ViewModels
             // Both axes include zero.
             if (leftMin > 0) leftMin = 0;
             if (rightMin > 0) rightMin = 0;
+            if (leftMax < 0) leftMax = 0;
+            if (rightMax < 0) rightMax = 0;
 
             // An axis with no rows gets an empty array and is never indexed.
             double[] leftSeparators  = hasLeft  ? NiceSeparators(leftMin,  leftMax)  : [];
@@ -353,6 +360,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             // becomes the target and only the other axis is stretched downward. No axis loses
             // coverage of its data.
             double sharedFrac = Math.Max(leftFrac, rightFrac);
+            if (sharedFrac >= 1) return;
 
             // Extend lower range so 0 reaches sharedFrac
             if (leftFrac < sharedFrac)
