@@ -36,6 +36,8 @@ public class GridPaneViewModel : ViewModelBase
             OnPropertyChanged(nameof(ShowDualFaceToggleColumn));
             OnPropertyChanged(nameof(ShowProcentkurvorCurveActionColumn));
             OnPropertyChanged(nameof(ShowAoRateCurveActionsColumn));
+            OnPropertyChanged(nameof(ShowKvmTemplateColumns));
+            OnPropertyChanged(nameof(ShowSummaColumn));
             OnPropertyChanged(nameof(ShowsEmptyContentPlaceholder));
             OnPropertyChanged(nameof(ShowPaneExportChrome));
             OnPropertyChanged(nameof(IsShowingDupont));
