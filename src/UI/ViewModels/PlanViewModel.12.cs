@@ -646,6 +646,11 @@ public partial class PlanViewModel : ViewModelBase
             return;
         }
 
+        if (!EnsureCanEditPlan())
+        {
+            return;
+        }
+
         var curveId = row.RowId;
         var rcRow = _plan.RateCurves.Rows.FirstOrDefault(r => r.Id == curveId);
         if (rcRow == null)
