@@ -134,6 +134,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             catch (Exception ex)
             {
                 StatusText = "Beräkningsfel: " + ex.Message;
+                return;
             }
 
             // If the id matches no rate curve row, including the removal sentinel, the label falls
