@@ -486,6 +486,9 @@ public partial class PlanViewModel : ViewModelBase
         OnPropertyChanged(nameof(ShowAoSidePanel));
         OnPropertyChanged(nameof(IsCurrentSheetVacancyCurveActive));
         OnPropertyChanged(nameof(CurrentSheetVacancyCurveName));
+        OnPropertyChanged(nameof(IsProjektrapportPanelVisible));
+        OnPropertyChanged(nameof(IsEgenRapportPanelVisible));
+        OnPropertyChanged(nameof(IsDupontPanelVisible));
         OnPropertyChanged(nameof(SelectedChart));
         OnPropertyChanged(nameof(IsSnabbdiagramPanelVisible));
         OnPropertyChanged(nameof(SnabbdiagramToolsPanelTitle));
