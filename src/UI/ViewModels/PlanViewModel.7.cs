@@ -383,8 +383,12 @@ public partial class PlanViewModel : ViewModelBase
             });
         }
 
-        _plan.Sheets.RemoveRange(vagnFirst, range);
-        _plan.Sheets.InsertRange(vagnFirst, vagnRun);
+        var next = 0;
+        for (int i = vagnFirst; i < vagnFirst + range; i++)
+        {
+            if (_plan.Sheets[i].SheetTypeId == "vagn")
+                _plan.Sheets[i] = vagnRun[next++];
+        }
     }
 
     /// <summary>Plats inför summabladet (alla AO) eller i stacken med vanliga AO, just efter senaste AO.</summary>
