@@ -398,6 +398,9 @@ public partial class HelpWindow : Window
         // On failure, _documentLoaded stays false, so search highlighting is skipped.
         if (!e.IsSuccess)
         {
+            // A cancelled navigation leaves the current page in place, so no error is shown.
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
+                return;
             ShowLoadError("Kunde inte ladda hjälpinnehållet.");
             return;
         }
