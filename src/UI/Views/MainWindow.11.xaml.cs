@@ -152,8 +152,7 @@ namespace Valravan.Welvoria.UI.Views
                 return;
             }
 
-            // The pre-year column is checked before template columns, so in this handler it takes
-            // precedence over a template column at the same index.
+            // The pre-year column is checked first; template columns come after it.
             if (_vm.ShowPreYearColumn && colIndex == IbColumnIndex())
             {
                 int pre = row.PrePlanYear;
@@ -166,12 +165,11 @@ namespace Valravan.Welvoria.UI.Views
                 return;
             }
 
-            // When template columns are shown, every column after the label (index 0) is treated
-            // as a template column, and year columns are not considered. colIndex 1 maps to
-            // template id 0.
+            // When template columns are shown, they take the place of the year columns, and year
+            // columns are not considered. The first year column index maps to template id 0.
             if (_vm.ShowKvmTemplateColumns)
             {
-                int ti = colIndex - 1;
+                int ti = colIndex - FirstPlanYearColumnIndex();
                 if (ti < 0 || ti >= _kvmTemplateColumnIds.Count)
                 {
                     e.Cancel = true;
@@ -251,9 +249,9 @@ namespace Valravan.Welvoria.UI.Views
                     return;
                 }
 
-                if (_vm.ShowKvmTemplateColumns)
+                if (_vm.ShowKvmTemplateColumns && !(_vm.ShowPreYearColumn && colIndex == IbColumnIndex()))
                 {
-                    int t = colIndex - 1;
+                    int t = colIndex - FirstPlanYearColumnIndex();
                     if (t < 0 || t >= _kvmTemplateColumnIds.Count)
                         return;
                     if (!row.IsKvmTemplateCellEditable)
@@ -481,7 +479,7 @@ namespace Valravan.Welvoria.UI.Views
         {
             if (!_vm.ShowKvmTemplateColumns)
                 return false;
-            int t = colIndex - 1;
+            int t = colIndex - FirstPlanYearColumnIndex();
             if (t < 0 || t >= _kvmTemplateColumnIds.Count)
                 return false;
             if (!row.IsKvmTemplateCellEditable)
