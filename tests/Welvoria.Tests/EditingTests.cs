@@ -21,6 +21,13 @@ public class EditingTests
         Assert.Equal(900, plan.Results.GetValue("AO_1", "driftnetto", 2026), 6);
         Assert.Equal(900, plan.Results.GetValue("summa_ao_1", "driftnetto", 2026), 6);
         Assert.All(local, r => Assert.Equal(plan.Results.Get(r.SheetId, r.RowId, r.Year), r.Value));
+
+        // An opening balance typed on the balance sheet reaches the first year's cash flow.
+        plan.Cells.Set("balansrakning_1", "likvida_medel", 2025, "500");
+        Engine.RecalculateVisibleSheetLocal(plan, plan.Sheets.Single(s => s.Id == "balansrakning_1"));
+        var likvidaLocal = plan.Results.GetValue("kassaflodesanalys_1", "likvida_medel_ub", 2026);
+        Engine.Recalculate(plan);
+        Assert.Equal(plan.Results.GetValue("kassaflodesanalys_1", "likvida_medel_ub", 2026), likvidaLocal, 6);
     }
 
     [Fact]
@@ -36,6 +43,7 @@ public class EditingTests
         Assert.Equal(CellError.UnknownRef, plan.Results.Get("AO_1", "lokalintakter", 2026).Error);
         Assert.NotNull(UserCellFormula.ValidateSyntax("=(1+[lokalintakter]"));
         Assert.Null(UserCellFormula.ValidateSyntax("=(1+[lokalintakter])"));
+        Assert.NotNull(UserCellFormula.ValidateSyntax("=(1+[lokalintakter]))"));
     }
 
     [Fact]

@@ -161,6 +161,8 @@ public class ReportsTests
         var other = completions.GetCompletions("=[resultatrakning].[netto", 25, "ao", "AO_1");
         Assert.Contains(other.Items, i => i.InsertText.Contains("nettoomsattning"));
         Assert.DoesNotContain(other.Items, i => i.InsertText.Contains("bostadsintakter"));
+        var after = completions.GetCompletions("=[resultatrakning].[nettoomsattning]+[bostads", 45, "ao", "AO_1");
+        Assert.Contains(after.Items, i => i.InsertText.Contains("bostadsintakter"));
 
         var functions = completions.GetCompletions("=OMF", 4, "ao", "AO_1");
         Assert.Contains(functions.Items, i => i.Kind == CompletionKind.Function && i.DisplayText.StartsWith("OMFEL"));

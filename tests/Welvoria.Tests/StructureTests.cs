@@ -24,6 +24,7 @@ public class StructureTests
         plan.Cells.Set("__procentkurvor__", "rc_intakter_kostnader_standard", 2027, "10");
         plan.Cells.Set("__procentkurvor__", "rc_intakter_kostnader_standard", 2028, "5");
         plan.CellComments.Set("AO_1", "bostadsintakter", 2026, "gammal");
+        plan.Cells.Set("skatteberakning_1", "underskott_ib", 2026, "100");
 
         var result = BudgetYearAdvancer.Advance(plan, TestPlan.Model, addTrailingYear: true);
         Engine.Recalculate(plan);
@@ -33,6 +34,7 @@ public class StructureTests
         Assert.Equal("1100", plan.Cells.Get("AO_1", "bostadsintakter", 2027));
         Assert.Null(plan.Cells.Get("AO_1", "bostadsintakter", 2026));
         Assert.Equal(1, result.DeletedCommentCount);
+        Assert.Equal("0", plan.Cells.Get("skatteberakning_1", "underskott_ib", 2027));
         Assert.Equal(2027, plan.Sheets.Single(s => s.Id == "vagn_1").StartYear);
         Assert.Equal("5", plan.Cells.Get("__procentkurvor__", "rc_intakter_kostnader_standard", 2029));
         Assert.Equal(1100 * 1.05 * 1.05, plan.Results.GetValue("AO_1", "bostadsintakter", 2029), 6);
