@@ -111,10 +111,9 @@ public static partial class BudgetYearAdvancer
         // Deletes Y-1 as well as Y. A previous advance left the balance-sheet opening seeds in its
         // old first year, which is now Y-1, so those cells go here.
         var deleteStart = oldFirst - 1;
-        var preserveOld = oldFirst + 1;
         // With N >= 2 years, plain seeds come from Y+1, the year that becomes the new first year.
         // A one-year plan has no Y+1, so it reads Y.
-        var valueSourceYear = plan.Settings.NrOfYears >= 2 ? preserveOld : oldFirst;
+        var valueSourceYear = plan.Settings.NrOfYears >= 2 ? newFirst : oldFirst;
         var oldNrOfYears = plan.Settings.NrOfYears;
 
         // A single-year plan keeps its year count rather than shrinking to zero.

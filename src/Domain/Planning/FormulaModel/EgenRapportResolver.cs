@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 
-/// <summary>Fas 1 egen-rapport-resolver.</summary>
+/// <summary>Egen-rapport-resolver.</summary>
 public static class EgenRapportResolver
 {
     /// <summary>

@@ -3,7 +3,7 @@ namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 /// <summary>Systemseeds och efter laddning (idempotent om rader redan finns).</summary>
 public static class EtikettBootstrap
 {
-    /// <summary>Seedordning: 0 nybyggnation, 1 underhall, 2 avyttring (Fas 1).</summary>
+    /// <summary>Seedordning: 0 nybyggnation, 1 underhall, 2 avyttring.</summary>
     private static readonly EtikettDefinition[] SystemEtiketterOrdered =
     [
         new()

@@ -137,12 +137,12 @@ public sealed class ExcelFormulaTranslator {
 
         // C is located as the first '!' after this name anywhere in the body; only bare letters
         // then digits are read there, so a '$' right after '!' ends the match.
-        var nameA = body.IndexOf("Summa vagnar", System.StringComparison.OrdinalIgnoreCase);
-        if (nameA < innerEnd + 2 || body[(innerEnd + 2)..nameA].Trim() is not ("" or "'")) {
+        var summaVagnarPos = body.IndexOf("Summa vagnar", System.StringComparison.OrdinalIgnoreCase);
+        if (summaVagnarPos < innerEnd + 2 || body[(innerEnd + 2)..summaVagnarPos].Trim() is not ("" or "'")) {
             return false;
         }
 
-        var bang = body.IndexOf('!', nameA);
+        var bang = body.IndexOf('!', summaVagnarPos);
         if (bang < 0 || bang + 1 >= body.Length) {
             return false;
         }
@@ -186,29 +186,29 @@ public sealed class ExcelFormulaTranslator {
             return false;
         }
 
-        var sheetB = context.ResolveSheetNameToTypeId("Summa vagnar");
-        if (sheetB == null) {
+        var sheetC = context.ResolveSheetNameToTypeId("Summa vagnar");
+        if (sheetC == null) {
             return false;
         }
 
-        var rowBId = context.ResolveRowToValravanIdOnSheet("Summa vagnar", row);
-        if (string.IsNullOrEmpty(rowBId)) {
+        var rowCId = context.ResolveRowToValravanIdOnSheet("Summa vagnar", row);
+        if (string.IsNullOrEmpty(rowCId)) {
             return false;
         }
 
         // A ref in the formula cell's own column gets no YEAR wrapper. The FormulaCellColumn > 0
         // guard keeps an unset column from matching.
-        var refB2 = context.FormulaCellColumn > 0 && col == context.FormulaCellColumn
-            ? $"[{sheetB}].[{rowBId}]"
-            : ResolveCrossSheetYearRef(context, "Summa vagnar", col, sheetB, rowBId);
+        var refC = context.FormulaCellColumn > 0 && col == context.FormulaCellColumn
+            ? $"[{sheetC}].[{rowCId}]"
+            : ResolveCrossSheetYearRef(context, "Summa vagnar", col, sheetC, rowCId);
 
-        if (refB2 == null) {
+        if (refC == null) {
             return false;
         }
 
         // Always re-emitted in this normalized form, keeping the source's numeric fallback ("" maps
         // to 0).
-        dsl = $"=IFERROR(-({refA} + {refB}) - {refB2}, {fallback})";
+        dsl = $"=IFERROR(-({refA} + {refB}) - {refC}, {fallback})";
         return true;
     }
 

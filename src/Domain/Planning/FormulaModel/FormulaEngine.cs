@@ -337,8 +337,6 @@ public class FormulaEngine
             if (sectionsDef?.Sections == null)
                 continue;
 
-            var aggSheetTypeId = sheetTypeId;
-
             var rowLookup = new Dictionary<string, (RowDefinition Row, SectionDefinition Section)>(StringComparer.Ordinal);
             foreach (var section in sectionsDef.Sections)
             {
@@ -366,7 +364,7 @@ public class FormulaEngine
                 IsSumma = sheetDef.AggregatesFrom is { Count: > 0 },
                 IsReport = sheetDef.Category == "report",
                 BaseYearIsFirstYear = UsesFirstYearAsInputBaseYear(sheet.SheetTypeId),
-                AggSheetTypeId = aggSheetTypeId,
+                AggSheetTypeId = sheetTypeId,
                 SectionsDef = sectionsDef,
                 AggregateDef = sheetDef,
                 Rows = rowLookup,
@@ -411,10 +409,9 @@ public class FormulaEngine
             }
 
             var ctx = factory.Build(sheet.Id, sheet.SheetTypeId, userCell.Id, year);
-            var fullFormula = userCell.Value;
             // Drops the one-character formula marker at the start of the value, so an IsFormula
             // cell needs at least that character.
-            var expr = fullFormula[1..];
+            var expr = userCell.Value[1..];
             plan.Results.Set(sheet.Id, userCell.Id, year,
                 FormulaEvaluator.EvalFormula(expr, ctx));
             return;
@@ -1051,8 +1048,7 @@ public class FormulaEngine
         {
             // PrevInput reads the year-1 result, so that year must already be evaluated.
             // Year-ordered passes ensure this.
-            var prev = plan.Results.GetValue(sheet.Id, row.Id, year - 1);
-            ctx.PrevInput = prev;
+            ctx.PrevInput = plan.Results.GetValue(sheet.Id, row.Id, year - 1);
         }
 
         if (UserCellFormula.TryGetExpression(raw, out var expr))
@@ -1136,8 +1132,7 @@ public class FormulaEngine
 
         if (!isBaseYear)
         {
-            var prev = plan.Results.GetValue(sheet.Id, row.Id, year - 1);
-            ctx.PrevInput = prev;
+            ctx.PrevInput = plan.Results.GetValue(sheet.Id, row.Id, year - 1);
             // Rate-curve rows take their subsequent-year percent from the curve, overriding
             // whatever the cell holds.
             if (ForecastPercentComesFromRateCurve(plan, sheet, row))

@@ -330,9 +330,7 @@ public static class GoldenCsvMismatchScanner
             if (!plan.Results.Has(summaVagnar.Id, rowId, year)) continue;
 
             // The count includes cells whose new value equals the old text.
-            var value = plan.Results.GetValue(summaVagnar.Id, rowId, year);
-            var newValue = FormatGoldenCsvNumber(value);
-            fields[4] = newValue;
+            fields[4] = FormatGoldenCsvNumber(plan.Results.GetValue(summaVagnar.Id, rowId, year));
 
             lines[i] = FormatCsvLine(fields);
             patched++;

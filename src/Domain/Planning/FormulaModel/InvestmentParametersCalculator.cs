@@ -46,7 +46,7 @@ public sealed class InvestmentParametersCalculationResult
 }
 
 /// <summary>
-/// Pure sequential investment calculator (#1062). Occupancy and investment stages are placed
+/// Pure sequential investment calculator. Occupancy and investment stages are placed
 /// on a monthly timeline from their plan-relative year and month.
 /// </summary>
 public static class InvestmentParametersCalculator
@@ -107,8 +107,8 @@ public static class InvestmentParametersCalculator
 
         List<InvestmentYearMonth> months = EnumerateMonths(timelineStart, timelineEnd).ToList();
         Dictionary<InvestmentYearMonth, double> investmentSchedule = months.ToDictionary(m => m, _ => 0.0);
-        Dictionary<InvestmentYearMonth, double> boaNorm = months.ToDictionary(m => m, _ => 0.0);
-        Dictionary<InvestmentYearMonth, double> loaNorm = months.ToDictionary(m => m, _ => 0.0);
+        Dictionary<InvestmentYearMonth, double> cumulativeBoa = months.ToDictionary(m => m, _ => 0.0);
+        Dictionary<InvestmentYearMonth, double> cumulativeLoa = months.ToDictionary(m => m, _ => 0.0);
 
         foreach (PlacedInvestmentStage placed in placedStages)
         {
@@ -141,11 +141,11 @@ public static class InvestmentParametersCalculator
             {
                 if (parameters.AreaKind == OccupancyAreaKind.Loa)
                 {
-                    loaNorm[month] += area;
+                    cumulativeLoa[month] += area;
                 }
                 else
                 {
-                    boaNorm[month] += area;
+                    cumulativeBoa[month] += area;
                 }
             }
         }
@@ -174,12 +174,10 @@ public static class InvestmentParametersCalculator
                             && p.DepreciationStart.CompareTo(month) <= 0)
                 .Sum(p => p.TotalInvestment);
 
-            double buildingStart = depreciationBase * buildingShare;
-            double landStart = depreciationBase * landShare;
             // The base is recomputed from the placed stages every month rather than carried
             // forward, so a stage enters it exactly once.
-            buildingBase = buildingStart;
-            landBase = landStart;
+            buildingBase = depreciationBase * buildingShare;
+            landBase = depreciationBase * landShare;
 
             // Annual rate spread evenly over 12 months: 800,000 × 0.02 / 12 ≈ 1,333.33 per month.
             double buildingDepreciation = buildingBase * parameters.Depreciation.BuildingDepreciationRate / 12.0;
@@ -189,8 +187,8 @@ public static class InvestmentParametersCalculator
             {
                 InvesteringNybyggnation = investmentThisMonth,
                 AckumuleradInvestering = cumulativeInvestment,
-                AckumuleradBoa = boaNorm[month],
-                AckumuleradLoa = loaNorm[month],
+                AckumuleradBoa = cumulativeBoa[month],
+                AckumuleradLoa = cumulativeLoa[month],
                 FardigstalldInvestering = completed,
                 AckumuleratByggnadsunderlag = buildingBase,
                 AckumuleratMarkanlUnderlag = landBase,

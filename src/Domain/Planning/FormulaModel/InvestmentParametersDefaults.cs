@@ -13,7 +13,7 @@ public sealed class SuggestedInvestmentStage
 }
 
 /// <summary>
-/// Factory defaults for new investment parameters (#1032, #1033).
+/// Factory defaults for new investment parameters.
 /// </summary>
 public static class InvestmentParametersDefaults
 {

@@ -64,13 +64,13 @@ public static class InvestmentParametersValidation
         if (beforeStages.Count > 0 && afterStages.Count > 0)
         {
             var minAfterOrder = afterStages.Min(s => s.Order);
-            var staggedBeforeStages = beforeStages
+            var misorderedBeforeStages = beforeStages
                 .Where(s => s.Order >= minAfterOrder)
                 .OrderBy(s => s.Order)
                 .ToList();
-            if (staggedBeforeStages.Count > 0)
+            if (misorderedBeforeStages.Count > 0)
             {
-                var names = string.Join(", ", staggedBeforeStages.Select(s => $"'{s.Name}'"));
+                var names = string.Join(", ", misorderedBeforeStages.Select(s => $"'{s.Name}'"));
                 result.Errors.Add(
                     $"Investeringsetapp {names} saknar koppling till inflyttning men ligger efter en kopplad etapp. " +
                     "Välj «Avser inflyttningsetapp» eller flytta etappen ovanför de kopplade.");

@@ -117,7 +117,7 @@ public static class KoncernAnalyticsCsvExporter
     {
         var years = plan.Settings.Years.ToArray();
         var isBalance = string.Equals(sheetTypeId, "balansrakning", StringComparison.OrdinalIgnoreCase);
-        var skipToKalkylmarginal =
+        var stopAfterNettoresultat =
             string.Equals(sheetTypeId, "resultatrakning", StringComparison.OrdinalIgnoreCase);
         var passedNettoresultat = false;
 
@@ -125,7 +125,7 @@ public static class KoncernAnalyticsCsvExporter
         {
             // On the resultatrakning sheet, export stops after the row with id "nettoresultat".
             // That row is included, but later rows and sections are not.
-            if (skipToKalkylmarginal && passedNettoresultat)
+            if (stopAfterNettoresultat && passedNettoresultat)
             {
                 break;
             }
@@ -138,7 +138,7 @@ public static class KoncernAnalyticsCsvExporter
                     continue;
                 }
 
-                if (skipToKalkylmarginal && passedNettoresultat)
+                if (stopAfterNettoresultat && passedNettoresultat)
                 {
                     break;
                 }
@@ -158,7 +158,7 @@ public static class KoncernAnalyticsCsvExporter
                     TryAppendValue(target, bolag, sheetId, row.Id, rowLabel, year, unit, plan);
                 }
 
-                if (skipToKalkylmarginal
+                if (stopAfterNettoresultat
                     && string.Equals(row.Id, "nettoresultat", StringComparison.Ordinal))
                 {
                     passedNettoresultat = true;

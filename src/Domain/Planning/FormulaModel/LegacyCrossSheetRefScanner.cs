@@ -16,13 +16,13 @@ public static class LegacyCrossSheetRefScanner
     {
         // Type ids and sheet labels are both matched case-insensitively.
         var typeIds = new HashSet<string>(knownSheetTypeIds, StringComparer.OrdinalIgnoreCase);
-        var userBlockAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var sheetLabels = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var inst in plan.Sheets)
         {
             if (!string.IsNullOrWhiteSpace(inst.Label))
             {
                 // Labels are trimmed before comparison, and blank labels never act as aliases.
-                userBlockAliases.Add(inst.Label.Trim());
+                sheetLabels.Add(inst.Label.Trim());
             }
         }
 
@@ -31,7 +31,7 @@ public static class LegacyCrossSheetRefScanner
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var outFindings = new List<string>();
 
-        foreach (var (sheetId, rowId, colIndex, raw) in plan.Cells.GetAll())
+        foreach (var (sheetId, rowId, _, raw) in plan.Cells.GetAll())
         {
             foreach (var (qualifier, refRow) in QualifiedRefs(raw))
             {
@@ -43,7 +43,7 @@ public static class LegacyCrossSheetRefScanner
                 }
 
                 // Qualifiers that match neither a type id nor a label are skipped here.
-                if (!userBlockAliases.Contains(qualifier))
+                if (!sheetLabels.Contains(qualifier))
                 {
                     continue;
                 }
@@ -83,7 +83,7 @@ public static class LegacyCrossSheetRefScanner
                             continue;
                         }
 
-                        if (!userBlockAliases.Contains(qualifier))
+                        if (!sheetLabels.Contains(qualifier))
                         {
                             continue;
                         }

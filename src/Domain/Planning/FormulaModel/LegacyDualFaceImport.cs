@@ -68,16 +68,16 @@ public static class LegacyDualFaceImport
     /// <summary>Sum two legacy numeric strings for merge; returns the other side if one is empty, and the incoming value if either is non-numeric.</summary>
     public static string MergeVagnNumericValue(string existing, string incoming)
     {
-        var j = incoming.Trim();
-        if (string.IsNullOrEmpty(j))
+        var trimmedIncoming = incoming.Trim();
+        if (string.IsNullOrEmpty(trimmedIncoming))
             return existing ?? "";
         if (string.IsNullOrEmpty(existing))
-            return j;
+            return trimmedIncoming;
         // Both sides numeric are summed. For example, "100" and "50" give "150". If either side is
         // non-numeric, the incoming text replaces the existing one.
-        if (LegacyCsvNumber.TryParse(existing, out var a) && LegacyCsvNumber.TryParse(j, out var b))
+        if (LegacyCsvNumber.TryParse(existing, out var a) && LegacyCsvNumber.TryParse(trimmedIncoming, out var b))
             return (a + b).ToString("G15", CultureInfo.InvariantCulture);
-        return j;
+        return trimmedIncoming;
     }
 
     public static void Apply(
@@ -222,11 +222,11 @@ public static class LegacyDualFaceImport
                 && !hasCompact)
                 continue;
 
-            var noSheetStart = sheetStartYear ?? planFirstYear;
+            var sheetBaseYear = sheetStartYear ?? planFirstYear;
             // Rows in start-year-sensitive vagn sections use the sheet's start year as their base,
             // or the plan's first year when the sheet has none.
-            var yearsForRow = sheetTypeId == "vagn" && IsVagnRowStartYearSensitive(model, rowId)
-                ? noSheetStart
+            var rowBaseYear = sheetTypeId == "vagn" && IsVagnRowStartYearSensitive(model, rowId)
+                ? sheetBaseYear
                 : planFirstYear;
 
             // Canonical-only input rows hold a base amount followed by yearly percentages. These
@@ -239,7 +239,7 @@ public static class LegacyDualFaceImport
                 if (rowDef.Type == "input" && IsDualFaceCanonical(detailLegacyId))
                 {
                     if (sheetTypeId == "vagn")
-                        WriteVagnCanonicalKrKvmPercentToTkr(plan, sheetId, rowId, canonicalSeries, yearsForRow, years, warnings);
+                        WriteVagnCanonicalKrKvmPercentToTkr(plan, sheetId, rowId, canonicalSeries, rowBaseYear, years, warnings);
                     else
                         WriteAoCanonicalTkrPercentToTkr(plan, sheetId, rowId, canonicalSeries, planFirstYear, years, warnings);
                 }
@@ -273,10 +273,10 @@ public static class LegacyDualFaceImport
                     var isPlainKrCompact = IsPlainKrVisas(visasByLegacyId, compactId, detailLegacyId);
                     // A kr/m² conversion needs positive area. Plain-kr rows, or rows without area,
                     // get the compact values copied as they are.
-                    if (isPlainKrCompact || GetAreaForRow(plan, sheetId, rowId, yearsForRow) <= 0)
+                    if (isPlainKrCompact || GetAreaForRow(plan, sheetId, rowId, rowBaseYear) <= 0)
                         WriteSeries(plan, sheetId, rowId, compactSeries, years, isPlainKrCompact && ShouldSkipZerosForPlainCompact(compactId));
                     else
-                        WriteVagnVariantFromCompactTotals(plan, sheetId, rowId, compactSeries, yearsForRow, years, warnings);
+                        WriteVagnVariantFromCompactTotals(plan, sheetId, rowId, compactSeries, rowBaseYear, years, warnings);
                 }
                 else
                     WriteSeries(plan, sheetId, rowId, compactSeries, years);
@@ -289,10 +289,10 @@ public static class LegacyDualFaceImport
             {
                 // When both sides are present on an input row, compact wins unless the rule below
                 // picks the canonical series.
-                if (ShouldPreferCanonicalAoInputDualFace(compactSeries, canonicalSeries, yearsForRow, compactId))
+                if (ShouldPreferCanonicalAoInputDualFace(compactSeries, canonicalSeries, rowBaseYear, compactId))
                 {
                     if (sheetTypeId == "vagn" && IsDualFaceCanonical(detailLegacyId))
-                        WriteVagnCanonicalKrKvmPercentToTkr(plan, sheetId, rowId, canonicalSeries, yearsForRow, years, warnings);
+                        WriteVagnCanonicalKrKvmPercentToTkr(plan, sheetId, rowId, canonicalSeries, rowBaseYear, years, warnings);
                     else
                         WriteAoCanonicalTkrPercentToTkr(plan, sheetId, rowId, canonicalSeries, planFirstYear, years, warnings);
                 }
@@ -316,13 +316,13 @@ public static class LegacyDualFaceImport
             if (hasCompact && hasCanonical && sheetTypeId == "vagn" && rowDef.Type == "input_formula"
                 && VagnCompactOnlyNeedsDualFaceConversion(rowId)
                 && (ShouldPreferCompactVagnTkrDualFace(compactSeries, canonicalSeries)
-                    || ShouldPreferCompactAoTkrDualFace(compactSeries, canonicalSeries, yearsForRow)))
+                    || ShouldPreferCompactAoTkrDualFace(compactSeries, canonicalSeries, rowBaseYear)))
             {
                 var isPlainKrCompact = IsPlainKrVisas(visasByLegacyId, compactId, detailLegacyId);
-                if (isPlainKrCompact || GetAreaForRow(plan, sheetId, rowId, yearsForRow) <= 0)
+                if (isPlainKrCompact || GetAreaForRow(plan, sheetId, rowId, rowBaseYear) <= 0)
                     WriteSeries(plan, sheetId, rowId, compactSeries, years, isPlainKrCompact && ShouldSkipZerosForPlainCompact(compactId));
                 else
-                    WriteVagnVariantFromCompactTotals(plan, sheetId, rowId, compactSeries, yearsForRow, years, warnings);
+                    WriteVagnVariantFromCompactTotals(plan, sheetId, rowId, compactSeries, rowBaseYear, years, warnings);
                 written.Add(writeKey);
                 continue;
             }

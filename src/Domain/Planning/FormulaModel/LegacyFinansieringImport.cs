@@ -39,16 +39,16 @@ public static class LegacyFinansieringImport
         // Results must be recalculated before TryReadUbFromResults reads them.
         engine.Recalculate(plan, null);
 
-        var legacyBl = LooksLikeLegacyBlGoalIsPercent(plan.Settings.BLGoal);
+        var blGoalLooksLikePercent = LooksLikeLegacyBlGoalIsPercent(plan.Settings.BLGoal);
 
-        if (legacyBl && TryReadUbFromReferenceCsv(valuesPath, plan.Settings.FinansieringStartYear, out var ubCsv))
+        if (blGoalLooksLikePercent && TryReadUbFromReferenceCsv(valuesPath, plan.Settings.FinansieringStartYear, out var ubCsv))
         {
             plan.Settings.UbLikvidaMedelTkr = ubCsv;
             return;
         }
 
         // A percent-like goal is never used as a UB value, and results are not consulted either.
-        if (legacyBl)
+        if (blGoalLooksLikePercent)
         {
             // BLGoal ser ut som procent och CSV innehåller inte förväntat värde:
             // lämna UbLikvidaMedelTkr orörd.
@@ -205,17 +205,17 @@ public static class LegacyFinansieringImport
             }
 
             // The first matching row decides, so a bad amount ends the search.
-            if (!TryParseReferenceCsvAmount(parts[4], out var sr))
+            if (!TryParseReferenceCsvAmount(parts[4], out var amount))
             {
                 return false;
             }
 
-            if (!IsUsableUbValue(sr))
+            if (!IsUsableUbValue(amount))
             {
                 return false; // t.ex. NoInput – kolumn saknas i export
             }
 
-            ub = sr;
+            ub = amount;
             return true;
         }
 

@@ -37,7 +37,7 @@ public sealed class LegacyImporter
     }
 
     /// <summary>Äldre sanningsvärde (t.ex. <c>Skatteberakning</c>): "-1", "1" och "True" i valfri skiftläge är på.</summary>
-    public static bool IsLegacySkatteberakningActive(string? raw) =>
+    public static bool IsLegacyTrue(string? raw) =>
         raw?.Trim() is "-1" or "1" || string.Equals(raw?.Trim(), "True", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
@@ -58,7 +58,7 @@ public sealed class LegacyImporter
             throw new InvalidDataException($"{Path.GetFileName(path)} är inte en äldre Valravan-fil.");
 
         warnings ??= new List<string>();
-        var blAuto = IsLegacySkatteberakningActive(root.Element("BLAuto")?.Value);
+        var blAuto = IsLegacyTrue(root.Element("BLAuto")?.Value);
         var plan = new PlanState
         {
             Settings = new PlanSettings
@@ -69,7 +69,7 @@ public sealed class LegacyImporter
                 BLAuto = blAuto,
                 BLGoal = LegacyCsvNumber.Parse(root.Element("BLGoal")?.Value),
                 InkluderaVagnarIFinansiering = !blAuto,
-                SkatteberakningActive = IsLegacySkatteberakningActive(root.Element("Skatteberakning")?.Value),
+                SkatteberakningActive = IsLegacyTrue(root.Element("Skatteberakning")?.Value),
             },
         };
 

@@ -200,7 +200,7 @@ public static class LegacyVacancyCurveImport
         RateCurveRow? curve;
         // An active flag picks the first non-bootstrap vacancy curve and falls back to any vacancy
         // curve. Any other text is treated as a curve label.
-        if (LegacyImporter.IsLegacySkatteberakningActive(label))
+        if (LegacyImporter.IsLegacyTrue(label))
         {
             var right = plan.RateCurves.Rows.FirstOrDefault(r =>
                 r.TypeId == TypeId && !string.Equals(r.Id, BootstrapCurveId, StringComparison.Ordinal));

@@ -6,7 +6,7 @@ using System.Xml.Linq;
 namespace Valravan.Welvoria.Domain.Planning.FormulaModel;
 
 /// <summary>
-/// Vagn plain-input rows that have <c>Spårvidd</c> but are not a normal formula (choice 1a).
+/// Vagn plain-input rows that have <c>Spårvidd</c> but are not a normal formula.
 /// Legacy saldolist: <c>Ytkostnadssrader</c> and <c>Upprakningsrader</c> entries with <c>Visas</c> = Ja / Nej carry the manual switch.
 /// </summary>
 public static class LegacyYtkostnadssraderImport

@@ -619,9 +619,9 @@ public sealed class PlanDependencyOrdering
 
             if (!allowDefaultInputFormula) return null;
 
-            var cached = sheetDef.DefaultInputFormula;
-            if (cached is not null)
-                return isBaseYear ? cached.BaseYear : cached.SubsequentYear;
+            var defaultInput = sheetDef.DefaultInputFormula;
+            if (defaultInput is not null)
+                return isBaseYear ? defaultInput.BaseYear : defaultInput.SubsequentYear;
 
             return null;
         }

@@ -55,7 +55,7 @@ public static class PlanFactory
                 ? def.Label
                 : typeId;
 
-        var billimaSkuldOn = coreSettings?.BLAuto ?? false;
+        var blAuto = coreSettings?.BLAuto ?? false;
 
         // Without core settings, inclusion of vagnar in financing is the opposite of BLAuto, so
         // true by default. With core settings the value is copied as is, including null.
@@ -64,12 +64,12 @@ public static class PlanFactory
             PlanName = coreSettings?.PlanName?.Trim() ?? "",
             FirstYear = coreSettings?.FirstYear ?? 2025,
             NrOfYears = coreSettings?.NrOfYears ?? 10,
-            BLAuto = billimaSkuldOn,
+            BLAuto = blAuto,
             BLGoal = coreSettings?.BLGoal ?? 0.75,
             FinansieringStartYear = coreSettings?.FinansieringStartYear ?? 0,
             UbLikvidaMedelTkr = coreSettings?.UbLikvidaMedelTkr,
             BeraknaVidVarjeForandring = coreSettings?.BeraknaVidVarjeForandring ?? true,
-            InkluderaVagnarIFinansiering = coreSettings == null ? !billimaSkuldOn : coreSettings.InkluderaVagnarIFinansiering,
+            InkluderaVagnarIFinansiering = coreSettings == null ? !blAuto : coreSettings.InkluderaVagnarIFinansiering,
         };
 
         // 0 means unset, so financing starts in the first plan year, e.g. 2025.

@@ -514,17 +514,17 @@ public partial class PlanRepository
 			INSERT INTO rate_curve_rows (id, type_id, label, sort_order)
 			VALUES ($id, $type, $label, $sort)
 			""";
-		var p1 = cmd.Parameters.Add("$id", SqliteType.Text);
-		var p2 = cmd.Parameters.Add("$type", SqliteType.Text);
-		var p3 = cmd.Parameters.Add("$label", SqliteType.Text);
-		var p4 = cmd.Parameters.Add("$sort", SqliteType.Integer);
+		var pId = cmd.Parameters.Add("$id", SqliteType.Text);
+		var pType = cmd.Parameters.Add("$type", SqliteType.Text);
+		var pLabel = cmd.Parameters.Add("$label", SqliteType.Text);
+		var pSort = cmd.Parameters.Add("$sort", SqliteType.Integer);
 		foreach (var r in rows)
 		{
-			p1.Value = r.Id;
-			p2.Value = r.TypeId;
-			p3.Value = r.Label;
+			pId.Value = r.Id;
+			pType.Value = r.TypeId;
+			pLabel.Value = r.Label;
 			// Unlike sheets, rate-curve rows keep their own SortOrder, not their list position.
-			p4.Value = r.SortOrder;
+			pSort.Value = r.SortOrder;
 			cmd.ExecuteNonQuery();
 		}
 	}

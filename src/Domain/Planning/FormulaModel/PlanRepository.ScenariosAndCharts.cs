@@ -186,28 +186,28 @@ FROM scenarios ORDER BY sort_order"
     {
         // first_year, nr_of_years and bl_goal use Parse, not TryParse. A present but malformed
         // value throws and aborts the load. A missing key falls back to 2025, 10 and 0.0.
-        var y0 = dict.TryGetValue("first_year", out var fy) ? int.Parse(fy) : 2025;
-        var fin0 = 0;
-        // A finansiering_start_year that is missing, unparsable or "0" leaves fin0 at 0, and the
+        var firstYear = dict.TryGetValue("first_year", out var fy) ? int.Parse(fy) : 2025;
+        var finansieringStartYear = 0;
+        // A finansiering_start_year that is missing, unparsable or "0" leaves finansieringStartYear at 0, and the
         // next line then falls back to the first year. For example, first_year "2027" with
         // finansiering_start_year "0" loads as 2027.
         if (dict.TryGetValue("finansiering_start_year", out var fsy) && int.TryParse(fsy, out var fi))
-            fin0 = fi;
-        if (fin0 == 0) fin0 = y0;
+            finansieringStartYear = fi;
+        if (finansieringStartYear == 0) finansieringStartYear = firstYear;
         double? ubLikvida = null;
         if (dict.TryGetValue("ub_likvida_medel_tkr", out var ubStr) && !string.IsNullOrWhiteSpace(ubStr)
-            && double.TryParse(ubStr, CultureInfo.InvariantCulture, out var ub0))
-            ubLikvida = ub0;
+            && double.TryParse(ubStr, CultureInfo.InvariantCulture, out var ub))
+            ubLikvida = ub;
         var navOrder = ParseVagnNavOrderToken(
             dict.TryGetValue("vagn_nav_order", out var navTok) ? navTok : null);
         return new PlanSettings
         {
             PlanName = dict.TryGetValue("plan_name", out var pn) ? pn : "",
-            FirstYear = y0,
+            FirstYear = firstYear,
             NrOfYears = dict.TryGetValue("nr_of_years", out var ny) ? int.Parse(ny) : 10,
             BLAuto = dict.TryGetValue("bl_auto", out var ba) && ba == "1",
             BLGoal = dict.TryGetValue("bl_goal", out var bg) ? double.Parse(bg, CultureInfo.InvariantCulture) : 0.0,
-            FinansieringStartYear = fin0,
+            FinansieringStartYear = finansieringStartYear,
             UbLikvidaMedelTkr = ubLikvida,
             InkluderaVagnarIFinansiering =
                 dict.TryGetValue("inkludera_vagnar", out var inc) && inc == "1",
@@ -264,7 +264,7 @@ VALUES ($cid, $sid, $rid, $seq, $sct, $ax, $rub)";
         using var cmdScen = conn.CreateCommand();
         cmdScen.CommandText = @"INSERT INTO chart_scenarios (chart_id, scenario_id)
 VALUES ($cid, $scenid)";
-        var sid2 = cmdScen.Parameters.Add("$cid", SqliteType.Text);
+        var pScenChartId = cmdScen.Parameters.Add("$cid", SqliteType.Text);
         var sscen = cmdScen.Parameters.Add("$scenid", SqliteType.Text);
 
         for (int i = 0; i < charts.Count; i++)
@@ -298,7 +298,7 @@ VALUES ($cid, $scenid)";
 
             foreach (var sid in c.ScenarioIds)
             {
-                sid2.Value = c.Id;
+                pScenChartId.Value = c.Id;
                 sscen.Value = sid;
                 cmdScen.ExecuteNonQuery();
             }

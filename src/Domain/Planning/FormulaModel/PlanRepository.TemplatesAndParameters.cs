@@ -13,12 +13,12 @@ namespace Valravan.Welvoria.Domain.Planning.FormulaModel
             // Writes every template with its values, then the section bindings. Only INSERTs are
             // issued, so rows already in the tables stay. Each command is built once and its
             // parameters are rebound for every row.
-            using var delCmd = conn.CreateCommand();
-            delCmd.CommandText = "INSERT INTO kvm_templates (id, label, sort_order)\r\n" +
+            using var templateCmd = conn.CreateCommand();
+            templateCmd.CommandText = "INSERT INTO kvm_templates (id, label, sort_order)\r\n" +
                                  "VALUES ($id, $label, $sort)";
-            var pId = delCmd.Parameters.Add("$id", SqliteType.Text);
-            var pLabel = delCmd.Parameters.Add("$label", SqliteType.Text);
-            var pSort = delCmd.Parameters.Add("$sort", SqliteType.Integer);
+            var pId = templateCmd.Parameters.Add("$id", SqliteType.Text);
+            var pLabel = templateCmd.Parameters.Add("$label", SqliteType.Text);
+            var pSort = templateCmd.Parameters.Add("$sort", SqliteType.Integer);
 
             using var valCmd = conn.CreateCommand();
             valCmd.CommandText = "INSERT INTO kvm_template_values (template_id, row_id, value)\r\n" +
@@ -32,7 +32,7 @@ namespace Valravan.Welvoria.Domain.Planning.FormulaModel
                 pId.Value = tmpl.Id;
                 pLabel.Value = tmpl.Label;
                 pSort.Value = tmpl.SortOrder;
-                delCmd.ExecuteNonQuery();
+                templateCmd.ExecuteNonQuery();
                 // Value rows carry the template id, so a template's values follow its own row in
                 // the loop.
                 foreach ((string row, double value) in tmpl.Values)

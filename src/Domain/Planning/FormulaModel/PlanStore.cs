@@ -44,13 +44,13 @@ public class PlanSettings {
     /// </summary>
     public bool DupontUseMarknadsvarde { get; set; }
 
-    /// <summary>Bredd på aktiv + grannkolumn i träd/Excel och vagn/verktyg under vagn (glas2paarl 3.170).</summary>
+    /// <summary>Bredd på aktiv + grannkolumn i träd/Excel och vagn/verktyg under vagn.</summary>
     public double? TreeNavPanelWidthPx { get; set; }
 
     /// <summary>Undre vagnfliken bredd när <see cref="TreeNavPanelWidthPx"/> är null.</summary>
     public double? VagnToolsPanelWidthPx { get; set; }
 
-    /// <summary>Referensv-panelen bredd inuti verktygskolumnen (glas2paarl 3.177; ämne E oberoende av B/C).</summary>
+    /// <summary>Referensv-panelen bredd inuti verktygskolumnen.</summary>
     public double? FormulaRefPanelWidthPx { get; set; }
 
     /// <summary>

@@ -60,7 +60,7 @@ public static class ProjektrapportFilter
         {
             // Casting to int? makes FirstOrDefault return null when no year has a value, instead
             // of 0. Example: {2024: 0.3, 2025: 12, 2026: 7} gives 2025.
-            var visingsYear = raVarden
+            var firstYearWithValue = raVarden
                 .Where(kv => !IsEmptyValue(kv.Value))
                 .OrderBy(kv => kv.Key)
                 .Select(kv => (int?)kv.Key)
@@ -71,7 +71,7 @@ public static class ProjektrapportFilter
             // null.
             foreach (var y in raVarden.Keys)
             {
-                if (visingsYear.HasValue && y == visingsYear.Value)
+                if (firstYearWithValue.HasValue && y == firstYearWithValue.Value)
                 {
                     // The raw value is kept unrounded.
                     dict[y] = raVarden[y];

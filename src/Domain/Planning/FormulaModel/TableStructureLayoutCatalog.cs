@@ -189,13 +189,13 @@ public sealed class TableStructureLayoutCatalog
     /// The IsHeading flag is not checked here. Among rows with a matching name, the lowest RowOrder
     /// wins.
     /// </summary>
-    private static TsvRow? FindSectionRow(List<TsvRow> tabRows, string sectionHeading) =>
+    private static CsvRow? FindSectionRow(List<CsvRow> tabRows, string sectionHeading) =>
         tabRows
             .Where(r => NamesMatch(r.Name, sectionHeading))
             .OrderBy(r => r.RowOrder)
             .FirstOrDefault();
 
-    private static TsvRow? FindDataRow(List<TsvRow> tabRows, RowDefinition row, HashSet<string> usedLegacy)
+    private static CsvRow? FindDataRow(List<CsvRow> tabRows, RowDefinition row, HashSet<string> usedLegacy)
     {
         // A LegacyId match wins over any name match. It takes the first such row in file order and
         // ignores usedLegacy.
@@ -280,7 +280,7 @@ public sealed class TableStructureLayoutCatalog
         return v;
     }
 
-    private sealed record TsvRow(
+    private sealed record CsvRow(
         string Tab,
         string LegacyId,
         string Name,
@@ -295,9 +295,9 @@ public sealed class TableStructureLayoutCatalog
     /// LegacyId, Name, RowOrder, IsHeading, HeadingBold, HeadingFontSize, BlankAfter. Tab keys are
     /// case-sensitive.
     /// </summary>
-    private static Dictionary<string, List<TsvRow>> ParseCsv(string text)
+    private static Dictionary<string, List<CsvRow>> ParseCsv(string text)
     {
-        var result = new Dictionary<string, List<TsvRow>>(StringComparer.Ordinal);
+        var result = new Dictionary<string, List<CsvRow>>(StringComparer.Ordinal);
         // Input is read one line at a time, so a quoted field cannot span lines.
         using var r = new StringReader(text);
         var header = r.ReadLine();
@@ -328,10 +328,10 @@ public sealed class TableStructureLayoutCatalog
             var headingFont = cols[6].Trim();
             var blankAfter = cols[7].Trim();
 
-            var row = new TsvRow(tab, legacyId, name, rowOrder, isHeading, headingBold, headingFont, blankAfter);
+            var row = new CsvRow(tab, legacyId, name, rowOrder, isHeading, headingBold, headingFont, blankAfter);
             if (!result.TryGetValue(tab, out var list))
             {
-                list = new List<TsvRow>();
+                list = new List<CsvRow>();
                 result[tab] = list;
             }
 

@@ -166,7 +166,7 @@ public static class UserBlockEditor
     {
         if (region.RowCount <= 1 || row < 1 || row > region.RowCount)
             return false;
-        var prefix = region.Kind;
+        var kind = region.Kind;
         var newCells = new List<UserBlockCell>();
         foreach (var c in region.Cells)
         {
@@ -182,7 +182,7 @@ public static class UserBlockEditor
                 {
                     Row = newR,
                     Col = c.Col,
-                    Id = UserBlockRegion.MakeCellId(prefix, newR, c.Col),
+                    Id = UserBlockRegion.MakeCellId(kind, newR, c.Col),
                     Value = c.Value,
                     ValueKind = c.ValueKind,
                     HorizontalAlign = c.HorizontalAlign,
@@ -203,7 +203,7 @@ public static class UserBlockEditor
     {
         if (region.ColCount <= 1 || col < 1 || col > region.ColCount)
             return false;
-        var prefix = region.Kind;
+        var kind = region.Kind;
         var newCells = new List<UserBlockCell>();
         foreach (var c in region.Cells)
         {
@@ -218,7 +218,7 @@ public static class UserBlockEditor
                 {
                     Row = c.Row,
                     Col = newC,
-                    Id = UserBlockRegion.MakeCellId(prefix, c.Row, newC),
+                    Id = UserBlockRegion.MakeCellId(kind, c.Row, newC),
                     Value = c.Value,
                     ValueKind = c.ValueKind,
                     HorizontalAlign = c.HorizontalAlign,

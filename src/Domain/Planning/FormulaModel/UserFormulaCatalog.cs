@@ -57,15 +57,14 @@ public static class UserFormulaCatalog
         var names = NameRegistry.Build(model, plan);
         var bySheet = new Dictionary<string, List<UserFormulaListEntry>>(StringComparer.Ordinal);
 
-        foreach (var (sheetId, rowId, col, formula) in plan.Cells.GetAll())
+        foreach (var (sheetId, rowId, year, formula) in plan.Cells.GetAll())
         {
-            if (!UserDefinedFormula.IsStructuredCell(model, plan, sheetId, rowId, col, formula))
+            if (!UserDefinedFormula.IsStructuredCell(model, plan, sheetId, rowId, year, formula))
                 continue;
 
             var rowLabel = names.GetRowLabel(rowId);
-            var letter = col;
-            // The display is the row label, a hyphen, then the column value.
-            var display = $"{rowLabel}-{letter}";
+            // The display is the row label, a hyphen, then the year.
+            var display = $"{rowLabel}-{year}";
 
             AddEntry(bySheet, sheetId, new UserFormulaListEntry(
                 display,
@@ -73,7 +72,7 @@ public static class UserFormulaCatalog
                     sheetId,
                     UserFormulaTargetKind.StructuredCell,
                     RowId: rowId,
-                    Year: col,
+                    Year: year,
                     BlockKind: null,
                     BlockRow: null,
                     BlockCol: null)));

@@ -13,12 +13,11 @@ public static class VagnTemplateBootstrap
         if (plan.VagnTemplates.Count == 0)
             plan.VagnTemplates = VagnDefaultTemplatesBuilder.BuildFromEmbeddedResources(model);
 
-        string? nybyggnIdFirst = plan.VagnTemplates.FirstOrDefault(t =>
+        string? nybyggnId = plan.VagnTemplates.FirstOrDefault(t =>
             t.Id == "tmpl_nybyggnation")?.Id;
         // If "tmpl_nybyggnation" is absent, the first template is used. If the list is empty,
         // sheets stay unassigned.
-        nybyggnIdFirst ??= plan.VagnTemplates.FirstOrDefault()?.Id;
-        string? nybyggnId = nybyggnIdFirst;
+        nybyggnId ??= plan.VagnTemplates.FirstOrDefault()?.Id;
 
         foreach (var s in plan.Sheets)
         {
