@@ -135,7 +135,7 @@ namespace Valravan.Welvoria.Printing
                 TranslateTransform  = new LvcPoint(0f, LabelVerticalOffset)
             };
 
-            var entry = new StackLayout
+            return new StackLayout
             {
                 Padding             = new Padding(CellHorizontalPadding, CellVerticalPadding),
                 VerticalAlignment   = LiveChartsCore.Drawing.Align.Middle,
@@ -143,7 +143,6 @@ namespace Valravan.Welvoria.Printing
                 Orientation         = LiveChartsCore.Drawing.ContainerOrientation.Horizontal,
                 Children            = [miniature, label]
             };
-            return entry;
         }
 
         private int ComputeColumnCount(int entryCount)

@@ -160,14 +160,14 @@ public sealed class SyncRootDetector : ISyncRootDetector
 
         try
         {
-            using var uf = Registry.CurrentUser.OpenSubKey(
+            using var accounts = Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\OneDrive\Accounts");
-            if (uf == null)
+            if (accounts == null)
                 return list;
 
-            foreach (var keyName in uf.GetSubKeyNames())
+            foreach (var keyName in accounts.GetSubKeyNames())
             {
-                using var acct = uf.OpenSubKey(keyName);
+                using var acct = accounts.OpenSubKey(keyName);
                 Add(acct?.GetValue("UserFolder") as string);
 
                 using var tenants = acct?.OpenSubKey("Tenants");

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace Valravan.Welvoria.UI.Diagnostics;
 
-/// <summary>Temporär NDJSON-logg till repo-root när lösningsfilen hittas (session f52d95).</summary>
+/// <summary>Temporär NDJSON-logg till repo-root när lösningsfilen hittas.</summary>
 internal static class DebugAgentLog
 {
     /// <summary>

@@ -239,7 +239,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             double rightMin = double.MaxValue, rightMax = double.MinValue;
 
             // Collect series; columns are put before lines at the end.
-            var amountSeries = new List<ISeries>();
+            var series = new List<ISeries>();
             // Colors come from the row index before the final sort. OrderBy is stable, so rows
             // keep their relative order within columns and within lines.
             for (int i = 0; i < chart.RowReferences.Count; i++)
@@ -252,7 +252,7 @@ namespace Valravan.Welvoria.UI.ViewModels
                 int axisIdx = (hasLeft && hasRight && rowRef.Axis == ChartAxis.Right) ? 1 : 0;
                 // When only right-axis rows exist, YAxes holds just the percent axis at index 0,
                 // so these rows must scale at 0.
-                amountSeries.Add(MakeSeries(rowRef.SeriesChartType, values, name, i, axisIdx));
+                series.Add(MakeSeries(rowRef.SeriesChartType, values, name, i, axisIdx));
 
                 // Left = amount (kr), right = percent (%) — independent scales
                 if (rowRef.Axis == ChartAxis.Left)
@@ -316,7 +316,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             YAxes = [.. yAxesList];
 
             // Columns first, then lines, so the columns do not cover the lines.
-            Series = [.. amountSeries
+            Series = [.. series
                 .OrderBy(s => s is LiveChartsCore.SkiaSharpView.LineSeries<double> ? 1 : 0)];
         }
 

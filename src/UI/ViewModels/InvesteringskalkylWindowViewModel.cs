@@ -632,7 +632,7 @@ public sealed class InvesteringskalkylWindowViewModel : ViewModelBase, IDisposab
     /// <summary>
     /// Frozen brushes cannot be changed. This lets the static instances be shared by every window.
     /// </summary>
-    private static SolidColorBrush Freeze(byte r, byte g, byte b)
+    private static SolidColorBrush CreateFrozenBrush(byte r, byte g, byte b)
     {
         var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
         brush.Freeze();
@@ -643,11 +643,11 @@ public sealed class InvesteringskalkylWindowViewModel : ViewModelBase, IDisposab
     /// Static fields are initialised before any instance, so the property initialisers above can
     /// use these brushes.
     /// </summary>
-    private static readonly SolidColorBrush NuvardePctBelowMinus10Bg = Freeze(253, 233, 217);
-    private static readonly SolidColorBrush NuvardePctBelowMinus10Fg = Freeze(99, 37, 35);
-    private static readonly SolidColorBrush NuvardePctNonNegativeBg = Freeze(68, 221, 155);
-    private static readonly SolidColorBrush NuvardePctNonNegativeFg = Freeze(79, 98, 40);
-    private static readonly SolidColorBrush NuvardePctNearZeroBg = Freeze(255, 255, 0);
-    private static readonly SolidColorBrush NuvardePctDefaultFg = Freeze(33, 33, 33);
+    private static readonly SolidColorBrush NuvardePctBelowMinus10Bg = CreateFrozenBrush(253, 233, 217);
+    private static readonly SolidColorBrush NuvardePctBelowMinus10Fg = CreateFrozenBrush(99, 37, 35);
+    private static readonly SolidColorBrush NuvardePctNonNegativeBg = CreateFrozenBrush(68, 221, 155);
+    private static readonly SolidColorBrush NuvardePctNonNegativeFg = CreateFrozenBrush(79, 98, 40);
+    private static readonly SolidColorBrush NuvardePctNearZeroBg = CreateFrozenBrush(255, 255, 0);
+    private static readonly SolidColorBrush NuvardePctDefaultFg = CreateFrozenBrush(33, 33, 33);
     private static readonly SolidColorBrush NuvardePctTransparentBg = Brushes.Transparent;
 }

@@ -495,10 +495,10 @@ public sealed class InvestmentParametersWindowViewModel : ViewModelBase
     {
         var moments = OccupancyStages.Select(o => o.Stage).ToList();
         var linked = InvestmentStages.Select(s => s.Stage).ToList();
-        var suggestedHouse = InvestmentParametersDefaults.SuggestLinkedOccupancyStageId(moments, linked);
+        var suggestedOccupancyStageId = InvestmentParametersDefaults.SuggestLinkedOccupancyStageId(moments, linked);
         var suggestedName = InvestmentParametersDefaults.SuggestDefaultInvestmentStageName(linked);
         // A default stage lasts 12 months and has a cost of 0 per square metre.
-        AppendInvestmentStage(suggestedName, 12, 0, suggestedHouse);
+        AppendInvestmentStage(suggestedName, 12, 0, suggestedOccupancyStageId);
     }
 
     private void AppendInvestmentStage(

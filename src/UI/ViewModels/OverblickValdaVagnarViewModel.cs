@@ -104,7 +104,7 @@ public sealed class OverblickValdaVagnarViewModel
     /// <summary>Påminnelsetext om inget val är gjort.</summary>
     public const string EmptyStateText = "Inga vagnar är markerade för summering";
 
-    private readonly PlanViewModel _plan;
+    private readonly PlanViewModel _planVm;
 
     public OverblickValdaVagnarViewModel(
         PlanViewModel plan,
@@ -112,7 +112,7 @@ public sealed class OverblickValdaVagnarViewModel
         string selectedRowId,
         RowDefinition selectedRowDefinition)
     {
-        _plan = plan;
+        _planVm = plan;
         AvailableRowChoices = availableRowChoices;
         SelectedRowId = selectedRowId;
         SelectedRowDefinition = selectedRowDefinition;
@@ -136,7 +136,7 @@ public sealed class OverblickValdaVagnarViewModel
     {
         // SelectedRowId is get-only, so this instance keeps its old value. The new id goes only to
         // the plan.
-        _plan.SetOverblickValdaVagnarSelectedRowId(newRowId);
+        _planVm.SetOverblickValdaVagnarSelectedRowId(newRowId);
     }
 
     /// <summary>Byter till vagn-sheeten och väljer raden <see cref="SelectedRowId"/>.</summary>
@@ -144,7 +144,7 @@ public sealed class OverblickValdaVagnarViewModel
     {
         // The row id comes from this panel's selection, so every vagn link jumps to the same row
         // type in its own sheet.
-        _plan.NavigateToVagnRow(vagnSheetId, SelectedRowId);
+        _planVm.NavigateToVagnRow(vagnSheetId, SelectedRowId);
     }
 
     /// <summary>Kandidat-rader ur vagn-schemat: alla valbara rader i schema-ordning. Om samma rad-id

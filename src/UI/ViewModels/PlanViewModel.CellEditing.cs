@@ -26,8 +26,8 @@ public partial class PlanViewModel : ViewModelBase
         if (row.IsEgenRapportInputRow && _plan != null)
         {
             var rep = GetOrCreateEgenRapportConfig(row.SheetId);
-            var ksKvm = NameRegistry.Build(_model, _plan);
-            value = EgenRapportFormulaResolver.ResolveDisplayFormulaToStorage(value, rep, ksKvm);
+            var names = NameRegistry.Build(_model, _plan);
+            value = EgenRapportFormulaResolver.ResolveDisplayFormulaToStorage(value, rep, names);
         }
 
         var prevRaw = row.GetRawInput(year) ?? "";
@@ -277,8 +277,8 @@ public partial class PlanViewModel : ViewModelBase
         var raw = row.GetRawInput(year) ?? "";
         if (!row.IsEgenRapportInputRow || _plan == null || _model == null)
             return raw;
-        var ks = NameRegistry.Build(_model, _plan);
-        return EgenRapportFormulaResolver.PrettifyFormulaForDisplay(raw, ks);
+        var names = NameRegistry.Build(_model, _plan);
+        return EgenRapportFormulaResolver.PrettifyFormulaForDisplay(raw, names);
     }
 
     private void SyncFormulaBarFromCommittedCell(RowViewModel row, int year)

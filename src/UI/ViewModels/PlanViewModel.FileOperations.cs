@@ -367,15 +367,15 @@ public partial class PlanViewModel
         if (_plan == null)
             return true;
 
-        var libraryFileName = _documentPath;
-        if (string.IsNullOrEmpty(libraryFileName))
+        var path = _documentPath;
+        if (string.IsNullOrEmpty(path))
         {
-            libraryFileName = _dialogService.ShowSaveDialog(
+            path = _dialogService.ShowSaveDialog(
                 "Valravan2-filer (*.valravan2)|*.valravan2",
                 "Spara plan",
                 SuggestedSaveDialogFileNameForValravan2());
             // Cancelling the Save dialog counts as not saved.
-            if (libraryFileName == null)
+            if (path == null)
                 return false;
         }
 
@@ -383,14 +383,14 @@ public partial class PlanViewModel
         // current document. _documentPath is compared as stored, so it must already be a full path
         // for the match to succeed.
         if (IsCheckedOutByMe && !string.IsNullOrEmpty(_documentPath)
-            && string.Equals(Path.GetFullPath(libraryFileName), _documentPath, StringComparison.OrdinalIgnoreCase))
+            && string.Equals(Path.GetFullPath(path), _documentPath, StringComparison.OrdinalIgnoreCase))
         {
             return TrySaveWithCheckoutHandlingConflicts(false);
         }
 
         try
         {
-            SaveToFile(libraryFileName);
+            SaveToFile(path);
             return true;
         }
         catch (SaveBlockedReadOnlyException)
@@ -474,7 +474,7 @@ public partial class PlanViewModel
             return;
         if (!_model.SheetTypes.TryGetValue("vagn", out var vagnST) || vagnST.Sections == null)
             return;
-        string? tid = null;
+        string? targetRowId = null;
         foreach (var sec in vagnST.Sections)
         {
             if (!string.Equals(sec.Heading?.Trim(), sectionHeading.Trim(), StringComparison.Ordinal))
@@ -483,31 +483,31 @@ public partial class PlanViewModel
             {
                 if (r.Type == "input_formula" && r.SubsequentInput)
                 {
-                    tid = r.Id;
+                    targetRowId = r.Id;
                     break;
                 }
             }
 
-            if (tid == null)
+            if (targetRowId == null)
             {
                 foreach (var r in sec.Rows)
                 {
                     if (r.Type == "input_formula")
                     {
-                        tid = r.Id;
+                        targetRowId = r.Id;
                         break;
                     }
                 }
             }
 
             // A formula row was found, so the plain input fallback is skipped.
-            if (tid != null)
+            if (targetRowId != null)
                 break;
             foreach (var r in sec.Rows)
             {
                 if (r.Type == "input")
                 {
-                    tid = r.Id;
+                    targetRowId = r.Id;
                     break;
                 }
             }
@@ -515,10 +515,10 @@ public partial class PlanViewModel
             break;
         }
 
-        if (tid == null)
+        if (targetRowId == null)
             return;
         var y = _plan.Settings.FirstYear;
         ReselectSheetById(KvmTemplateNavigationSheetId);
-        KvmTemplateEditorCellFocusRequested?.Invoke(tid, y);
+        KvmTemplateEditorCellFocusRequested?.Invoke(targetRowId, y);
     }
 }

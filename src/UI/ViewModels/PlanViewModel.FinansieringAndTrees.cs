@@ -400,7 +400,7 @@ namespace Valravan.Welvoria.UI.ViewModels
                 {
                     // These SheetInstance objects are navigation entries only and are never added
                     // to _plan.Sheets.
-                    var hpp = new SheetInstance
+                    var procentkurvorSheet = new SheetInstance
                     {
                         Id = ProcentkurvorNavigationSheetId,
                         SheetTypeId = "procentkurvor_editor",
@@ -408,8 +408,8 @@ namespace Valravan.Welvoria.UI.ViewModels
                         Summera = false
                     };
                     paramCluster.Children.Add(new SheetTreeNode(
-                        hpp.Label,
-                        new SheetViewModel(hpp, null),
+                        procentkurvorSheet.Label,
+                        new SheetViewModel(procentkurvorSheet, null),
                         null,
                         null));
                 }
@@ -596,9 +596,8 @@ namespace Valravan.Welvoria.UI.ViewModels
         /// <summary>Öppnar diagrammet i en ny flik (högst 4 flikar); finns redan 4 används första fliken som inte är aktiv.</summary>
         public int OpenChartInNewPane(ChartDefinition chart)
         {
-            const int maxPanes = 4;
             int newPaneIndex;
-            if (_panes.Count < maxPanes)
+            if (_panes.Count < MaxPanes)
             {
                 // The current view is captured before the new pane is added and becomes active
                 // elsewhere.

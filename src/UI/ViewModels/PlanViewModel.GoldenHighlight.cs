@@ -99,7 +99,7 @@ namespace Valravan.Welvoria.UI.ViewModels
 
                 // The pane count is restored within 1 to 4. For example, 6 saved panes become 4,
                 // and 0 become 1.
-                while (_panes.Count < Math.Min(savedPaneCount, 4))
+                while (_panes.Count < Math.Min(savedPaneCount, MaxPanes))
                     _panes.Add(new GridPaneViewModel(_panes.Count, BuildPaneHeaderLabel, BuildPaneHeaderChromeBrush));
                 while (_panes.Count > Math.Max(1, savedPaneCount))
                     _panes.RemoveAt(_panes.Count - 1);
@@ -443,8 +443,7 @@ namespace Valravan.Welvoria.UI.ViewModels
                 foreach (var row in AllPaneRows())
                     row.NotifyGoldenHighlightChanged();
                 RefreshTreeNavRowBackgrounds();
-                var fm = CountGoldenFormulaMismatches();
-                StatusText = $"{menuLabel}: {fm} formelceller avviker från CSV — klicka «{menuLabel}» igen för att rensa";
+                StatusText = $"{menuLabel}: {CountGoldenFormulaMismatches()} formelceller avviker från CSV — klicka «{menuLabel}» igen för att rensa";
             }
             catch (Exception fex)
             {

@@ -282,7 +282,7 @@ public partial class PlanViewModel
                     return;
                 list.RemoveAll(x => string.Equals(x, full, StringComparison.OrdinalIgnoreCase));
                 list.Insert(0, full);
-                while (list.Count > 10)
+                while (list.Count > MaxRecentFiles)
                     list.RemoveAt(list.Count - 1);
                 WriteAllLinesWithWriteThrough(RecentMruPath, list);
             });

@@ -418,7 +418,7 @@ public partial class PlanViewModel : ViewModelBase
     private void AddPane()
     {
         // At most four panes, and none can be added without a loaded plan.
-        if (_panes.Count >= 4 || _plan == null) return;
+        if (_panes.Count >= MaxPanes || _plan == null) return;
         UiBusyCursor.RunUntilIdle(AddPaneCore);
     }
 
@@ -655,12 +655,12 @@ public partial class PlanViewModel : ViewModelBase
                 return new PaneBackRestoreSnapshot(
                     this._formulaContextRow.RowId,
                     PaneBackRestoreKind.DataYearPlan,
-                    new int?(_formulaContextYear.Value));
+                    _formulaContextYear);
             case FormulaContextKind.Ib when this._formulaContextYear != null:
                 return new PaneBackRestoreSnapshot(
                     this._formulaContextRow.RowId,
                     PaneBackRestoreKind.DataYearIb,
-                    new int?(_formulaContextYear.Value));
+                    _formulaContextYear);
             case FormulaContextKind.Label:
                 return new PaneBackRestoreSnapshot(
                     this._formulaContextRow.RowId,

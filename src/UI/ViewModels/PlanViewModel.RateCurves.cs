@@ -477,7 +477,7 @@ public partial class PlanViewModel : ViewModelBase
     private void NavigateToProcentkurvorAndFocusCurve(string curveRowId)
     {
         // The no-curve sentinel has no row in Procentkurvor, so there is nothing to navigate to.
-        if (_plan == null || string.IsNullOrEmpty(curveRowId) || curveRowId == "__valravan_no_curve__")
+        if (_plan == null || string.IsNullOrEmpty(curveRowId) || curveRowId == RateCurveStore.NoCurveBindingId)
         {
             return;
         }
@@ -500,7 +500,7 @@ public partial class PlanViewModel : ViewModelBase
         // A row with no binding preselects the no-curve entry rather than nothing.
         return _plan.RateCurves.RowBindings.TryGetValue(bindingKey, out var bound)
             ? bound
-            : "__valravan_no_curve__";
+            : RateCurveStore.NoCurveBindingId;
     }
 
     private void ApplyRateCurveBinding(string sheetId, string aoRowId, string rateCurveTypeId, string curveRowId)
@@ -514,9 +514,9 @@ public partial class PlanViewModel : ViewModelBase
         // written as an entry, not removed.
         var key = RateCurveStore.BindingKey(sheetId, aoRowId);
         var stdId = _plan.RateCurves.TryGetDefaultRowIdForType(rateCurveTypeId);
-        if (curveRowId == "__valravan_no_curve__")
+        if (curveRowId == RateCurveStore.NoCurveBindingId)
         {
-            _plan.RateCurves.RowBindings[key] = "__valravan_no_curve__";
+            _plan.RateCurves.RowBindings[key] = RateCurveStore.NoCurveBindingId;
             return;
         }
 
@@ -607,7 +607,7 @@ public partial class PlanViewModel : ViewModelBase
             .ToList();
         var list = new List<RateCurveListItem>
         {
-            new() { Id = "__valravan_no_curve__", Label = "Ingen vald kurva" }
+            new() { Id = RateCurveStore.NoCurveBindingId, Label = "Ingen vald kurva" }
         };
         list.AddRange(inType);
         return list;
@@ -776,7 +776,7 @@ public partial class PlanViewModel : ViewModelBase
 
         VakanskurvaBulkCurves.Add(new RateCurveListItem
         {
-            Id = "__valravan_no_curve__",
+            Id = RateCurveStore.NoCurveBindingId,
             Label = "Ingen vald kurva"
         });
         foreach (var r in _plan.RateCurves.Rows

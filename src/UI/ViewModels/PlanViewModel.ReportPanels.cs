@@ -525,16 +525,16 @@ public partial class PlanViewModel : ViewModelBase
             return;
         }
 
-        foreach (var org in TreeNodes)
+        foreach (var cluster in TreeNodes)
         {
-            foreach (var cluster in org.Children)
+            foreach (var node in cluster.Children)
             {
-                if (cluster.Sheet?.Sheet.Id == sheetId)
+                if (node.Sheet?.Sheet.Id == sheetId)
                 {
-                    org.IsExpanded = true;
                     cluster.IsExpanded = true;
-                    cluster.IsSelected = true;
-                    SelectedSheet = cluster.Sheet;
+                    node.IsExpanded = true;
+                    node.IsSelected = true;
+                    SelectedSheet = node.Sheet;
                     return;
                 }
             }
@@ -615,8 +615,7 @@ public partial class PlanViewModel : ViewModelBase
 
     private string? FirstVisibleAoSheetIdForShortcut()
     {
-        var s = FindFirstVisibleAoSheetInstanceForShortcut();
-        return s?.Id;
+        return FindFirstVisibleAoSheetInstanceForShortcut()?.Id;
     }
 
     private static string? ShortcutHintForReportSheetTypeId(string sheetTypeId)
@@ -758,8 +757,8 @@ public partial class PlanViewModel : ViewModelBase
         if (ShowVagnSidePanel && ActivePane.SelectedSheet != null
             && string.Equals(ActivePane.SelectedSheet.Sheet.SheetTypeId, "vagn", StringComparison.OrdinalIgnoreCase))
         {
-            var vinst = ActivePane.SelectedSheet!.Sheet;
-            ApplyVagnMallTrioRespectingPrimarEtikett(vinst, vinst.VagnTemplateId, _plan!);
+            var vagnSheet = ActivePane.SelectedSheet!.Sheet;
+            ApplyVagnMallTrioRespectingPrimarEtikett(vagnSheet, vagnSheet.VagnTemplateId, _plan!);
         }
 
         RefreshEtikettList();

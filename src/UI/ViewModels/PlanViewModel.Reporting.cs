@@ -152,7 +152,6 @@ public partial class PlanViewModel
             return;
         }
 
-        var labelDef = vagnRow;
         // One row per included vagn, all sharing the chosen row definition; the vagn id is passed
         // as the sheet id so each row reads that vagn's values.
         foreach (var vagn in included)
@@ -161,7 +160,7 @@ public partial class PlanViewModel
                 parent,
                 OverblickValdaVagnarRowKind.VagnProjection,
                 vagn.Id,
-                labelDef,
+                vagnRow,
                 _plan,
                 registry,
                 years,
@@ -207,8 +206,8 @@ public partial class PlanViewModel
         // before its heading is added.
         foreach (var sektion in cfg.Sektioner)
         {
-            var forsaljdaVagnar = ProjektrapportFilter.VagnarISektion(_plan, sektion, cfg.InkluderaBaraValdaVagnar);
-            if (forsaljdaVagnar.Count == 0 && cfg.DoljTommaRaderOchSektioner)
+            var vagnarISektion = ProjektrapportFilter.VagnarISektion(_plan, sektion, cfg.InkluderaBaraValdaVagnar);
+            if (vagnarISektion.Count == 0 && cfg.DoljTommaRaderOchSektioner)
                 continue;
 
             var radVmar = new List<RowViewModel>();
@@ -223,7 +222,7 @@ public partial class PlanViewModel
                     continue;
 
                 var perVagnValues = new List<RowViewModel>();
-                foreach (var vagn in forsaljdaVagnar)
+                foreach (var vagn in vagnarISektion)
                 {
                     var raw = ReadProjektrapportRawValues(vagn.Id, rad.VagnRowId, years);
                     var filtered = ProjektrapportFilter.FiltreraKolumner(raw, rad.KolumnLage);

@@ -37,12 +37,12 @@ public partial class PlanViewModel : ViewModelBase
 
     private void ScenarioSave(object? parameter)
     {
-        if (_plan == null || parameter is not ScenarioTreeNode { Scenario: { } node }) return;
+        if (_plan == null || parameter is not ScenarioTreeNode { Scenario: { } scenario }) return;
         if (!EnsureCanEditPlan())
             return;
         EnsureResultsFresh();
-        ScenarioManager.UpdateScenario(node, _plan);
-        StatusText = "Scenario \"" + node.Name + "\" sparat";
+        ScenarioManager.UpdateScenario(scenario, _plan);
+        StatusText = "Scenario \"" + scenario.Name + "\" sparat";
         NotifyActiveScenarioDisplayChanged();
         RefreshEgenRapportAfterScenarioChange();
     }
@@ -55,14 +55,14 @@ public partial class PlanViewModel : ViewModelBase
 
     private void ScenarioDelete(object? parameter)
     {
-        if (_plan == null || parameter is not ScenarioTreeNode { Scenario: { } node }) return;
+        if (_plan == null || parameter is not ScenarioTreeNode { Scenario: { } scenario }) return;
         if (!EnsureCanEditPlan())
             return;
-        if (!_dialogService.ShowYesNo($"Ta bort scenariot \"{node.Name}\"?", "Ta bort scenario")) return;
+        if (!_dialogService.ShowYesNo($"Ta bort scenariot \"{scenario.Name}\"?", "Ta bort scenario")) return;
         // The active id is cleared before removal, so no view is left pointing at a deleted
         // scenario.
-        if (_activeScenarioId == node.Id) _activeScenarioId = null;
-        ScenarioManager.RemoveScenario(_plan, node.Id);
+        if (_activeScenarioId == scenario.Id) _activeScenarioId = null;
+        ScenarioManager.RemoveScenario(_plan, scenario.Id);
         BuildScenarioTree();
         RefreshSheetTreeLockVisuals();
         NotifyActiveScenarioDisplayChanged();
@@ -140,7 +140,7 @@ public partial class PlanViewModel : ViewModelBase
         if (_plan == null) return;
         // Pane selections are recorded as sheet ids before ApplyScenario and BuildTree replace the
         // tree nodes. Each pane is then matched back by id.
-        var typePaneIds = _panes.Select(p => p.SelectedSheet?.Sheet.Id).ToList();
+        var paneSheetIds = _panes.Select(p => p.SelectedSheet?.Sheet.Id).ToList();
         ScenarioManager.ApplyScenario(_plan, scenario);
         _activeScenarioId = scenario.Id;
         OnPropertyChanged(nameof(PlanDisplayName));
@@ -148,16 +148,16 @@ public partial class PlanViewModel : ViewModelBase
         BuildTree();
         // A pane whose sheet is no longer in the rebuilt tree keeps its previous selection. Only
         // the active pane selects and expands the tree node.
-        for (int i = 0; i < _panes.Count && i < typePaneIds.Count; i++)
+        for (int i = 0; i < _panes.Count && i < paneSheetIds.Count; i++)
         {
-            var typeId = typePaneIds[i];
-            if (typeId == null) continue;
+            var sheetId = paneSheetIds[i];
+            if (sheetId == null) continue;
             var found = false;
             foreach (var treeNode in TreeNodes)
             {
                 foreach (var child in treeNode.Children)
                 {
-                    if (child.Sheet?.Sheet.Id != typeId) continue;
+                    if (child.Sheet?.Sheet.Id != sheetId) continue;
                     _panes[i].SelectedSheet = child.Sheet;
                     LoadSheetRowsForPane(_panes[i]);
                     if (i == _activePaneIndex) { child.IsSelected = true; treeNode.IsExpanded = true; }
@@ -258,8 +258,8 @@ public partial class PlanViewModel : ViewModelBase
         }
         if (!UserPreferences.Instance.SuppressVagnBaseYearChangeDialog)
         {
-            var allakDialog = _dialogService.ShowVagnBaseYearChangeDialog();
-            switch (allakDialog)
+            var dialogResult = _dialogService.ShowVagnBaseYearChangeDialog();
+            switch (dialogResult)
             {
                 case VagnBaseYearChangeDialogCancelled:
                     OnPropertyChanged(nameof(SelectedVagnBaseYear));
@@ -306,8 +306,8 @@ public partial class PlanViewModel : ViewModelBase
         {
             // A null StartYear means the plan's first year, the same fallback used when comparing
             // years.
-            var q = sh.StartYear ?? _plan!.Settings.FirstYear;
-            _activeInvestmentParametersWindowVm.OnVagnBaseYearChanged(q);
+            var baseYear = sh.StartYear ?? _plan!.Settings.FirstYear;
+            _activeInvestmentParametersWindowVm.OnVagnBaseYearChanged(baseYear);
         }
         NotifyInvesteringskalkylBaseYearChanged(sh);
     }
@@ -320,8 +320,8 @@ public partial class PlanViewModel : ViewModelBase
         {
             return;
         }
-        var q = sh.StartYear ?? _plan!.Settings.FirstYear;
-        _activeInvesteringskalkylWindowVm.OnVagnBaseYearChanged(q);
+        var baseYear = sh.StartYear ?? _plan!.Settings.FirstYear;
+        _activeInvesteringskalkylWindowVm.OnVagnBaseYearChanged(baseYear);
     }
 
     private static void ApplyVagnMallTrioRespectingPrimarEtikett(SheetInstance sheet, string mallId, PlanState plan)

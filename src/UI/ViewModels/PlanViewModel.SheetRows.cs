@@ -97,7 +97,7 @@ public partial class PlanViewModel : ViewModelBase
             var section = gridSections[secIdx];
             var sectionScopeContextId =
                 layoutSheetTypeId == "vagn" ? $"{sheet.Id}\u001Fsect\u001F{secIdx}" : null;
-            var sectionPenId = layoutSheetTypeId == "vagn" && RowViewModel.VagnHeadingSupportsDualFaceChrome(section.Heading)
+            var kvmTemplateSectionHeading = layoutSheetTypeId == "vagn" && RowViewModel.VagnHeadingSupportsDualFaceChrome(section.Heading)
                 ? section.Heading
                 : null;
             // A vagn section with no visible data rows is dropped entirely, heading included.
@@ -144,8 +144,7 @@ public partial class PlanViewModel : ViewModelBase
                     // start year when one is set.
                     if (layoutSheetTypeId == "vagn" && section.StartYearSensitive && sheet.StartYear is not null)
                         headingFirstYear = sheet.StartYear.Value;
-                    var ctx = sheet.Id;
-                    pane.Rows.Add(new RowViewModel(ctx, headingRow, _plan, names, years, pane.ShowPreYearColumn, layout,
+                    pane.Rows.Add(new RowViewModel(sheet.Id, headingRow, _plan, names, years, pane.ShowPreYearColumn, layout,
                         false, layoutSheetTypeId, headingFirstYear, rateCurveTypeLabels,
                         unifiedCurveTypeId, unifiedRateCurveRowIds,
                         dualFaceSectionId: sectionScopeContextId,
@@ -156,7 +155,7 @@ public partial class PlanViewModel : ViewModelBase
                         getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
                         goldenMismatchLookup: GoldenMismatchCell,
                         goldenMismatchValuesLookup: GoldenMismatchValues,
-                        kvmTemplateSectionHeading: sectionPenId));
+                        kvmTemplateSectionHeading: kvmTemplateSectionHeading));
                     ApplyBlankRowsAfter(pane, layout.BlankAfter);
                 }
             }
@@ -173,17 +172,16 @@ public partial class PlanViewModel : ViewModelBase
                     !ShouldShowVagnDataRow(row, vagnLayoutTemplate))
                     continue;
                 var baseYear = GetInputBaseYear(_plan, sheet, typeDef, row);
-                var rowCtx = sheet.Id;
                 // Data rows take no heading layout and carry the aggregate flag. Section headings
                 // always pass false.
-                pane.Rows.Add(new RowViewModel(rowCtx, row, _plan, names, years, pane.ShowPreYearColumn, null, isAggregatePresentation, layoutSheetTypeId, baseYear, rateCurveTypeLabels,
+                pane.Rows.Add(new RowViewModel(sheet.Id, row, _plan, names, years, pane.ShowPreYearColumn, null, isAggregatePresentation, layoutSheetTypeId, baseYear, rateCurveTypeLabels,
                     dualFaceSectionId: sectionScopeContextId,
                     getBeraknaVidVarjeForandring: () => _beraknaVidVarjeForandring,
                     getIsModelDirty: () => _isModelDirty,
                     getPendingManualUserFormulaCell: () => _pendingManualUserFormulaCell,
                     goldenMismatchLookup: GoldenMismatchCell,
                     goldenMismatchValuesLookup: GoldenMismatchValues,
-                    kvmTemplateSectionHeading: sectionPenId));
+                    kvmTemplateSectionHeading: kvmTemplateSectionHeading));
                 // Without a layout catalog, no blank row is added.
                 ApplyBlankRowsAfter(pane, layoutCatalog?.GetBlankAfterForRow(layoutSheetTypeId, row.Id) ?? false);
                 if (string.Equals(layoutSheetTypeId, "resultatrakning", StringComparison.OrdinalIgnoreCase) && string.Equals(row.Id, "nettoresultat", StringComparison.Ordinal))

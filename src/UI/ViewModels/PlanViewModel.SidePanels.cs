@@ -268,7 +268,7 @@ public partial class PlanViewModel : ViewModelBase
             // window flag change. Copying it back below overwrites anything the closing path
             // changes in the parameters, and IsActive is then forced to false because the snapshot
             // was taken while it was still true.
-            var wasActive = closeForDialogReset
+            var snapshot = closeForDialogReset
                 ? InvestmentParametersCopy.Clone(parameters)
                 : null;
             parameters.IsActive = value;
@@ -278,9 +278,9 @@ public partial class PlanViewModel : ViewModelBase
             else if (_showInvestmentParametersWindow)
                 ShowInvestmentParametersWindow = false;
 
-            if (wasActive != null)
+            if (snapshot != null)
             {
-                InvestmentParametersCopy.CopyInto(wasActive, parameters);
+                InvestmentParametersCopy.CopyInto(snapshot, parameters);
                 parameters.IsActive = false;
             }
 
@@ -770,9 +770,9 @@ public partial class PlanViewModel : ViewModelBase
 
     public void ZoomResetFromShortcut() => ZoomResetUi();
 
-    private void ZoomInUi() => UiZoomPercent = Math.Min(UiZoomMaxPercent, _uiZoomPercent + 10);
+    private void ZoomInUi() => UiZoomPercent = Math.Min(UiZoomMaxPercent, _uiZoomPercent + UiZoomStepPercent);
 
-    private void ZoomOutUi() => UiZoomPercent = Math.Max(UiZoomMinPercent, _uiZoomPercent - 10);
+    private void ZoomOutUi() => UiZoomPercent = Math.Max(UiZoomMinPercent, _uiZoomPercent - UiZoomStepPercent);
 
     private void ZoomResetUi() => UiZoomPercent = 100;
 

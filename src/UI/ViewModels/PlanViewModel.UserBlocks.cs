@@ -26,7 +26,7 @@ public partial class PlanViewModel : ViewModelBase
             Type = "spacer",
             Label = "",
         };
-        var rvm = new RowViewModel(
+        return new RowViewModel(
             sheetId,
             r,
             _plan!,
@@ -50,7 +50,6 @@ public partial class PlanViewModel : ViewModelBase
             GoldenMismatchValues,
             null
         );
-        return rvm;
     }
 
     /// <summary>Adds a spacer row after the row just added when the layout asks for a blank row after it.</summary>
@@ -147,8 +146,8 @@ public partial class PlanViewModel : ViewModelBase
         bool currentIsInput;
         if (refRow == null)
         {
-            var vagnCapBody = members.FirstOrDefault(r => r.ShowVagnDualFacePenOnSectionHeading);
-            currentIsInput = vagnCapBody?.IsInputMode ?? true;
+            var penHeadingRow = members.FirstOrDefault(r => r.ShowVagnDualFacePenOnSectionHeading);
+            currentIsInput = penHeadingRow?.IsInputMode ?? true;
         }
         else
         {
@@ -248,9 +247,9 @@ public partial class PlanViewModel : ViewModelBase
         {
             SetModelDirty(true);
             TryAutoSave();
-            var sheetVm = _plan.Sheets.FirstOrDefault(s =>
+            var sheet = _plan.Sheets.FirstOrDefault(s =>
                 string.Equals(s.Id, row.SheetId, StringComparison.Ordinal));
-            RefreshLocalRecalcForVisibleSheet(sheetVm, true);
+            RefreshLocalRecalcForVisibleSheet(sheet, true);
         }
         else
         {

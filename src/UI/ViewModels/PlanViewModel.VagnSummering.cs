@@ -115,7 +115,7 @@ namespace Valravan.Welvoria.UI.ViewModels
             var curveId = _vakanskurvaBulkSelectedCurveId;
             // This sentinel curve id means "remove the curve": each target gets a null curve id
             // instead of the sentinel.
-            var remove = string.Equals(curveId, "__valravan_no_curve__", StringComparison.Ordinal);
+            var remove = string.Equals(curveId, RateCurveStore.NoCurveBindingId, StringComparison.Ordinal);
             var count = 0;
             foreach (var sheet in targets)
             {

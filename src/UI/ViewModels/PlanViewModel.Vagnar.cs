@@ -170,12 +170,12 @@ namespace Valravan.Welvoria.UI.ViewModels
 
             // The new sort order is the largest existing one plus 1. For sort orders 0, 3, 5 the
             // new label gets 6. An empty list gives -1 + 1 = 0.
-            var nextSo = _plan.Etiketter.Count > 0 ? _plan.Etiketter.Max(x => x.SortOrder) : -1;
+            var maxSortOrder = _plan.Etiketter.Count > 0 ? _plan.Etiketter.Max(x => x.SortOrder) : -1;
             _plan.Etiketter.Add(new EtikettDefinition
             {
                 Id = EtikettBootstrap.NextCustomEtikettId(),
                 Name = name,
-                SortOrder = nextSo + 1,
+                SortOrder = maxSortOrder + 1,
                 IsSystem = false
             });
 
@@ -328,8 +328,8 @@ namespace Valravan.Welvoria.UI.ViewModels
 
             // The new template copies its visible rows from "tmpl_alla_rader", or from the first
             // template if that one is missing. With no templates at all, nothing is created.
-            var clone = _plan.VagnTemplates.FirstOrDefault(t => t.Id == "tmpl_alla_rader") ?? _plan.VagnTemplates.FirstOrDefault();
-            if (clone == null)
+            var sourceTemplate = _plan.VagnTemplates.FirstOrDefault(t => t.Id == "tmpl_alla_rader") ?? _plan.VagnTemplates.FirstOrDefault();
+            if (sourceTemplate == null)
                 return;
 
             var name = _dialogService.PromptForText("Ny mall", "Namn:", "Ny mall");
@@ -340,14 +340,14 @@ namespace Valravan.Welvoria.UI.ViewModels
                 return;
 
             var id = VagnTemplateBootstrap.NextCustomTemplateId();
-            var nextSo = _plan.VagnTemplates.Count > 0 ? _plan.VagnTemplates.Max(t => t.SortOrder) : -1;
+            var maxSortOrder = _plan.VagnTemplates.Count > 0 ? _plan.VagnTemplates.Max(t => t.SortOrder) : -1;
             var tmpl = new VagnTemplateInstance
             {
                 Id = id,
                 Name = name,
-                SortOrder = nextSo + 1,
+                SortOrder = maxSortOrder + 1,
                 IsSystem = false,
-                VisibleRowIds = new System.Collections.Generic.HashSet<string>(clone.VisibleRowIds, System.StringComparer.OrdinalIgnoreCase)
+                VisibleRowIds = new System.Collections.Generic.HashSet<string>(sourceTemplate.VisibleRowIds, System.StringComparer.OrdinalIgnoreCase)
             };
             _plan.VagnTemplates.Add(tmpl);
             RefreshVagnTemplateList();
@@ -449,13 +449,12 @@ namespace Valravan.Welvoria.UI.ViewModels
         /// <summary>Resultaträkning: sant om sektionen har någon datarad och nettoresultat inte redan passerats före sektionen.</summary>
         private static bool ResultatrakningSectionHasAnyVisibleDataRow(SectionDefinition section, bool pastNettoresultatBeforeSection)
         {
-            var past = pastNettoresultatBeforeSection;
             // Heading rows never count. A section with only headings always returns false.
             foreach (var r in section.Rows)
             {
                 if (r.Type == "heading")
                     continue;
-                if (!past)
+                if (!pastNettoresultatBeforeSection)
                     return true;
             }
 

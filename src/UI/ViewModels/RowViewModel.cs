@@ -167,7 +167,7 @@ public class RowViewModel : ViewModelBase
     private bool _egenRapportFontLarge;
 
     private readonly Func<string, string, int, bool> _goldenMismatchLookup;
-    private readonly Func<string, string, int, (double Computed, double Expected)?> _goldenMismatchValuesLookup;
+    private readonly Func<string, string, int, (double Expected, double Computed)?> _goldenMismatchValuesLookup;
 
     private string _sheetVacancyCurveName;
 
@@ -192,7 +192,7 @@ public class RowViewModel : ViewModelBase
         Func<bool> getIsModelDirty = null,
         Func<(string SheetId, string RowId, int Year)?> getPendingManualUserFormulaCell = null,
         Func<string, string, int, bool> goldenMismatchLookup = null,
-        Func<string, string, int, (double Computed, double Expected)?> goldenMismatchValuesLookup = null,
+        Func<string, string, int, (double Expected, double Computed)?> goldenMismatchValuesLookup = null,
         string kvmTemplateSectionHeading = null)
     {
         _sheetId = sheetId;
@@ -767,7 +767,7 @@ public class RowViewModel : ViewModelBase
             if (!_plan.RateCurves.RowBindings.TryGetValue(bindKey, out var bound))
                 return "Ingen vald kurva";
 
-            if (bound == "__valravan_no_curve__")
+            if (bound == RateCurveStore.NoCurveBindingId)
                 return "Ingen vald kurva";
 
             var row = _plan.RateCurves.Rows.FirstOrDefault(r =>
@@ -818,7 +818,7 @@ public class RowViewModel : ViewModelBase
             if (!_plan.RateCurves.RowBindings.TryGetValue(bindKey, out var bound))
                 return "";
 
-            if (bound == "__valravan_no_curve__")
+            if (bound == RateCurveStore.NoCurveBindingId)
                 return "";
 
             // A binding to a missing curve row or a row of the wrong type is reported as no
@@ -846,9 +846,9 @@ public class RowViewModel : ViewModelBase
 
         // The sentinel and the default id are always written and notified, even if unchanged.
         // Other ids return early when already bound.
-        if (curveRowId == "__valravan_no_curve__")
+        if (curveRowId == RateCurveStore.NoCurveBindingId)
         {
-            _plan.RateCurves.RowBindings[bindKey] = "__valravan_no_curve__";
+            _plan.RateCurves.RowBindings[bindKey] = RateCurveStore.NoCurveBindingId;
         }
         else if (defaultId != null && curveRowId == defaultId)
         {
@@ -967,7 +967,7 @@ public class RowViewModel : ViewModelBase
         var pair = _goldenMismatchValuesLookup?.Invoke(_sheetId, _definition.Id, year);
         if (pair == null)
             return null;
-        return GoldenMismatchTooltipFormat.Format(pair.Value.Computed, pair.Value.Expected);
+        return GoldenMismatchTooltipFormat.Format(pair.Value.Expected, pair.Value.Computed);
     }
 
     /// <summary>Triggerar DataGrid-rebind när kommentar sätts/rensas av VM.</summary>
@@ -1608,8 +1608,8 @@ public class RowViewModel : ViewModelBase
 
         // int.MinValue is a sentinel so that no real year matches the pre-plan column when there
         // are no years.
-        var prePlanCell = _years.Length > 0 ? _years[0] - 1 : int.MinValue;
-        if (_presentationSheetTypeId == "balansrakning" && year == prePlanCell)
+        var prePlanYear = _years.Length > 0 ? _years[0] - 1 : int.MinValue;
+        if (_presentationSheetTypeId == "balansrakning" && year == prePlanYear)
         {
             return IsIbColumnEditable;
         }
@@ -1806,11 +1806,11 @@ public class RowViewModel : ViewModelBase
         var raw = GetRawInput(year);
         if (string.IsNullOrEmpty(raw))
             return "";
-        if (SwedishCellNumberFormat.TryParseDoubleLoose(raw, out var parsedError))
+        if (SwedishCellNumberFormat.TryParseDoubleLoose(raw, out var parsed))
         {
             if (ShouldFormatRawInputAsPercent(year))
-                return SwedishCellNumberFormat.Percent(parsedError);
-            return SwedishCellNumberFormat.Amount(parsedError);
+                return SwedishCellNumberFormat.Percent(parsed);
+            return SwedishCellNumberFormat.Amount(parsed);
         }
 
         return raw;

@@ -183,7 +183,7 @@ public static class LegacyDualFaceRateCurveBinder
             {
                 if (plan.RateCurves.RowBindings[key] == standardId)
                 {
-                    plan.RateCurves.RowBindings[key] = "__valravan_no_curve__";
+                    plan.RateCurves.RowBindings[key] = RateCurveStore.NoCurveBindingId;
                 }
             }
 
