@@ -162,15 +162,15 @@ namespace Valravan.Welvoria.UI.Views
 
             // The parent is centered on the average of its child centers, not on the midpoint of
             // the outer ones. Centers 50, 100 and 300 give 150.
-            var centerY2 = childCenters.Average();
+            var parentCenterY = childCenters.Average();
             var childX = x + BoxWidth + ColumnGap;
 
-            DrawConnector(canvas, x, centerY2, childCenters, childX, node.Operator);
+            DrawConnector(canvas, x, parentCenterY, childCenters, childX, node.Operator);
 
             // The top is derived from the node's own measured height, so its center lines up with
             // the connector.
-            PlaceBox(canvas, boxes[node], x, centerY2 - height / 2);
-            return centerY2;
+            PlaceBox(canvas, boxes[node], x, parentCenterY - height / 2);
+            return parentCenterY;
         }
 
         /// <summary>
@@ -186,27 +186,27 @@ namespace Valravan.Welvoria.UI.Views
             double childX,
             string op)
         {
-            // parentMid is the right edge of the parent box, where every line starts.
-            var parentMid = x + BoxWidth;
+            // parentRight is the right edge of the parent box, where every line starts.
+            var parentRight = x + BoxWidth;
 
             // A single child has the same center as its parent (the average of one value), so one
             // straight line joins them.
             if (childCenters.Count == 1)
             {
-                AddLine(canvas, parentMid, centerY, childX, centerY);
+                AddLine(canvas, parentRight, centerY, childX, centerY);
 
                 if (!string.IsNullOrEmpty(op))
-                    DrawOperatorBadge(canvas, (parentMid + childX) / 2, centerY, op);
+                    DrawOperatorBadge(canvas, (parentRight + childX) / 2, centerY, op);
                 return;
             }
 
             // The junction sits a fixed distance right of the parent edge, inside the 76-unit
             // column gap.
-            var junctionX = parentMid + 47.12;
+            var junctionX = parentRight + 47.12;
             var minChild = childCenters.Min();
             var maxChild = childCenters.Max();
 
-            AddLine(canvas, parentMid, centerY, junctionX, centerY);
+            AddLine(canvas, parentRight, centerY, junctionX, centerY);
             // The vertical runs between the outermost child centers. The parent center lies within
             // it because it is their average.
             AddLine(canvas, junctionX, minChild, junctionX, maxChild);
@@ -217,7 +217,7 @@ namespace Valravan.Welvoria.UI.Views
             // With several children the badge sits on the stub before the junction, not on the
             // branches.
             if (!string.IsNullOrEmpty(op))
-                DrawOperatorBadge(canvas, (parentMid + junctionX) / 2, centerY, op);
+                DrawOperatorBadge(canvas, (parentRight + junctionX) / 2, centerY, op);
         }
 
         private static void DrawOperatorBadge(Canvas canvas, double centerX, double centerY, string op)

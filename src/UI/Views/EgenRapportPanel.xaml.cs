@@ -140,10 +140,9 @@ namespace Valravan.Welvoria.UI.Views
         {
             // Window coordinates (null) match the ones MouseMove compares against.
             _dragStart = e.GetPosition(null);
-            var item = sender as DependencyObject;
             // This walks up from the handle to its row. If sender is not a DependencyObject, the
             // search starts from this panel.
-            _draggedItem = FindAncestorDataContext<EgenRapportRadItemViewModel>(item ?? this);
+            _draggedItem = FindAncestorDataContext<EgenRapportRadItemViewModel>(sender as DependencyObject ?? this);
         }
 
         private void RadDragHandle_MouseMove(object sender, MouseEventArgs e)

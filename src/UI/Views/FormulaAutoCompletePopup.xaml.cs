@@ -25,7 +25,7 @@ public partial class FormulaAutoCompletePopup : Popup
     /// </summary>
     public Action<bool, string?>? OnStateChanged { get; set; }
     public Action<string>? OnTextUpdated { get; set; }
-    public Func<(string? SheetId, string? CurrentRowId)>? SheetContextProvider { get; set; }
+    public Func<(string? SheetTypeId, string? SheetId)>? SheetContextProvider { get; set; }
 
     public FormulaAutoCompletePopup()
     {
@@ -91,9 +91,9 @@ public partial class FormulaAutoCompletePopup : Popup
         }
 
         var caret = _attachedTextBox.CaretIndex;
-        // Without a context provider, completions are requested with null sheet and row ids.
+        // Without a context provider, completions are requested with null sheet type and sheet ids.
         var ctx = SheetContextProvider?.Invoke() ?? (null, null);
-        var result = _provider.GetCompletions(text, caret, ctx.SheetId, ctx.CurrentRowId);
+        var result = _provider.GetCompletions(text, caret, ctx.SheetTypeId, ctx.SheetId);
 
         ShowResult(result);
     }
@@ -109,8 +109,8 @@ public partial class FormulaAutoCompletePopup : Popup
         var result = _provider.GetCompletions(
             _attachedTextBox.Text,
             _attachedTextBox.CaretIndex,
-            ctx.SheetId,
-            ctx.CurrentRowId);
+            ctx.SheetTypeId,
+            ctx.SheetId);
         ShowResult(result);
     }
 
@@ -258,8 +258,7 @@ public partial class FormulaAutoCompletePopup : Popup
                 length = text.Length - start;
             }
 
-            var newText = text[..start] + item.InsertText + text[(start + length)..];
-            tb.Text = newText;
+            tb.Text = text[..start] + item.InsertText + text[(start + length)..];
             // The caret lands after the inserted text. For example, start 3 with a four-character
             // insert gives caret 7.
             tb.CaretIndex = start + item.InsertText.Length;

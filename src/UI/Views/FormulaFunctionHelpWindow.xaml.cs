@@ -17,9 +17,9 @@ namespace Valravan.Welvoria.UI.Views
         public FormulaFunctionHelpWindow()
         {
             InitializeComponent();
-            ((SolidColorBrush)HeadingBrush).Freeze();
-            ((SolidColorBrush)BodyBrush).Freeze();
-            ((SolidColorBrush)TipBrush).Freeze();
+            HeadingBrush.Freeze();
+            BodyBrush.Freeze();
+            TipBrush.Freeze();
         }
 
         /// <summary>

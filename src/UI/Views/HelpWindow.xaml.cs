@@ -381,11 +381,11 @@ public partial class HelpWindow : Window
 
     private void CoreWebView2_NavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
     {
-        var host = Tag as string ?? _vm.Catalog.AssetsRoot;
+        var assetsRoot = Tag as string ?? _vm.Catalog.AssetsRoot;
         Uri? uri = null;
         if (!string.IsNullOrWhiteSpace(e.Uri))
             Uri.TryCreate(e.Uri, UriKind.Absolute, out uri);
-        if (HelpNavigationPolicy.IsAllowed(uri, host))
+        if (HelpNavigationPolicy.IsAllowed(uri, assetsRoot))
             return;
 
         // Disallowed navigation is cancelled and logged, and the current page stays.
@@ -821,10 +821,10 @@ public partial class HelpWindow : Window
     private void CoreWebView2_NewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
     {
         e.Handled = true;
-        var host = Tag as string ?? _vm.Catalog.AssetsRoot;
+        var assetsRoot = Tag as string ?? _vm.Catalog.AssetsRoot;
         if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri))
             return;
-        if (!HelpNavigationPolicy.IsAllowed(uri, host))
+        if (!HelpNavigationPolicy.IsAllowed(uri, assetsRoot))
         {
             DebugAgentLog.Write("H7", "HelpWindow.NewWindowRequested", "blocked_external_new_window", new { e.Uri });
             return;

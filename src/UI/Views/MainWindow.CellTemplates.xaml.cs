@@ -289,8 +289,7 @@ namespace Valravan.Welvoria.UI.Views
         }
 
         /// <summary>
-        /// Despite its name, borderFactory builds a Button. The cell holds that button and a
-        /// clickable text label side by side. Each one's visibility is bound separately.
+        /// The cell holds a button and a clickable text label side by side. Each one's visibility is bound separately.
         /// </summary>
         private DataTemplate CreateToggleCellTemplate()
         {
@@ -299,26 +298,26 @@ namespace Valravan.Welvoria.UI.Views
             stackPanel.SetValue(System.Windows.Controls.StackPanel.OrientationProperty, System.Windows.Controls.Orientation.Horizontal);
             stackPanel.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
             stackPanel.SetValue(System.Windows.FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            var borderFactory = new FrameworkElementFactory(typeof(System.Windows.Controls.Button));
-            borderFactory.SetValue(System.Windows.Controls.Button.ContentProperty, "\uE70F");
-            borderFactory.SetValue(System.Windows.Controls.Button.FontFamilyProperty, new System.Windows.Media.FontFamily("Segoe MDL2 Assets"));
-            borderFactory.SetBinding(System.Windows.Controls.Button.BackgroundProperty, new Binding("ToggleCellBackground"));
-            borderFactory.SetBinding(System.Windows.UIElement.VisibilityProperty, new Binding("ToggleColumnVisibility"));
-            borderFactory.SetValue(System.Windows.FrameworkElement.CursorProperty, Cursors.Hand);
-            borderFactory.SetValue(System.Windows.FrameworkElement.WidthProperty, 22.0);
-            borderFactory.SetValue(System.Windows.FrameworkElement.HeightProperty, 22.0);
-            borderFactory.SetValue(System.Windows.Controls.Button.PaddingProperty, new Thickness(0));
-            borderFactory.SetValue(System.Windows.Controls.Button.FontSizeProperty, 12.0);
+            var toggleButtonFactory = new FrameworkElementFactory(typeof(System.Windows.Controls.Button));
+            toggleButtonFactory.SetValue(System.Windows.Controls.Button.ContentProperty, "\uE70F");
+            toggleButtonFactory.SetValue(System.Windows.Controls.Button.FontFamilyProperty, new System.Windows.Media.FontFamily("Segoe MDL2 Assets"));
+            toggleButtonFactory.SetBinding(System.Windows.Controls.Button.BackgroundProperty, new Binding("ToggleCellBackground"));
+            toggleButtonFactory.SetBinding(System.Windows.UIElement.VisibilityProperty, new Binding("ToggleColumnVisibility"));
+            toggleButtonFactory.SetValue(System.Windows.FrameworkElement.CursorProperty, Cursors.Hand);
+            toggleButtonFactory.SetValue(System.Windows.FrameworkElement.WidthProperty, 22.0);
+            toggleButtonFactory.SetValue(System.Windows.FrameworkElement.HeightProperty, 22.0);
+            toggleButtonFactory.SetValue(System.Windows.Controls.Button.PaddingProperty, new Thickness(0));
+            toggleButtonFactory.SetValue(System.Windows.Controls.Button.FontSizeProperty, 12.0);
             // Not focusable, so pressing the button leaves keyboard focus on the grid.
             // ClickMode.Press fires on mouse down rather than on release.
-            borderFactory.SetValue(System.Windows.UIElement.FocusableProperty, false);
-            borderFactory.SetValue(System.Windows.Controls.Primitives.ButtonBase.ClickModeProperty, System.Windows.Controls.ClickMode.Press);
-            borderFactory.SetValue(System.Windows.Controls.Button.BorderBrushProperty, new System.Windows.Media.SolidColorBrush(Color.FromRgb(0xCC, 0xCC, 0xCC)));
-            borderFactory.SetValue(System.Windows.Controls.Button.BorderThicknessProperty, new Thickness(1));
-            borderFactory.SetValue(FrameworkElement.ToolTipProperty, "Växla mellan inmatningsläge och beräknat läge för rader baserade på kr/kvadratmeter");
-            borderFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            borderFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
-            borderFactory.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(ToggleCellButton_Click));
+            toggleButtonFactory.SetValue(System.Windows.UIElement.FocusableProperty, false);
+            toggleButtonFactory.SetValue(System.Windows.Controls.Primitives.ButtonBase.ClickModeProperty, System.Windows.Controls.ClickMode.Press);
+            toggleButtonFactory.SetValue(System.Windows.Controls.Button.BorderBrushProperty, new System.Windows.Media.SolidColorBrush(Color.FromRgb(0xCC, 0xCC, 0xCC)));
+            toggleButtonFactory.SetValue(System.Windows.Controls.Button.BorderThicknessProperty, new Thickness(1));
+            toggleButtonFactory.SetValue(FrameworkElement.ToolTipProperty, "Växla mellan inmatningsläge och beräknat läge för rader baserade på kr/kvadratmeter");
+            toggleButtonFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            toggleButtonFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            toggleButtonFactory.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(ToggleCellButton_Click));
             var plainInputHintBar = new FrameworkElementFactory(typeof(System.Windows.Controls.Border));
             plainInputHintBar.SetValue(System.Windows.Controls.Border.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
             plainInputHintBar.SetValue(System.Windows.FrameworkElement.CursorProperty, Cursors.Hand);
@@ -333,7 +332,7 @@ namespace Valravan.Welvoria.UI.Views
             plainHintText.SetValue(System.Windows.Controls.TextBlock.ForegroundProperty, new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x55)));
             plainHintText.SetValue(System.Windows.Controls.TextBlock.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
             plainInputHintBar.AppendChild(plainHintText);
-            stackPanel.AppendChild(borderFactory);
+            stackPanel.AppendChild(toggleButtonFactory);
             stackPanel.AppendChild(plainInputHintBar);
             template.VisualTree = stackPanel;
             return template;
@@ -369,8 +368,8 @@ namespace Valravan.Welvoria.UI.Views
                 row.IsDualFace,
                 row.DualFaceSectionId,
             });
-            var vagnSid = row.DualFaceSectionId;
-            if (vagnSid != null)
+            var sectionId = row.DualFaceSectionId;
+            if (sectionId != null)
             {
                 var grid = FindAncestorDataGrid(btn);
                 // The index is -1 when the button is not inside one of the pane grids. In that
@@ -385,7 +384,7 @@ namespace Valravan.Welvoria.UI.Views
                 // handled only when something toggled.
                 if (row.ShowVagnDualFacePenOnSectionHeading || row.IsDualFace)
                 {
-                    _vm.ToggleDualFaceModesForSection(vagnSid, paneRows);
+                    _vm.ToggleDualFaceModesForSection(sectionId, paneRows);
                     e.Handled = true;
                 }
                 DeferredGridRefresh();

@@ -69,18 +69,18 @@ public partial class MainWindow : MetroWindow
                 _pendingGridFocusAfterFormulaEdit = false;
                 // Capture the pending row and column and clear all pending state before selecting,
                 // so the selection call runs with the flag already off.
-                var pr = _pendingGridNavRow;
-                var pc = _pendingGridNavCol;
+                var pendingRow = _pendingGridNavRow;
+                var pendingCol = _pendingGridNavCol;
                 _pendingGridNavRow = null;
                 _pendingGridNavCol = null;
-                if (pr is not null && pc is not null)
+                if (pendingRow is not null && pendingCol is not null)
                 {
                     if (effectiveKey is Key.Up or Key.Down)
                     {
                         var delta = effectiveKey == Key.Down ? 1 : -1;
                         // If the pending row is no longer in Items, IndexOf gives -1. Down then
                         // lands on index 0, and Up gives -2, which falls back to the pending row.
-                        var newIdx = _activeGrid!.Items.IndexOf(pr) + delta;
+                        var newIdx = _activeGrid!.Items.IndexOf(pendingRow) + delta;
                         // Spacer rows are skipped in the direction of travel. Example: from row 5
                         // with spacers at 6 and 7, Down selects row 8. Running past either end
                         // keeps the pending cell.
@@ -89,21 +89,21 @@ public partial class MainWindow : MetroWindow
                             newIdx += delta;
                         if (newIdx >= 0 && newIdx < _activeGrid!.Items.Count &&
                             _activeGrid!.Items[newIdx] is RowViewModel newRow)
-                            SelectSpreadsheetCell(newRow, pc);
+                            SelectSpreadsheetCell(newRow, pendingCol);
                         else
-                            SelectSpreadsheetCell(pr, pc);
+                            SelectSpreadsheetCell(pendingRow, pendingCol);
                     }
                     else
                     {
-                        var colIdx = ColumnIndexInGrid(pc);
+                        var colIdx = ColumnIndexInGrid(pendingCol);
                         var delta = effectiveKey == Key.Right ? 1 : -1;
                         var newColIdx = colIdx + delta;
                         // Left and right stop at the first and last column and stay on the pending
                         // cell. They never wrap to another row.
                         if (newColIdx >= 0 && newColIdx < _activeGrid!.Columns.Count)
-                            SelectSpreadsheetCell(pr, _activeGrid!.Columns[newColIdx]);
+                            SelectSpreadsheetCell(pendingRow, _activeGrid!.Columns[newColIdx]);
                         else
-                            SelectSpreadsheetCell(pr, pc);
+                            SelectSpreadsheetCell(pendingRow, pendingCol);
                     }
                 }
                 // Mark the key as handled so the grid or text box does not also act on the arrow.
@@ -184,11 +184,11 @@ public partial class MainWindow : MetroWindow
         // Plan years are counted from the first plan-year column. Example: with that column at 3
         // and five YearColumns, columns 3–7 map to entries 0–4, and column 8 returns false with
         // year 0.
-        var base0 = FirstPlanYearColumnIndex();
-        var yi = colIndex - base0;
-        if (yi < 0 || yi >= _vm.YearColumns.Count)
+        var firstYearCol = FirstPlanYearColumnIndex();
+        var yearIdx = colIndex - firstYearCol;
+        if (yearIdx < 0 || yearIdx >= _vm.YearColumns.Count)
             return false;
-        year = _vm.YearColumns[yi];
+        year = _vm.YearColumns[yearIdx];
         return true;
     }
 

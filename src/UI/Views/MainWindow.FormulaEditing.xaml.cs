@@ -639,15 +639,14 @@ namespace Valravan.Welvoria.UI.Views
             if (e.Canceled)
                 return;
 
-            var splitterRef = sender;
             // Deferred to Loaded priority so that ActualWidth is read after the splitter's new
             // width has gone through layout. A canceled drag records nothing.
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // MarkTreeCollapsed/Expand sätter _treeNavWidthBeforeCollapse — får inte räknas när vyn kollapsat med 0 px.
-                if (ReferenceEquals(splitterRef, TreeNavSplitter) && !_treePaneCollapsed)
+                if (ReferenceEquals(sender, TreeNavSplitter) && !_treePaneCollapsed)
                     _vm.RecordSidePanelWidths(treeNavColumn: TreeNavColumn.ActualWidth);
-                else if (ReferenceEquals(splitterRef, VagnToolsSplitter))
+                else if (ReferenceEquals(sender, VagnToolsSplitter))
                 {
                     // Same visibility condition as in ApplyPersistedSidePanelWidthsFromPlan, so a
                     // width is recorded only while the side column is actually in use.

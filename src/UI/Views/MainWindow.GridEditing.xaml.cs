@@ -900,10 +900,10 @@ namespace Valravan.Welvoria.UI.Views
         private string SuggestExportBaseName(GridPaneViewModel pane)
         {
             var plan = SanitizeFileNameSegment(_vm.PlanDisplayName);
-            var w = SanitizeFileNameSegment(pane.PaneHeaderLabel);
+            var paneLabel = SanitizeFileNameSegment(pane.PaneHeaderLabel);
             // For example, plan "Budget" with pane "Resultat" gives "Budget_Resultat", and with
             // both blank it gives "Valravan_Valravan". No extension is added.
-            return $"{plan}_{w}";
+            return $"{plan}_{paneLabel}";
         }
     }
 }

@@ -149,14 +149,14 @@ public partial class MainWindow : MetroWindow
 
         // Both the formula's own year and the clicked column's year go to the insert. The column
         // year stays null when the column carries no data year.
-        int? formulaCaretYear = _vm.FormulaContextYear;
+        int? formulaYear = _vm.FormulaContextYear;
 
-        int? yearForCaret = null;
+        int? clickedYear = null;
         int colIdx = ColumnIndexInGrid(cell.Column);
         if (colIdx >= 0 && TryGetDataYearFromColumnIndex(row, colIdx, out int yr))
-            yearForCaret = yr;
+            clickedYear = yr;
 
-        if (!TryInsertReferenceAtCaret(editor!, ResolveSpreadsheetPointModeRefId(row), formulaCaretYear, yearForCaret))
+        if (!TryInsertReferenceAtCaret(editor!, ResolveSpreadsheetPointModeRefId(row), formulaYear, clickedYear))
             return false;
 
         // Marking the preview event handled keeps the DataGrid from selecting the clicked cell, so
@@ -175,11 +175,11 @@ public partial class MainWindow : MetroWindow
         if (!string.Equals(_vm.SelectedSheet?.SheetTypeId, "egen_rapport", StringComparison.Ordinal))
             return row.RowId;
 
-        var typ = row.Label?.Trim();
-        if (string.IsNullOrEmpty(typ) || string.Equals(typ, row.RowId, StringComparison.Ordinal))
+        var label = row.Label?.Trim();
+        if (string.IsNullOrEmpty(label) || string.Equals(label, row.RowId, StringComparison.Ordinal))
             return row.RowId;
 
-        return typ;
+        return label;
     }
 
     /// <summary>
@@ -188,14 +188,14 @@ public partial class MainWindow : MetroWindow
     private void PaneChrome_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // The chrome element's Tag must be the boxed int pane index.
-        if (sender is not FrameworkElement fe || fe.Tag is not int tag)
+        if (sender is not FrameworkElement fe || fe.Tag is not int paneIndex)
             return;
 
         // A click anywhere inside the pane's close button must not also activate the pane.
         if (IsPaneCloseButtonInSource(e.OriginalSource as DependencyObject))
             return;
 
-        TryActivatePane(tag);
+        TryActivatePane(paneIndex);
     }
 
     private static bool IsPaneCloseButtonInSource(DependencyObject? d)

@@ -23,12 +23,12 @@ namespace Valravan.Welvoria.UI.Views
             var title = _vm.PlanDisplayName ?? "";
             var hasScenario = _vm.ShowActiveScenarioInHeader
                 && !string.IsNullOrWhiteSpace(_vm.ActiveScenarioDisplayName);
-            var sc = hasScenario ? (_vm.ActiveScenarioDisplayName ?? "") : "";
+            var scenarioName = hasScenario ? (_vm.ActiveScenarioDisplayName ?? "") : "";
             // For example, "Budget" with scenario "Bas" gives "Budget · Bas". With no scenario
             // shown, or a blank one, the text is the plan name alone.
-            var doc = hasScenario ? $"{title} · {sc}" : title;
-            TreeCollapsedPlanVerticalText.Text = doc;
-            TreeCollapsedPlanVerticalText.ToolTip = string.IsNullOrWhiteSpace(doc) ? null : doc;
+            var headerText = hasScenario ? $"{title} · {scenarioName}" : title;
+            TreeCollapsedPlanVerticalText.Text = headerText;
+            TreeCollapsedPlanVerticalText.ToolTip = string.IsNullOrWhiteSpace(headerText) ? null : headerText;
 
             VagnCollapsedTitleVerticalText.Text = _vm.VagnToolsPanelTitle ?? "";
             VagnCollapsedTitleVerticalText.ToolTip = string.IsNullOrWhiteSpace(_vm.VagnToolsPanelTitle)
@@ -370,7 +370,7 @@ namespace Valravan.Welvoria.UI.Views
                 // nulled; reversing these steps would lose the view model to unregister.
                 _investmentParametersWindow.Closed += (_, _) =>
                 {
-                    var ipVmClose = (_investmentParametersWindow as FrameworkElement)?.DataContext as InvestmentParametersWindowViewModel;
+                    var ipVmClose = _investmentParametersWindow?.DataContext as InvestmentParametersWindowViewModel;
                     if (ipVmClose != null)
                         _vm.UnregisterInvestmentParametersWindow(ipVmClose);
                     _investmentParametersWindow = null;
@@ -403,7 +403,7 @@ namespace Valravan.Welvoria.UI.Views
                 });
                 _investeringskalkylWindow.Closed += (_, _) =>
                 {
-                    var vmClose = (_investeringskalkylWindow as FrameworkElement)?.DataContext as InvesteringskalkylWindowViewModel;
+                    var vmClose = _investeringskalkylWindow?.DataContext as InvesteringskalkylWindowViewModel;
                     // This view model is disposed on close instead of being unregistered like the
                     // others.
                     vmClose?.Dispose();
@@ -437,7 +437,7 @@ namespace Valravan.Welvoria.UI.Views
                 });
                 _anvandarformlerWindow.Closed += (_, _) =>
                 {
-                    var vmClose = (_anvandarformlerWindow as FrameworkElement)?.DataContext as AnvandarformlerWindowViewModel;
+                    var vmClose = _anvandarformlerWindow?.DataContext as AnvandarformlerWindowViewModel;
                     if (vmClose != null)
                         _vm.UnregisterAnvandarformlerWindow(vmClose);
                     _anvandarformlerWindow = null;

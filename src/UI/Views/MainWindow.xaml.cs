@@ -441,21 +441,21 @@ namespace Valravan.Welvoria.UI.Views
 
         private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Alt combinations arrive as Key.System with the real key in SystemKey, so modKey is
+            // Alt combinations arrive as Key.System with the real key in SystemKey, so pressedKey is
             // the key that was actually pressed, with or without Alt.
-            System.Windows.Input.Key modKey = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
+            System.Windows.Input.Key pressedKey = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
             var focusNotInTextEditor = Keyboard.FocusedElement is not TextBoxBase;
             var altPhysicallyDown = IsAltModifierPhysicallyDown();
             var ctrlPhysicallyDown = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
             // Alt shortcuts need a loaded plan and focus outside text editors. Ctrl must be up, so
             // Ctrl+Alt combinations are not taken; on Windows, AltGr arrives as Ctrl+Alt.
             if (_vm.HasPlan && focusNotInTextEditor && altPhysicallyDown && !ctrlPhysicallyDown
-                && modKey is System.Windows.Input.Key.B or System.Windows.Input.Key.K or System.Windows.Input.Key.N
+                && pressedKey is System.Windows.Input.Key.B or System.Windows.Input.Key.K or System.Windows.Input.Key.N
                     or System.Windows.Input.Key.O or System.Windows.Input.Key.R or System.Windows.Input.Key.V)
             {
                 // The key is marked handled only if navigation succeeded. Otherwise it falls
                 // through to the later checks and to default Alt handling.
-                if (_vm.TryNavigateReportSheetFromAltKeyboardShortcut(modKey))
+                if (_vm.TryNavigateReportSheetFromAltKeyboardShortcut(pressedKey))
                 {
                     // After a sheet switch, columns and chart visibility must be rebuilt for the
                     // newly active sheet.
@@ -469,7 +469,7 @@ namespace Valravan.Welvoria.UI.Views
             // This needs exactly Ctrl, with no other modifier. Inside a text editor, Ctrl+A is
             // left to the text box for select-all.
             if (_vm.HasPlan && focusNotInTextEditor && Keyboard.Modifiers == ModifierKeys.Control
-                && modKey == System.Windows.Input.Key.A)
+                && pressedKey == System.Windows.Input.Key.A)
             {
                 if (_vm.TryNavigateAoSheetFromKeyboardShortcut())
                 {
@@ -518,7 +518,7 @@ namespace Valravan.Welvoria.UI.Views
                 }
             }
 
-            if (modKey == System.Windows.Input.Key.F1 && Keyboard.Modifiers == ModifierKeys.None)
+            if (pressedKey == System.Windows.Input.Key.F1 && Keyboard.Modifiers == ModifierKeys.None)
             {
                 ShowHelpForActiveContext();
                 e.Handled = true;

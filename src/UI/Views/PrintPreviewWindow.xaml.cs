@@ -163,8 +163,7 @@ namespace Valravan.Welvoria.UI.Views
                 Padding = new Thickness(4, 2, 4, 2)
             };
 
-            bool cap = landscape;
-            btn.Click += (_, _) => SetOrientation(cap);
+            btn.Click += (_, _) => SetOrientation(landscape);
             return btn;
         }
 
