@@ -1537,7 +1537,7 @@ public class FormulaEngine
     /// <summary>
     /// Sheet types whose base year is the first forecast year even though they are reports.
     /// </summary>
-    private static bool UsesFirstYearAsInputBaseYear(string sheetTypeId) =>
+    internal static bool UsesFirstYearAsInputBaseYear(string sheetTypeId) =>
         IsNyckeltal(sheetTypeId)
         || string.Equals(sheetTypeId, "skatteberakning", StringComparison.OrdinalIgnoreCase);
 

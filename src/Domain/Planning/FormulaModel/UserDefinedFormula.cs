@@ -46,8 +46,7 @@ public static class UserDefinedFormula
         var isReport = sheetDef.Category == "report";
         // For nyckeltal and skatteberakning, the base year is the first plan year even though they
         // are reports, as in recalculation.
-        var isBase = IsBaseYear(plan, sheet, section, year, isReport,
-            IsNyckeltal(sheetTypeId) || string.Equals(sheetTypeId, "skatteberakning", StringComparison.OrdinalIgnoreCase));
+        var isBase = IsBaseYear(plan, sheet, section, year, isReport, FormulaEngine.UsesFirstYearAsInputBaseYear(sheetTypeId));
 
         // Hyresbortfall (bostäder) med aktiv vakanskurva behandlas inte som formelcell.
         if (rowDef.Id == "hyresbortfall_bostader")
@@ -134,8 +133,6 @@ public static class UserDefinedFormula
 
         return null;
     }
-
-    private static bool IsNyckeltal(string sheetTypeId) => string.Equals(sheetTypeId, "nyckeltal", StringComparison.OrdinalIgnoreCase);
 
     private static bool IsBaseYear(
         PlanState plan,
