@@ -68,6 +68,9 @@ namespace Valravan.Welvoria.Printing
         /// <summary>Height of the title band at the top of each page.</summary>
         private const double TitleBandHeight = 24;
 
+        /// <summary>Height of the page-number band at the bottom of each page.</summary>
+        private const double PageNumberBandHeight = 12;
+
         /// <summary>Height of the column-header row below the title band.</summary>
         private const double ColumnHeaderRowHeight = 20;
 
@@ -147,7 +150,7 @@ namespace Valravan.Welvoria.Printing
             }
 
             // Vertical layout: pre-compute slices (rows per page)
-            double availHeight = _contentHeight - TitleBandHeight - ColumnHeaderRowHeight - 12;
+            double availHeight = _contentHeight - TitleBandHeight - ColumnHeaderRowHeight - PageNumberBandHeight;
             // Rows share only the height left after the title band, header row and the 12 DIP
             // page-number footer band, because all repeat on every page. A 793 DIP page leaves
             // 721 − 44 − 12 = 665.
@@ -356,7 +359,7 @@ namespace Valravan.Welvoria.Printing
             // Page number watermark at the bottom
             DrawText(dc,
                 $"Sida {pageNumber + 1} av {PageCount}",
-                ox, oy + _contentHeight - 12,
+                ox, oy + _contentHeight - PageNumberBandHeight,
                 _contentWidth, FontSizeTitle,
                 NormalFace, 9,
                 new SolidColorBrush(Color.FromRgb(0x88, 0x88, 0x88)),
