@@ -529,13 +529,9 @@ namespace Valravan.Welvoria.UI.ViewModels
 
             // Patches are applied after loading and before recalculation, so the scan sees patched
             // values. Any patch that lands in notes is only counted in the status.
-            List<CustomerPatchEntry> patches;
-            try { patches = CustomerPatchFile.Read(GoldenKundfilPaths.ResolvePatchFilePath(folder, baseName)); }
-            catch (Exception ex)
-            {
-                _dialogService.ShowError(ex.Message, "Golden kundfil");
+            var patches = ReadPatchFileOrShowError(GoldenKundfilPaths.ResolvePatchFilePath(folder, baseName));
+            if (patches == null)
                 return;
-            }
             if (patches.Count > 0 && _plan != null)
             {
                 var notes = new List<string>();
@@ -560,16 +556,23 @@ namespace Valravan.Welvoria.UI.ViewModels
             if (!_goldenKundfilActive || string.IsNullOrEmpty(_goldenKundfilCustomerFolder) || string.IsNullOrEmpty(_goldenKundfilBaseName))
                 return;
             var patchPath = GoldenKundfilPaths.ResolvePatchFilePath(_goldenKundfilCustomerFolder, _goldenKundfilBaseName);
-            List<CustomerPatchEntry> entries;
-            try { entries = CustomerPatchFile.Read(patchPath); }
-            catch (Exception ex)
-            {
-                _dialogService.ShowError(ex.Message, "Golden kundfil");
+            var entries = ReadPatchFileOrShowError(patchPath);
+            if (entries == null)
                 return;
-            }
             var entry = new CustomerPatchEntry { SheetLabel = sheetLabel, RowId = rowId, Year = year, Type = rowType, Value = value };
             CustomerPatchFile.Upsert(entries, entry);
             CustomerPatchFile.Write(patchPath, entries);
+        }
+
+        /// <summary>Null when the patch file exists but cannot be read; the error is shown and the file is left as it is.</summary>
+        private List<CustomerPatchEntry>? ReadPatchFileOrShowError(string patchPath)
+        {
+            try { return CustomerPatchFile.Read(patchPath); }
+            catch (Exception ex)
+            {
+                _dialogService.ShowError(ex.Message, "Golden kundfil");
+                return null;
+            }
         }
 
         private void ImportLegacy()
