@@ -606,34 +606,39 @@ public partial class PlanViewModel : ViewModelBase
             // reported. With 900 ms it appears at the first report at or after 900 ms, and never
             // for faster runs.
             var delayMs = UserPreferences.Instance.DelayCalculationProgressOverlayMs ?? 900;
-            if (delayMs <= 0)
+            try
             {
-                IsCalculationProgressOverlay = true;
-                // The dispatcher is flushed so the overlay renders before the synchronous engine
-                // blocks the UI thread.
-                FlushWpfDispatcherForUiRefresh(DispatcherPriority.Background);
-                _engine.Recalculate(
-                    _plan,
-                    year => ReportRecalculationProgress($"Beräknar modellen … {year}"));
-            }
-            else
-            {
-                var sw = Stopwatch.StartNew();
-                var overlayShown = false;
-                _engine.Recalculate(_plan, year =>
+                if (delayMs <= 0)
                 {
-                    if (!overlayShown && sw.ElapsedMilliseconds >= delayMs)
+                    IsCalculationProgressOverlay = true;
+                    // The dispatcher is flushed so the overlay renders before the synchronous
+                    // engine blocks the UI thread.
+                    FlushWpfDispatcherForUiRefresh(DispatcherPriority.Background);
+                    _engine.Recalculate(
+                        _plan,
+                        year => ReportRecalculationProgress($"Beräknar modellen … {year}"));
+                }
+                else
+                {
+                    var sw = Stopwatch.StartNew();
+                    var overlayShown = false;
+                    _engine.Recalculate(_plan, year =>
                     {
-                        overlayShown = true;
-                        IsCalculationProgressOverlay = true;
-                        FlushWpfDispatcherForUiRefresh(DispatcherPriority.Background);
-                    }
+                        if (!overlayShown && sw.ElapsedMilliseconds >= delayMs)
+                        {
+                            overlayShown = true;
+                            IsCalculationProgressOverlay = true;
+                            FlushWpfDispatcherForUiRefresh(DispatcherPriority.Background);
+                        }
 
-                    ReportRecalculationProgress($"Beräknar modellen … {year}");
-                });
+                        ReportRecalculationProgress($"Beräknar modellen … {year}");
+                    });
+                }
             }
-
-            IsCalculationProgressOverlay = false;
+            finally
+            {
+                IsCalculationProgressOverlay = false;
+            }
 
             if (_automatiskFinansiering)
                 SetFinansieringAwaitingFirstRecalcAfterEnable(false);
