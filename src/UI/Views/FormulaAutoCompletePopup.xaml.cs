@@ -288,8 +288,9 @@ public partial class FormulaAutoCompletePopup : Popup
             return;
         }
 
-        // Finds the list item under the click. If the click is not on an item, the current
-        // selection is applied instead.
+        // Finds the list item under the click. If none is found, the current selection is applied
+        // only while the pointer is over it, so a click on the scrollbar or empty list space
+        // inserts nothing.
         if (ItemsControl.ContainerFromElement(CompletionList, hit) is ListBoxItem { Content: CompletionListItem clicked })
         {
             CompletionList.SelectedItem = clicked;
@@ -298,7 +299,8 @@ public partial class FormulaAutoCompletePopup : Popup
             return;
         }
 
-        if (CompletionList.SelectedItem is CompletionListItem selected)
+        if (CompletionList.SelectedItem is CompletionListItem selected
+            && CompletionList.ItemContainerGenerator.ContainerFromItem(selected) is ListBoxItem { IsMouseOver: true })
         {
             ApplyCompletion(selected.Source);
             e.Handled = true;
